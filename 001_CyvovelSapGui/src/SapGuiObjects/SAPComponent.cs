@@ -1,0 +1,108 @@
+using System;
+using NLog;
+using Cyvovel.Infra.IoC;
+using Cyvovel.Infra.Log;
+using Cyvovel.SapGui.SapGuiPlayer;
+using SAPFEWSELib;
+
+// ReSharper disable PossibleNullReferenceException
+// ReSharper disable EmptyGeneralCatchClause
+// ReSharper disable AssignNullToNotNullAttribute
+// ReSharper disable ConvertIfStatementToReturnStatement
+
+namespace Cyvovel.SapGui.SapGuiObjects
+{
+    public class SAPComponent
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly SapGuiHandler _sapGuiHandler;
+
+        /// <summary>
+        /// Per-thread slot so a type set before constructing a component on one thread never leaks
+        /// into a construction on another.
+        /// </summary>
+        [ThreadStatic]
+        internal static string _cachedComponentType;
+
+        public bool ContainerType { get; }
+        public string Id { get; }
+        public string Name { get; }
+        public SAPComponent Parent { get; }
+        public string Type { get; }
+        public string ControlVisualDesc { get; set; }
+        public string ComponentValue { get; set; }
+        public string SubType { get; set; } = "";
+        public string ParentId { get; set; } = "";
+        public bool IsOtherDescription { get; set; }
+
+        public SAPComponent(GuiComponent guiComponent, bool initParent = true, string componentType = null)
+        {
+            _sapGuiHandler = IocContainer.Resolve<SapGuiHandler>();
+            try
+            {
+                if (guiComponent != null)
+                {
+                    Id = guiComponent.Id;
+                    Name = guiComponent.Name;
+                    // An explicit componentType wins, then a type cached on this thread, then the
+                    // COM Type. The cache is cleared right after, so it applies to one
+                    // construction only.
+                    Type = componentType ?? _cachedComponentType ?? guiComponent.Type.Trim();
+                    _cachedComponentType = null;
+                    ContainerType = guiComponent.ContainerType;
+                    ParentId = guiComponent.Parent?.id ?? "";
+
+                    // Parents are wrapped only for table controls, shells, container shells and
+                    // simple containers; any other parent leaves Parent null. A component whose
+                    // Type equals its parent's type is not given that parent.
+                    if (initParent)
+                    {
+                        var parentComponent = (GuiComponent)guiComponent.Parent;
+                        if (parentComponent != null)
+                        {
+                            var pType = parentComponent.Type;
+                            if (pType == "GuiTableControl" && Type != "GuiTableControl")
+                            {
+                                var guiTableControl = guiComponent.Parent as GuiTableControl;
+                                // Table-control parents come from the handler rather than a new
+                                // wrapper, so children of one table can share one object.
+                                var tableControl = _sapGuiHandler.GetOrCreateTableControl(guiTableControl);
+                                Parent = tableControl;
+                            }
+                            else if (pType == "GuiShell" && Type != "GuiShell")
+                            {
+                                var guiShell = guiComponent.Parent as GuiShell;
+                                var shell = new SapShell(guiShell, pType);
+                                Parent = shell;
+                            }
+                            else if (pType == "GuiContainerShell" && Type != "GuiContainerShell")
+                            {
+                                var guiContainerShell = guiComponent.Parent as GuiContainerShell;
+                                var containerShell = new SAPContainerShell(guiContainerShell, "GuiContainerShell");
+                                Parent = containerShell;
+                            }
+                            else if (pType == "GuiSimpleContainer" && Type != "GuiSimpleContainer")
+                            {
+                                var guiSimpleContainer = guiComponent.Parent as GuiSimpleContainer;
+                                bool indexed = false;
+                                // An Id ending in "]" marks an indexed child, and the parent
+                                // container is built with that flag.
+                                if (guiComponent.Id.EndsWith("]"))
+                                {
+                                    indexed = true;
+                                }
+                                var simpleContainer = new SAPSimpleContainer(guiSimpleContainer, indexed, pType);
+                                Parent = simpleContainer;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Error(LogCyvovelContext.SapGui, "SAPComponent ctor failed " + e.Message);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using SAPFEWSELib;
+using Cyvovel.Play;
+
+namespace Cyvovel.SapGui.SapGuiObjects
+{
+    public class SapOkCodeField : SAPVComponent
+    {
+        public SapOkCodeField(GuiOkCodeField guiOkCode) : base(guiOkCode)
+        {
+            // The description is fixed, so every OK code field is recorded the same way and only
+            // the entered text varies.
+            ControlVisualDesc = "Transaction";
+            ComponentValue = guiOkCode.Text.Trim();
+        }
+    }
+}
