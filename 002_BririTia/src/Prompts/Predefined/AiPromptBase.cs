@@ -1,7 +1,6 @@
 using BririTia.Interfaces;
 using System.Collections.Generic;
 using BririTia.Helpers.Localization;
-using BririTia.Prompts.Utils;
 
 namespace BririTia.Prompts.Predefined
 {

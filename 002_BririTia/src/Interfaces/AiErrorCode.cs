@@ -1,0 +1,11 @@
+namespace BririTia.Interfaces
+{
+    public enum AiErrorCode
+    {
+        None,
+        UnknownRequestType,
+        NoResponse,
+        RequestFailed,
+        FileNotFound
+    }
+}

@@ -1,0 +1,7 @@
+namespace BririTia.Interfaces
+{
+    public enum AiType
+    {
+        Gemini
+    }
+}
