@@ -13,7 +13,7 @@ namespace Cyvovel.SapGui.Listeners
     /// Tracks SAP GUI application-level session events so the handler's current session and its
     /// recorders stay consistent.
     /// </summary>
-    public class SapGuiApplicationListener
+    public partial class SapGuiApplicationListener
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly SapGuiHandler _sapGuiHandler;

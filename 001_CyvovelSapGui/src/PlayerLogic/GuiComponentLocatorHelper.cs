@@ -582,7 +582,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             // Use tabstrip context to get all tabs directly
             try
             {
-                var tabStripIdResult = _sapGuiGlobalFunctions.GetObjectTreeSafely(new[] { "Id", "Type", "Name", "Text", "Tooltip" }, gui.Parent.Id);
+                var tabStripIdResult = _sapGuiGlobalFunctions.GetObjectTreeSafely(new[] { "Id", "Type", "Name", "Text", "Tooltip" }, (string)gui.Parent.Id);
                 var tabStripChildren = _sapGuiGlobalFunctions.GetAllChildrenWithType(tabStripIdResult.children.FirstOrDefault(), "GuiTab");
 
                 foreach (var child in tabStripChildren)
@@ -1086,7 +1086,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             // The locator is expressed in 96 DPI physical units
             if (_sapGuiHandler.SapScreenDPI != 96)
             {
-                LastLocatorMessages[selector.Id] = "Location locator works only at 100% display scale (96 DPI). At a different scale, this locator will not be used.";
+                LastLocatorMessages[selector.Id.Value] = "Location locator works only at 100% display scale (96 DPI). At a different scale, this locator will not be used.";
                 return null;
             }
 
@@ -1505,7 +1505,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     }
 
                     bool firstRow = (CustomVersionComparer.Compare(sapInstruction.scriptBuilderVersion, "26.11.105") != VersionComparisonResult.VersionsAreEqual);
-                    var sapSimpleContainer = new SAPSimpleContainer(simpContainer, useLastBracketPair: useLastBracketPair, firstRow: firstRow);
+                    var sapSimpleContainer = new SAPSimpleContainer(simpContainer, useLastBracketPair: useLastBracketPair, initHeadersForFictitiousTable: firstRow);
                     var columnInfo = _guiComponentLocatorInTableHelper.GetGuiCoulmnIndexForSimpleContainer(tableRowData, tableData, sapSimpleContainer);
                     var guiRowIndex = _guiComponentLocatorInTableHelper.GetGuiRowIndexForSimpleContainer(tableRowData, tableData, sapSimpleContainer);
                     logger.Info(LogCyvovelContext.SapGui, $"ColumnIDIndex {columnInfo.ColumnIDIndex} ColumnIndex {columnInfo.ColumnIndex} guiRowIndex {guiRowIndex}");
@@ -1607,7 +1607,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var tabb = comp as SAPFEWSELib.GuiTab;
                     if (tabb != null)
                     {
-                        var toolBarResult = _sapGuiGlobalFunctions.GetObjectTreeStringSafely(new[] { "Id", "Type", "Name" }, tabb.Parent.Id);
+                        var toolBarResult = _sapGuiGlobalFunctions.GetObjectTreeStringSafely(new[] { "Id", "Type", "Name" }, (string)tabb.Parent.Id);
                         var parsedToolBarResult = Newtonsoft.Json.Linq.JToken.Parse(toolBarResult);
                         var currentTabId = _sapGuiGlobalFunctions.FindFirstGuiTabWithChildrenId(parsedToolBarResult);
                         // currentTabId is read before Select(), so it names the tab that was

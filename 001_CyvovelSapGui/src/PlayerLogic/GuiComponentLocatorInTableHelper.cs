@@ -715,7 +715,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                         var coulmnName = sapGuiGlobalFunctions.GetNameOfCoulmn(child.properties.Id, child.properties.Name);
                         // The longest matching technical name wins, so a column whose name is
                         // contained in another's does not take its cells.
-                        var matchingColumn = sapTable.Columns.Where(x => !string.IsNullOrEmpty(x.columnTechnicalName) && coulmnName.Contains(x.columnTechnicalName)).OrderByDescending(x => x.columnTechnicalName.Length).FirstOrDefault();
+                        var matchingColumn = sapTable.Columns.Where(x => !string.IsNullOrEmpty(x.ColumnName) && coulmnName.Contains(x.ColumnName)).OrderByDescending(x => x.ColumnName.Length).FirstOrDefault();
                         // A default tuple means no known column matched this child. Its title then
                         // resolves to empty and can only match an empty header.
                         if (matchingColumn.Equals(default))
@@ -725,19 +725,19 @@ namespace Cyvovel.SapGui.PlayerLogic
                                 isColumnWroteToLog = true;
                                 foreach (var column in sapTable.Columns)
                                 {
-                                    logger.Info(LogCyvovelContext.guiExecute, column.columnTechnicalName + " " + column.SAPTableColumn?.Title);
+                                    logger.Info(LogCyvovelContext.guiExecute, column.ColumnName + " " + column.SapTableColumn?.Title);
                                 }
                             }
                             logger.Error(LogCyvovelContext.guiExecute, "col not contain name: " + coulmnName);
                         }
-                        var columnTitle = matchingColumn.SAPTableColumn?.Title;
+                        var columnTitle = matchingColumn.SapTableColumn?.Title;
                         if (string.IsNullOrEmpty(columnTitle))
                         {
                             // Untitled columns get a title built from icon, tooltip or name.
                             // Recorded headers for such columns must use the same prefixed form.
-                            columnTitle = !string.IsNullOrEmpty(matchingColumn.SAPTableColumn?.IconName) ? "ICON - " + matchingColumn.SAPTableColumn.IconName :
-                                          !string.IsNullOrEmpty(matchingColumn.SAPTableColumn?.Tooltip) ? "TOOLTIP - " + matchingColumn.SAPTableColumn.Tooltip :
-                                          !string.IsNullOrEmpty(matchingColumn.SAPTableColumn?.Name) ? "NAME - " + child.properties.Name :
+                            columnTitle = !string.IsNullOrEmpty(matchingColumn.SapTableColumn?.IconName) ? "ICON - " + matchingColumn.SapTableColumn.IconName :
+                                          !string.IsNullOrEmpty(matchingColumn.SapTableColumn?.Tooltip) ? "TOOLTIP - " + matchingColumn.SapTableColumn.Tooltip :
+                                          !string.IsNullOrEmpty(matchingColumn.SapTableColumn?.Name) ? "NAME - " + child.properties.Name :
                                           string.Empty;
                         }
                         
@@ -832,12 +832,12 @@ namespace Cyvovel.SapGui.PlayerLogic
                 return -1;
             }
 
-            var foundByTitle = tableControl.Columns.Where(x => x.SAPTableColumn?.Title != null && x.SAPTableColumn.Title.Equals(selectedCoulmn.Header, StringComparison.OrdinalIgnoreCase)).ToList();
+            var foundByTitle = tableControl.Columns.Where(x => x.SapTableColumn?.Title != null && x.SapTableColumn.Title.Equals(selectedCoulmn.Header, StringComparison.OrdinalIgnoreCase)).ToList();
             // The title is used only when it identifies exactly one column. Otherwise the recorded
             // element name decides.
             if (foundByTitle.Count == 1)
             {
-                return tableControl.GetCoulmnIndexByName(foundByTitle[0].columnTechnicalName);
+                return tableControl.GetCoulmnIndexByName(foundByTitle[0].ColumnName);
             }
 
             return tableControl.GetCoulmnIndexByName(selectedCoulmn.ElementInsideCellXpath);
@@ -854,9 +854,9 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsSelected);
             if (selectedCoulmn?.DuplicateHeaderNumber > 0)
-                coulmn = tableControl.Columns.FirstOrDefault(x => x.SAPTableColumn?.Title?.ToUpper() == selectedCoulmn.Header.ToUpper() && x.columnTechnicalName == selectedCoulmn.ElementInsideCellXpath);
+                coulmn = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedCoulmn.Header.ToUpper() && x.ColumnName == selectedCoulmn.ElementInsideCellXpath);
             else
-                coulmn = tableControl.Columns.FirstOrDefault(x => x.SAPTableColumn?.Title?.ToUpper() == selectedCoulmn?.Header.ToUpper());
+                coulmn = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedCoulmn?.Header.ToUpper());
 
             // A default tuple means no column matched. The recorded element name is then returned
             // as the technical name.
@@ -906,13 +906,13 @@ namespace Cyvovel.SapGui.PlayerLogic
                         // titles. A dictionary without key 1 throws.
                         var child = childrenByRow[1].Where(x => x.properties.Text == coulmnOfSelected.Header).FirstOrDefault();
                         if (child != null)
-                            idCoulmnIndex = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).X;
+                            idCoulmnIndex = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).ColumnNumber;
                     }
                 }
 
                 // When no recorded cell lies in the key column, the list holds a single null
                 // entry.
-                return FindRowByValuesInternalWindow(tableData.ShouldReturnFirstRow, childrenByRow, [tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).X == idCoulmnIndex).FirstOrDefault()]);
+                return FindRowByValuesInternalWindow(tableData.ShouldReturnFirstRow, childrenByRow, [tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).ColumnNumber == idCoulmnIndex).FirstOrDefault()]);
             }
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByRowValues)
@@ -949,9 +949,9 @@ namespace Cyvovel.SapGui.PlayerLogic
                 {
                     Child foundCell = row.Value.FirstOrDefault(child =>
                     {
-                        var colChild = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).X;
+                        var colChild = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).ColumnNumber;
                         // A cell's column title is the header-row text at the same X location.
-                        return cellData.Header == childrenByRow[1].Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).X == colChild).FirstOrDefault()?.properties.Text;
+                        return cellData.Header == childrenByRow[1].Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).ColumnNumber == colChild).FirstOrDefault()?.properties.Text;
                     });
                     var shouldMatch = MatchOperatorHelper.MatchValues(cellData.Value, foundCell?.properties.Text, cellData.MatchOperator);
                     if (!shouldMatch)
@@ -1020,7 +1020,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             if (item != null)
             {
                 var location = sapGuiGlobalFunctions.GetLocationInTable(item.properties.Id);
-                return location.X;
+                return location.ColumnNumber;
             }
             return 0;
 

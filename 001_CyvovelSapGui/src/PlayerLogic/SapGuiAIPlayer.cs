@@ -21,7 +21,6 @@ using BririTia.Interfaces;
 using CyvovelCommon.Player.PlayableScript;
 using System.Linq;
 using PlayerLogic;
-using CyvovelCommon.Interfaces;
 using Cyvovel.Infra.Interfaces;
 using System.Threading;
 using CyvovelCommon.Utils;

@@ -7,13 +7,12 @@ using Cyvovel.SapGui.Screenshot;
 using System.Text.Json;
 using Cyvovel.Infra;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.Infra.Exceptions;
 using Cyvovel.Infra.Interfaces;
 using Cyvovel.Infra.Log;
 using Cyvovel.Infra.Utils;
 using Cyvovel.Infra.Utils.win;
 using Cyvovel.SapGui.EnumsAndConst;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiObjects;
 using Cyvovel.SapGui.SapGuiPlayer;
@@ -22,7 +21,6 @@ using Cyvovel.SapGui.UI_Connections.ConnectionObjects;
 using BririTia.Interfaces;
 using CyvovelCommon;
 using CyvovelCommon.Player;
-using CyvovelCommon.Player.FindLocatorsByText;
 using CyvovelCommon.Player.PlayableScript;
 using CyvovelCommon.Utils;
 using PlayerLogic.Interfaces.Sap;
@@ -558,7 +556,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
 
     public bool IsConnectedToSap()
     {
-        bool isConnected = guiConnectionHandler.CheckAlreadyConnected().isAlreadyConnected;
+        bool isConnected = guiConnectionHandler.CheckAlreadyConnected().isSessionAlreadyIsConnected;
         return isConnected;
     }
 

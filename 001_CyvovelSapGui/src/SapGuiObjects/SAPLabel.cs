@@ -1,7 +1,6 @@
 using System;
 using NLog;
 using Cyvovel.Infra.Log;
-using Cyvovel.Play;
 using SAPFEWSELib;
 namespace Cyvovel.SapGui.SapGuiObjects
 {

@@ -2,7 +2,6 @@ using SAPFEWSELib;
 using NLog;
 using Cyvovel.Infra.Log;
 using System;
-using Cyvovel.Play;
 
 namespace Cyvovel.SapGui.SapGuiObjects
 {

@@ -2,7 +2,6 @@ using System;
 using SAPFEWSELib;
 using NLog;
 using Cyvovel.Infra.Log;
-using Cyvovel.Play;
 
 namespace Cyvovel.SapGui.SapGuiObjects
 {

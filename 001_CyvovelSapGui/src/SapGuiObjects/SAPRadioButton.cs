@@ -2,7 +2,6 @@ using System;
 using SAPFEWSELib;
 using Cyvovel.Infra.Log;
 using NLog;
-using Cyvovel.Play;
 
 namespace Cyvovel.SapGui.SapGuiObjects
 {

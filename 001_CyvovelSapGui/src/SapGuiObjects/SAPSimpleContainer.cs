@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.SapGuiPlayer;
-using Cyvovel.SapGui.Securities;
-using Cyvovel.SapGui.Server;
 using SAPFEWSELib;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.EnumsAndConst;
+using CyvovelCommon.Player.PlayableScript;
 using SAPFEWSELib;
 
 namespace Cyvovel.SapGui.SapGuiObjects
@@ -13,6 +14,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
     {
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         public List<string> MessageParameter { get; }
+        public SystemMessageType MessageType { get; set; }
         public SAPStatusbar(GuiStatusbar statusbar) : base(statusbar as GuiVComponent, true, null)
         {
             try

@@ -2,7 +2,6 @@ using NLog;
 using Cyvovel.Infra.IoC;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.DataModels;
-using Cyvovel.SapGui.Infra.Helpers;
 using Cyvovel.SapGui.SapGuiPlayer;
 using SAPFEWSELib;
 using System;
@@ -23,7 +22,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
 
         public bool FlagUpdatedContent { get; set; }
 
-        public List<(string columnTechnicalName, SAPTableColumn column)> Columns { get; }
+        public List<(string ColumnName, SAPTableColumn SapTableColumn)> Columns { get; }
         public Dictionary<int, List<Child>> CellsByRows { get; set; }
 
         /// <summary>
@@ -225,7 +224,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
                 if (Columns != null && Columns.Count > 0)
                 {
                     var indexed = Columns.Select((c, index) => new { c, index }).ToList();
-                    var match = SapGuiGlobalFunctions.FindByColumnName(indexed, x => x.c.columnTechnicalName, columnName);
+                    var match = SapGuiGlobalFunctions.FindByColumnName(indexed, x => x.c.ColumnName, columnName);
                     if (match != null) { logger.Debug(LogCyvovelContext.SapGui, $"Found column '{columnName}' via Columns list at index {match.index}"); return match.index; }
                 }
             }

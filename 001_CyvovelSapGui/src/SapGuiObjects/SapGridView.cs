@@ -4,7 +4,6 @@ using Cyvovel.Infra.IoC;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.SapGuiPlayer;
 using SAPFEWSELib;
-using Cyvovel.Play;
 
 
 using NLog;
@@ -81,7 +80,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         /// <summary>
         /// Data of Header columns
         /// </summary>        
-        public List<(string, string, bool, string)> Data { get; set; } = new List<(string, string, bool, string)>();
+        public List<(string Header, string DisplayName, bool IsKey, string Tooltip)> Data { get; set; } = new List<(string, string, bool, string)>();
 
 
         #endregion

@@ -1,6 +1,5 @@
 using System;
 using SAPFEWSELib;
-using Cyvovel.Play;
 
 namespace Cyvovel.SapGui.SapGuiObjects
 {

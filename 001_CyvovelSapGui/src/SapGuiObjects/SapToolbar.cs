@@ -1,6 +1,5 @@
 using NLog;
 using Cyvovel.Infra.Log;
-using Cyvovel.SapGui.Infra.Helpers;
 using SAPFEWSELib;
 using System;
 using System.Collections.Generic;

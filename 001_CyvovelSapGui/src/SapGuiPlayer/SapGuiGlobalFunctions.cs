@@ -6,7 +6,7 @@ using CyvovelCommon.Player.PlayableScript;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.DataModels;
 using Cyvovel.SapGui.EnumsAndConst;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
 using Cyvovel.SapGui.PlayerLogic;
 using Cyvovel.SapGui.SapGuiObjects;
 using SAPFEWSELib;
@@ -251,18 +251,19 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// Gets the status bar by id or name.
         /// </summary>
         /// <returns>Return the GuiStatusBar.</returns>
-        public GuiStatusbar GetStatusBar()
+        public GuiStatusbar GetStatusBar(GuiSession session = null)
         {
             GuiStatusbar statusBar = null;
+            session ??= _sapGuiHandler.GuiSession;
             try
             {
                 // The name search inside wnd[0] is tried first. A direct session path to the
                 // status bar is the fallback when it yields nothing.
-                var guiFrame = (GuiFrameWindow)_sapGuiHandler.GuiSession.FindById("wnd[0]");
+                var guiFrame = (GuiFrameWindow)session.FindById("wnd[0]");
                 statusBar = FindStatusBar(guiFrame);
                 if (statusBar == null)
                 {
-                    statusBar = (GuiStatusbar)_sapGuiHandler.GuiSession.FindById(_sapGuiHandler.GuiSession.Id + "/wnd[0]/sbar");
+                    statusBar = (GuiStatusbar)session.FindById(session.Id + "/wnd[0]/sbar");
                 }
             }
             catch (Exception ex)
@@ -869,10 +870,10 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// A tuple containing:
         /// <list type="bullet">
         /// <item><description><c>ColumnName</c>: The name of the column extracted from the provided ID and name.</description></item>
-        /// <item><description><c>RowIndex</c>: The row index parsed from the ID string.</description></item>
+        /// <item><description><c>RowNumber</c>: The row index parsed from the ID string.</description></item>
         /// </list>
         /// </returns>
-        public (string ColumnName, int RowIndex) GetLocationNameInTable(string id, string name)
+        public (string ColumnName, int RowNumber) GetLocationNameInTable(string id, string name)
         {
             // The row is the number between the last comma and the last ']'. For example,
             // "...[MATNR,5]" gives 5. A non-number throws FormatException.
@@ -960,11 +961,11 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// <returns>
         /// A tuple containing:
         /// <list type="bullet">
-        /// <item><description><c>ColumnIndex</c>: The column index parsed from the ID string.</description></item>
-        /// <item><description><c>RowIndex</c>: The row index parsed from the ID string.</description></item>
+        /// <item><description><c>ColumnNumber</c>: The column index parsed from the ID string.</description></item>
+        /// <item><description><c>RowNumber</c>: The row index parsed from the ID string.</description></item>
         /// </list>
         /// </returns>
-        public (int ColumnIndex,int RowIndex) GetLocationInTable(string id)
+        public (int ColumnNumber,int RowNumber) GetLocationInTable(string id)
         {
             // The format is "[col,row]" taken from the last brackets. For example, "lbl[3,7]"
             // gives column 3 and row 7. A missing comma or bracket makes Substring or Parse throw.
@@ -1005,7 +1006,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 {
                     // DefaultIdColumnOrder is an index into the cached column list and is
                     // converted to int. An out-of-range value throws.
-                    idCoulmnIndex = sapGridView.Data[Convert.ToInt32(tableData.DefaultIdColumnOrder)].ColumnName;
+                    idCoulmnIndex = sapGridView.Data[Convert.ToInt32(tableData.DefaultIdColumnOrder)].Header;
                 }
                 else if (tableData.KeyColumnMode == KeyColumnMode.CustomColumn)
                 {
@@ -1117,7 +1118,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             if (IsDynamicColumn(cell)
                 && cell.DuplicateHeaderNumber != null && cell.DuplicateHeaderNumber > 0
                 && !string.IsNullOrEmpty(cell.Id)
-                && sapGridView.Data.Any(c => c.ColumnName == cell.Id
+                && sapGridView.Data.Any(c => c.Header == cell.Id
                     && (string.Equals(c.DisplayName, columnReference, StringComparison.OrdinalIgnoreCase)
                         || string.Equals(c.Tooltip, columnReference, StringComparison.OrdinalIgnoreCase))))
             {
@@ -1141,7 +1142,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             }
 
             // An exact, case-sensitive technical-name match wins over any title match.
-            if (sapGridView.Data.Any(c => c.ColumnName == columnIdOrDisplayName))
+            if (sapGridView.Data.Any(c => c.Header == columnIdOrDisplayName))
             {
                 return columnIdOrDisplayName;
             }
@@ -1157,7 +1158,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             }
 
             (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(c =>
-                string.Equals(c.ColumnName, columnIdOrDisplayName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(c.Header, columnIdOrDisplayName, StringComparison.OrdinalIgnoreCase));
             if (coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || coulmnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || coulmnTechAndTitleAndIsKeyAndTooltip.IsKey || coulmnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
             {
                 return coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
@@ -1430,7 +1431,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 // Id is required to pick the right one.
                 if (selectedCoulmn.DuplicateHeaderNumber != null && selectedCoulmn.DuplicateHeaderNumber > 0)
                 {
-                    coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedCoulmn.Header.ToUpper() && x.ColumnName == selectedCoulmn.Id);
+                    coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedCoulmn.Header.ToUpper() && x.Header == selectedCoulmn.Id);
                 }
                 else
                 {
@@ -1446,7 +1447,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 {
                     if(!string.IsNullOrEmpty(selectedCoulmn?.Id))
                     {
-                        coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.ColumnName == selectedCoulmn?.Id);
+                        coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.Header == selectedCoulmn?.Id);
                     }
                 }
                 // This is the same tuple-default test as above. Only a real match returns a column
@@ -2006,7 +2007,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     {
                         // Only labels whose Id ends in "[col,row]" are grouped. Others throw
                         // inside the coordinate parse and are skipped.
-                        int line = GetLocationInTable(parent.properties.Id).RowIndex;
+                        int line = GetLocationInTable(parent.properties.Id).RowNumber;
 
                         if (!groupedChildren.ContainsKey(line))
                             groupedChildren.Add(line, new List<Child>());

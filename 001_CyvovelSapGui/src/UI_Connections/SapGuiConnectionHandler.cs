@@ -17,7 +17,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Cyvovel.SapGui.SapGuiExplorer;
 using Cyvovel.SapGui.UI_Connections.ConnectionObjects;
 using Cyvovel.SapGui.EnumsAndConst;
 using CyvovelCommon.Player.PlayableScript;

@@ -8,7 +8,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Cyvovel.SapGui.SapGuiPlayer;
-using Cyvovel.Infra.Settings;
 using SAPFEWSELib;
 using System.Runtime.InteropServices;
 using PlayerLogic.WebPlayer;

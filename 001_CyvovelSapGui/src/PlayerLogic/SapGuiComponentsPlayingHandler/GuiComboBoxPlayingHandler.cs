@@ -1,7 +1,7 @@
 using NLog;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Text;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiPlayer;
 using CyvovelCommon.Player;

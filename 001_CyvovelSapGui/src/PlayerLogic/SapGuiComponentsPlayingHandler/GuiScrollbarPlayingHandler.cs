@@ -1,13 +1,11 @@
 using NLog;
 using Cyvovel.SapGui.EnumsAndConst;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
-using Cyvovel.SapGui.LinkingModel;
+using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiPlayer;
 using SAPFEWSELib;
 using CyvovelCommon.Player;
 using CyvovelCommon.Player.PlayableScript;
-using CyvovelCommon.Share.Exceptions;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -17,7 +15,7 @@ using Cyvovel.Infra.Data.Enums;
 namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler;
 
 /// <summary>
-/// Replays recorded setPosition steps on a SAP GUI scrollbar; every other command is reported as
+/// Replays recorded position steps on a SAP GUI scrollbar; every other command is reported as
 /// not supported.
 /// </summary>
 public class GuiScrollbarPlayingHandler : BaseGuiComponentPlayingHandler
@@ -52,7 +50,7 @@ public class GuiScrollbarPlayingHandler : BaseGuiComponentPlayingHandler
             GuiScrollbarCommands commandType)
             switch (commandType)
             {
-                case GuiScrollbarCommands.setPosition:
+                case GuiScrollbarCommands.position:
 
                     // An empty or non-numeric value leaves position at 0, so the scrollbar is set
                     // to 0.

@@ -1,13 +1,11 @@
 using NLog;
 using Cyvovel.SapGui.EnumsAndConst;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
-using Cyvovel.SapGui.LinkingModel;
+using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiPlayer;
 using SAPFEWSELib;
 using CyvovelCommon.Player;
 using CyvovelCommon.Player.PlayableScript;
-using CyvovelCommon.Share.Exceptions;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;

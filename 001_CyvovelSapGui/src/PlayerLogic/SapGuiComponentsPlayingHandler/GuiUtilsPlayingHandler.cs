@@ -1,7 +1,7 @@
 namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
 {
-    using Infra.Data.Enums;
-    using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+    using Cyvovel.Infra.Data.Enums;
+    using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
     using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
     using Cyvovel.SapGui.SapGuiPlayer;
     using CyvovelCommon.Player;

@@ -7,8 +7,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
     using System;
     using System.Threading;
     using Cyvovel.SapGui.SapGuiPlayer;
-    using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
-    using Infra.Data.Enums;
+    using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+    using Cyvovel.Infra.Data.Enums;
     using System.Threading.Tasks;
 
     /// <summary>

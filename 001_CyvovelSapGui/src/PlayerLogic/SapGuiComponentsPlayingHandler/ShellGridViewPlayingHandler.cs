@@ -12,7 +12,6 @@ using Cyvovel.SapGui.SapGuiObjects;
 using Cyvovel.SapGui.SapGuiPlayer;
 using CyvovelCommon.Player;
 using CyvovelCommon.Player.PlayableScript;
-using SolsaZaCommon.MscomLib;
 using SAPFEWSELib;
 
 namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler

@@ -6,7 +6,7 @@ using CyvovelCommon.Player;
 using CyvovelCommon.Player.PlayableScript;
 using SAPFEWSELib;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using Cyvovel.SapGui.EnumsAndConst;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiPlayer;
 
@@ -75,7 +75,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
             {
                 switch (sapGuiCommandEnum)
                 {
-                    case SapGuiCommands.PictureShellCommands.DoubleClickPictureArea:
+                    case SapGuiCommands.PictureShellCommands.doubleClickPictureArea:
                         // The coordinates come from entries 2 and 3. int.TryParse leaves 0 when an
                         // entry is not a number, so the double click then goes to 0, 0. For "120"
                         // and "45" the click goes to x 120, y 45.

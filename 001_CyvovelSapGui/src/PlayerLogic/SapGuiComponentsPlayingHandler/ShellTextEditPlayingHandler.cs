@@ -6,7 +6,7 @@ using CyvovelCommon.Player;
 using CyvovelCommon.Player.PlayableScript;
 using SAPFEWSELib;
 using Cyvovel.Infra.Data.Enums;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using Cyvovel.SapGui.EnumsAndConst;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiPlayer;
 
@@ -69,7 +69,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
             {
                 switch (sapGuiCommandEnum)
                 {
-                    case SapGuiCommands.TextEditShellCommands.SetSelectionIndexes:
+                    case SapGuiCommands.TextEditShellCommands.setSelectionIndexes:
                         // The offsets come from entries 2 and 3. For "4" and "9" the selection
                         // runs from offset 4 to 9. A non-numeric entry leaves 0, because
                         // int.TryParse sets its output to 0 on failure.

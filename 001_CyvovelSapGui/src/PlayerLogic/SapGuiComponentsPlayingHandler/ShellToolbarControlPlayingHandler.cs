@@ -8,7 +8,7 @@ using CyvovelCommon.Player.PlayableScript;
 using SAPFEWSELib;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
-using Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
+using Cyvovel.SapGui.EnumsAndConst;
 using Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler;
 using Cyvovel.SapGui.SapGuiObjects;
 using Cyvovel.SapGui.SapGuiPlayer;

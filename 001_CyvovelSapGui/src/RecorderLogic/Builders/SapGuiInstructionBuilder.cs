@@ -98,7 +98,7 @@ public class SapGuiInstructionBuilder
         // stay plain instructions.
         if (simpleContainer != null && tableComponent.Id.EndsWith("]") == true)
         {
-            var sapSimpleContainer = new SAPSimpleContainer(simpleContainer,includeDetachedChildren:true);
+            var sapSimpleContainer = new SAPSimpleContainer(simpleContainer,initHeadersForFictitiousTable:true);
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
             plaableInstruction.FillTabelInformation(sapSimpleContainer, tableComponent.Id);
             if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
@@ -277,7 +277,7 @@ public class SapGuiInstructionBuilder
         var simpleContainerParent = guiVComponent.Parent as GuiSimpleContainer;
         if (simpleContainerParent is not null && capturedSapGuiComponent.Id.EndsWith("]") == true)
         {
-            var sapSimpleContainer = new SAPSimpleContainer(simpleContainerParent, includeDetachedChildren: true);
+            var sapSimpleContainer = new SAPSimpleContainer(simpleContainerParent, initHeadersForFictitiousTable: true);
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
             plaableInstruction.FillTabelInformation(sapSimpleContainer, guiVComponent.Id);
             if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))

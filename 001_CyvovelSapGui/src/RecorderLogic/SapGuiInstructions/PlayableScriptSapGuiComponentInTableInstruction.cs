@@ -1225,13 +1225,13 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             var columnIdsWithLabels = new List<(string columnId, string label)>();
             foreach (var header in sapGridView.Data)
             {
-                // Column label precedence: DuplicateDisplayName, then DisplayName, then the raw
+                // Column label precedence: Tooltip, then DisplayName, then the raw
                 // column id. A "no name" value counts as missing. If a label is already taken, the
                 // column id is appended so that JSON keys stay unique. For example, two columns
                 // both shown as "Amount" with ids A1 and A2 become "Amount" and "Amount (A2)". The
                 // dictionary compares case-insensitively, so "amount" and "Amount" also collide.
-                var baseLabel = !string.IsNullOrWhiteSpace(header.DuplicateDisplayName) && header.DuplicateDisplayName != "no name"
-                    ? header.DuplicateDisplayName
+                var baseLabel = !string.IsNullOrWhiteSpace(header.Tooltip) && header.Tooltip != "no name"
+                    ? header.Tooltip
                     : (!string.IsNullOrWhiteSpace(header.DisplayName) && header.DisplayName != "no name" ? header.DisplayName : header.Header);
                 var label = baseLabel;
                 if (displayToId.ContainsKey(label))

@@ -1,0 +1,39 @@
+using Cyvovel.Infra.Data.Enums;
+using Newtonsoft.Json;
+
+namespace CyvovelCommon.Player.PlayableScript
+{
+    /// <summary>
+    /// How the row of a table instruction is found at playback. Three ways, each with the names
+    /// the different recorders and players use (the player's name first, which is the one written
+    /// to a script):
+    /// by the recorded row number (FindRowNumber),
+    /// by the value of the key column,
+    /// by the values of all enabled cells of the recorded row.
+    /// </summary>
+    [JsonConverter(typeof(EnumAliasConverter))]
+    public enum FindRowStrategy
+    {
+        FindByNumber = 0,
+        ByRowNumber = FindByNumber,
+        RowNumber = FindByNumber,
+        IndexNumber = FindByNumber,
+        ByNumber = FindByNumber,
+        Index = FindByNumber,
+        SelectedCell = FindByNumber,
+
+        FindByKeyColumn,
+        ByKeyColumnValue = FindByKeyColumn,
+        ByIdColumnValue = FindByKeyColumn,
+        ById = FindByKeyColumn,
+        KeyColumnUniqueValue = FindByKeyColumn,
+        SecondColumnValue = FindByKeyColumn,
+        KeyedIndex = FindByKeyColumn,
+        FindRow = FindByKeyColumn,
+
+        FindByRowValues,
+        ByValues = FindByRowValues,
+        ByCoulmns = FindByRowValues,
+        FindRecordByTableState = FindByRowValues
+    }
+}

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace CyvovelCommon.Player.PlayableScript
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum PlayableScriptInstructionType
+    {
+        SapGuiExecution
+    }
+}

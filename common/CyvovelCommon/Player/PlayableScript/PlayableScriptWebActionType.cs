@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace CyvovelCommon.Player.PlayableScript
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum PlayableScriptWebActionType
+    {
+        SapGuiScripting,
+        Click,
+        TextInput,
+        Select,
+        Enter,
+        Statusbar
+    }
+}
