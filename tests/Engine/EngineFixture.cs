@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CyvovelCommon.Player;
 using Cyvovel.SapGui.Interfaces;
 using Cyvovel.SapGui.UI_Connections.ConnectionObjects;
@@ -11,9 +10,9 @@ namespace Tests.Engine
 {
     /// <summary>
     /// The engine as the example starts it, on the SAP GUI stand-in. The stand-in's SAP Logon
-    /// process is ended when the tests of the collection are done.
+    /// process is shared by every run on the machine and left running.
     /// </summary>
-    public class EngineFixture : IDisposable
+    public class EngineFixture
     {
         public static readonly string Root = FindRoot();
         public static readonly string ExeFolder = Path.Combine(Root, "stubs", "SapGui", "bin", "exe");
@@ -47,14 +46,6 @@ namespace Tests.Engine
             var result = await Program.Connect(Player, script ?? Logon());
             Assert.True(result.Status == InstructionRunStatus.Passed, result.ErrorMessage);
             return Player;
-        }
-
-        public void Dispose()
-        {
-            foreach (var process in Process.GetProcessesByName("saplogon"))
-            {
-                process.Kill();
-            }
         }
 
         private static string FindRoot()

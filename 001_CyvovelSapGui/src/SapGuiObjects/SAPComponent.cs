@@ -50,7 +50,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
                     Type = componentType ?? _cachedComponentType ?? guiComponent.Type.Trim();
                     _cachedComponentType = null;
                     ContainerType = guiComponent.ContainerType;
-                    ParentId = guiComponent.Parent?.Id ?? "";
+                    ParentId = guiComponent.Parent?.id ?? "";
 
                     // Parents are wrapped only for table controls, shells, container shells and
                     // simple containers; any other parent leaves Parent null. A component whose
