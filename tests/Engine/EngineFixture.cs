@@ -45,6 +45,7 @@ namespace Tests.Engine
             Player.CloseApp();
             var result = await Program.Connect(Player, script ?? Logon());
             Assert.True(result.Status == InstructionRunStatus.Passed, result.ErrorMessage);
+            Assert.False(string.IsNullOrEmpty(result.Screenshot));
             return Player;
         }
 
