@@ -56,7 +56,7 @@ namespace GeminiStub
             }
             if (system.Contains("\"iconName\""))
             {
-                return LocateComponent(texts, system.Contains("Pick the GuiShell"));
+                return LocateComponent(texts, system.Contains("Pick the GuiShell"), system.Contains("To read a field's value"));
             }
             throw new InvalidOperationException("The AI model stand-in knows no reply format asked for by this system instruction");
         }
@@ -210,11 +210,12 @@ namespace GeminiStub
         private static string NotFound() => Result(null, "", "", "", "", "Component not found");
 
         /// <summary>
-        /// Locator, execution and capture requests: the best-matching component, the command for
-        /// its type, the quoted value. A table query (a JSON object) goes to the table cell; a
-        /// trailing " - row number n" moves a table cell to row n.
+        /// Locator, execution and capture requests: the best-matching component (for a value to
+        /// enter or to read, the input field of a matched label), the command for its type, the
+        /// quoted value. A table query (a JSON object) goes to the table cell; a trailing
+        /// " - row number n" moves a table cell to row n.
         /// </summary>
-        private static string LocateComponent(List<string> texts, bool shellOnly)
+        private static string LocateComponent(List<string> texts, bool shellOnly, bool capture)
         {
             var (description, json) = ReadQuery(texts);
             var components = Components(json);
@@ -240,9 +241,9 @@ namespace GeminiStub
 
             var field = Label(best);
             var bestType = Prop(best, "Type");
-            if (values.Count > 0 && !InputTypes.Contains(bestType) && bestType is not ("GuiComboBox" or "GuiShell" or "GuiCheckBox" or "GuiRadioButton"))
+            if ((values.Count > 0 || capture) && !InputTypes.Contains(bestType) && bestType is not ("GuiComboBox" or "GuiShell" or "GuiCheckBox" or "GuiRadioButton"))
             {
-                // A label was matched: act on its field, the input with the same Name or else the next input.
+                // A label was matched: act on (or read) its field, the input with the same Name or else the next input.
                 var name = Prop(best, "Name");
                 var index = components.IndexOf(best);
                 var input = components.FirstOrDefault(c => InputTypes.Contains(Prop(c, "Type")) && name.Length > 0 && Prop(c, "Name") == name)

@@ -12,11 +12,6 @@ namespace Cyvovel.Infra.Log
     {
         public const string ContextPropertyName = "CyvovelContext";
 
-        public static void Trace(this Logger logger, LogCyvovelContext context, string message, params object[] args)
-        {
-            Write(logger, LogLevel.Trace, null, context, message, args);
-        }
-
         public static void Debug(this Logger logger, LogCyvovelContext context, string message, params object[] args)
         {
             Write(logger, LogLevel.Debug, null, context, message, args);
@@ -35,21 +30,6 @@ namespace Cyvovel.Infra.Log
         public static void Error(this Logger logger, LogCyvovelContext context, string message, params object[] args)
         {
             Write(logger, LogLevel.Error, null, context, message, args);
-        }
-
-        public static void Trace(this Logger logger, Exception exception, LogCyvovelContext context, string message = null, params object[] args)
-        {
-            Write(logger, LogLevel.Trace, exception, context, message, args);
-        }
-
-        public static void Debug(this Logger logger, Exception exception, LogCyvovelContext context, string message = null, params object[] args)
-        {
-            Write(logger, LogLevel.Debug, exception, context, message, args);
-        }
-
-        public static void Info(this Logger logger, Exception exception, LogCyvovelContext context, string message = null, params object[] args)
-        {
-            Write(logger, LogLevel.Info, exception, context, message, args);
         }
 
         public static void Warn(this Logger logger, Exception exception, LogCyvovelContext context, string message = null, params object[] args)
