@@ -79,6 +79,8 @@ namespace Example
     {
         private const int InstructionTimeoutMs = 30000;
         private const int StepTimeoutSeconds = 30;
+        /// <summary>A user's pause between two actions; the recorder queues a round trip's steps meanwhile.</summary>
+        private const int UserPauseMs = 300;
 
         public static async Task<int> Main(string[] args)
         {
@@ -118,8 +120,9 @@ namespace Example
             {
                 foreach (var instruction in script.Instructions)
                 {
+                    var step = instruction.DisplayText;
                     var result = await player.Execute(instruction, script.Configuration, CancellationToken.None);
-                    failed += Print(instruction.DisplayText, result) ? 0 : 1;
+                    failed += Print(step, result) ? 0 : 1;
                 }
             }
             player.CloseApp();
@@ -162,6 +165,7 @@ namespace Example
         /// <summary>Does on SAP GUI what a user would: sets a property or calls a method of a component.</summary>
         public static void Perform(SapGuiHandler handler, UserAction action)
         {
+            Thread.Sleep(UserPauseMs);
             object component = ((GuiSession)handler.GuiConnection.Sessions.ElementAt(action.Session)).FindById(action.Id);
             var property = component.GetType().GetProperty(action.Member);
             if (property != null && property.CanWrite)
@@ -187,9 +191,11 @@ namespace Example
                 PluginType = PlayableScriptPluginType.SapGuiExecution,
                 ActionType = PlayableScriptWebActionType.SapGuiScripting,
                 SubType = action is SapGuiSwitchSessionAction switchSession ? switchSession.SubType
-                    : action.IsSystemMessageAction ? PlayableScriptInstructionSubType.ValidateMessage
                     : action.IsCaptureElement ? PlayableScriptInstructionSubType.CaptureScreenElement
+                    : action.IsSystemMessageAction ? PlayableScriptInstructionSubType.ValidateMessage
                     : (PlayableScriptInstructionSubType?)null,
+                // A captured element is kept as a check of its value, the agent's default for a capture.
+                CommandType = action.IsCaptureElement ? "VALIDATE_ELEMENT" : null,
                 Selectors = action is SapGuiSwitchSessionAction ? new List<WebSelector>() : selectorBuilder.BuildSelectors(action),
                 DisplayText = action.Evidence,
                 SapGuiCommandType = action.SapGuiAction,

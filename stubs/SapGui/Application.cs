@@ -11,7 +11,6 @@ namespace SAPFEWSELib
     {
         internal static readonly GuiApplication Instance = new GuiApplication();
         internal readonly List<GuiConnection> Cons = new List<GuiConnection>();
-        private int _nextCon;
 
         public event GuiSessionHandler CreateSession;
         public event GuiSessionHandler DestroySession;
@@ -37,8 +36,14 @@ namespace SAPFEWSELib
                 Error?.Invoke(1, "SAP Logon connection entry not found", description, "", "");
                 throw GuiComponent.Err("SAP Logon connection entry not found: " + description);
             }
-            var con = new GuiConnection { Seg = "/app/con[" + _nextCon++ + "]", Name = "con", Type = "GuiConnection", Sys = sys };
-            lock (GuiComponent.Gate) Cons.Add(con);
+            var con = new GuiConnection { Name = "con", Type = "GuiConnection", Sys = sys };
+            lock (GuiComponent.Gate)
+            {
+                var n = 0;
+                while (Cons.Any(c => c.Seg == "/app/con[" + n + "]")) n++;
+                con.Seg = "/app/con[" + n + "]";
+                Cons.Add(con);
+            }
             con.NewSession(null, null);
             return con;
         }

@@ -63,7 +63,7 @@ namespace SAPFEWSELib
 
         public GuiCollection FindByPosition(int x, int y, object raise = null) =>
             new GuiCollection(ActiveWindow.All().OfType<GuiVComponent>().Where(c => x >= c.L && x < c.L + c.W && y >= c.T && y < c.T + c.H)
-                .Reverse().Select(c => (object)c.Id));
+                .Reverse().Take(1).Select(c => (object)c.Id));
 
         public string GetObjectTree(string id, object props = null) => ObjectTree.Json(FindById(id), props);
 
@@ -89,7 +89,10 @@ namespace SAPFEWSELib
                     StartRequest?.Invoke(this);
                 }
                 Status("", "");
+                var focus = (K.LastOrDefault() as GuiFrameWindow)?.Focus;
                 work();
+                // A new screen or popup puts the cursor on its first input field, as SAP GUI reports it.
+                if (!Dead && (K.LastOrDefault() as GuiFrameWindow)?.Focus is GuiVComponent moved && moved != focus) Focused(moved);
                 if (Record && !Dead) EndRequest?.Invoke(this);
             }
             finally { _depth--; }

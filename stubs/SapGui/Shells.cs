@@ -136,14 +136,15 @@ namespace SAPFEWSELib
     {
         internal List<Def> Btns => D.buttons ?? new List<Def>();
         private Def Btn(string id) => Btns.FirstOrDefault(b => b.id == id) ?? throw Err("Toolbar button not found: " + id, 613);
-        public int FocusedButton => -1;
+        internal int Fb = -1;
+        public int FocusedButton => Fb;
         public int ButtonCount => Btns.Count;
         public string GetButtonText(int i) => Btns[i].text ?? "";
         public string GetButtonTooltip(int i) => Btns[i].tooltip ?? "";
         public string GetButtonType(int i) => Btns[i].subtype ?? "Button";
         public string GetButtonId(int i) => Btns[i].id;
-        public void PressButton(string id) { var b = Btn(id); Trip(() => Ses.Act(this, b), "M", "pressButton", id); }
-        public void PressContextButton(string id) { var b = Btn(id); Trip(() => OpenMenu(b.menu), "M", "pressContextButton", id); }
+        public void PressButton(string id) { var b = Btn(id); Fb = Btns.IndexOf(b); Trip(() => Ses.Act(this, b), "M", "pressButton", id); }
+        public void PressContextButton(string id) { var b = Btn(id); Fb = Btns.IndexOf(b); Trip(() => OpenMenu(b.menu), "M", "pressContextButton", id); }
         public void SelectMenuItem(string id) => Trip(() => MenuItem(id), "M", "selectContextMenuItem", id);
     }
 

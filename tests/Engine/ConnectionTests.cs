@@ -21,7 +21,7 @@ namespace Tests.Engine
 
             Assert.True(await player.Connect(false, null));
             Assert.True(player.IsConnectedToSap());
-            Assert.StartsWith("/app/con[0]/ses[", player.GetCurrentSessionId());
+            Assert.Matches(@"^/app/con\[\d+\]/ses\[\d+\]$", player.GetCurrentSessionId());
             Assert.False(string.IsNullOrEmpty(player.GetCurrentSapScreenshot()));
 
             player.CloseApp();

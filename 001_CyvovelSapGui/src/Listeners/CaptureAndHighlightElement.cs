@@ -6,8 +6,8 @@ using NLog;
 using PlayerLogic.Interfaces;
 using SAPFEWSELib;
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Cyvovel.SapGui.Listeners
 {
@@ -22,6 +22,20 @@ namespace Cyvovel.SapGui.Listeners
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         private const int PollIntervalMs = 100;
+        private const int VK_LBUTTON = 0x01;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct POINT
+        {
+            public int X;
+            public int Y;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern bool GetCursorPos(out POINT point);
+
+        [DllImport("user32.dll")]
+        private static extern short GetAsyncKeyState(int vKey);
         private const int StopTimeoutMs = 2000;
 
         private readonly IRecorderLogic _recorderLogic;
@@ -87,11 +101,11 @@ namespace Cyvovel.SapGui.Listeners
                     var session = _sapGuiHandler.GuiSession;
                     if (session != null)
                     {
-                        var position = Cursor.Position;
+                        GetCursorPos(out POINT position);
                         HighlightAt(session, position.X, position.Y);
 
                         // A click is a press followed by its release over an element.
-                        bool pressed = (Control.MouseButtons & MouseButtons.Left) == MouseButtons.Left;
+                        bool pressed = (GetAsyncKeyState(VK_LBUTTON) & 0x8000) != 0;
                         if (wasPressed && !pressed && _hovered != null)
                         {
                             CaptureHovered();

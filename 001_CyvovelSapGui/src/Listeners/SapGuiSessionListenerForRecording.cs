@@ -1126,10 +1126,11 @@ namespace Cyvovel.SapGui.Listeners
                                 {
                                     // Leaving a text field for a different control queues its id
                                     // in actionFocus, so its value is sorted first. An empty field
-                                    // is queued only when its type holds no text.
-                                    var oldSapGuiComponent = Session.FindById(previousFocusId) as GuiVComponent;
-                                    if (!string.IsNullOrEmpty(oldSapGuiComponent.Text) ||
-                                        !_sapGuiGlobalFunctions.IsComponentContainsText(previousFocusType))
+                                    // is queued only when its type holds no text. A field no longer
+                                    // on the screen (a new screen or tab) is not queued.
+                                    var oldSapGuiComponent = Session.FindById(previousFocusId, false) as GuiVComponent;
+                                    if (oldSapGuiComponent != null && (!string.IsNullOrEmpty(oldSapGuiComponent.Text) ||
+                                        !_sapGuiGlobalFunctions.IsComponentContainsText(previousFocusType)))
                                     {
                                         actionFocus.Add(previousFocusId);
 

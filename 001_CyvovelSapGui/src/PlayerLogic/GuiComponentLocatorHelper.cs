@@ -1357,9 +1357,9 @@ namespace Cyvovel.SapGui.PlayerLogic
             var tableData = sapInstruction.TableData;
             logger.Info(LogCyvovelContext.SapGui, $"TableType {tableData.SapGuiTableType} id {tableData.TableXpath} name {tableData.TableName}");
 
-            //converted Player2 grid view: the component itself is the target
+            //grid view shell or converted Player2 grid view: the component itself is the target (the grid handler finds the row)
             if (sapInstruction.TableData.SapGuiTableType == SapGuiTableType.GridView
-                && sapInstruction.ConvertedFromPlayer2)
+                && (sapInstruction.ConvertedFromPlayer2 || tableComponent is SAPFEWSELib.GuiGridView))
             {
                 return (tableComponent, null);
             }

@@ -132,12 +132,13 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
             {
                 switch (shellTreeCommands)
                 {
-                    // selectedNode and selectNode need no further call, because
-                    // RequiresNodeSelection excludes them from SelectNode and they return Passed
-                    // directly.
+                    // selectedNode and selectNode select the node themselves, because
+                    // RequiresNodeSelection excludes them from the SelectNode above.
                     case Cyvovel.SapGui.EnumsAndConst.SapGuiCommands.TreeShellCommands.selectedNode:
+                        guiTree.SelectedNode = nodeKey;
                         return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                     case Cyvovel.SapGui.EnumsAndConst.SapGuiCommands.TreeShellCommands.selectNode:
+                        guiTree.SelectNode(nodeKey);
                         return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                     case Cyvovel.SapGui.EnumsAndConst.SapGuiCommands.TreeShellCommands.expandNode:
                         guiTree.ExpandNode(nodeKey);

@@ -575,6 +575,11 @@ public class SapGuiInstructionBuilder
                 action != SapGuiCommands.GridViewShellCommands.pressToolbarButton.ToString() &&
                 action != SapGuiCommands.GridViewShellCommands.selectContextMenuItem.ToString())
             {
+                // For modifyCell the typed value sits at CommandList[4], after the row and column.
+                if (guiSessionChangeAndAction.CommandList[1] == SapGuiCommands.GridViewShellCommands.modifyCell.ToString())
+                {
+                    solsaZaInstruction.ComponentValue = guiSessionChangeAndAction.CommandList[4];
+                }
                 // For modifyCheckbox the new state sits at CommandList[4]; only "False" turns the
                 // step into modifyCheckboxUnset.
                 if (guiSessionChangeAndAction.CommandList[1] == "modifyCheckbox")

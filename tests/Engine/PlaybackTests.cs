@@ -1,0 +1,248 @@
+using Cyvovel.Infra.Data.Enums;
+using Cyvovel.Infra.IoC;
+using Cyvovel.SapGui.SapGuiPlayer;
+using CyvovelCommon.Player;
+using CyvovelCommon.Player.PlayableScript;
+using Example;
+using PlayerLogic.WebPlayer;
+using PlayerLogic.WebPlayer.WebSelectors;
+using SAPFEWSELib;
+using Xunit;
+
+namespace Tests.Engine
+{
+    /// <summary>Playback through ISapGuiPlayer.Execute, with the steps of example/sample-script.json, on the SAP GUI stand-in.</summary>
+    [Collection("Engine")]
+    public class PlaybackTests : IDisposable
+    {
+        private const string Table = "wnd[0]/usr/tabsTAXI_TABSTRIP_OVERVIEW/tabpT01/tblSAPMV45ATCTRL_U_ERF_AUFTRAG";
+        private static readonly Script Sample = Program.Load(Path.Combine(EngineFixture.Root, "example", "sample-script.json"));
+        private readonly EngineFixture engine;
+
+        public PlaybackTests(EngineFixture engine) => this.engine = engine;
+
+        /// <summary>Closes the session and any other session a step opened in its connection.</summary>
+        public void Dispose()
+        {
+            var connection = engine.Player == null ? null : IocContainer.Resolve<SapGuiHandler>().GuiConnection;
+            engine.Player?.CloseApp();
+            connection?.CloseConnection();
+        }
+
+        private static GuiSession Session => IocContainer.Resolve<SapGuiHandler>().GuiSession;
+
+        private static T Find<T>(string id) => (T)(object)Session.FindById(id);
+
+        private static string Status => Find<GuiStatusbar>("wnd[0]/sbar").Text;
+
+        /// <summary>A copy of the sample step with this display text.</summary>
+        private static PlayableScriptWebInstruction Step(string text) => Sample.Instructions.Single(i => i.DisplayText == text).Clone();
+
+        private static PlayableScriptWebInstruction SubStep(PlayableScriptInstructionSubType subType, params string[] variables) => new PlayableScriptWebInstruction
+        {
+            SubType = subType, TimeoutSeconds = 1,
+            Variables = variables.Select(v => v.Split('=')).Select(v => new PlayableScriptVariable { Name = v[0], Value = v[1] }).ToList()
+        };
+
+        private Task<InstructionExecutePluginResult> Play(PlayableScriptWebInstruction step) => engine.Player.Execute(step, Sample.Configuration, CancellationToken.None);
+
+        /// <summary>Logs on with the sample's connection and plays its steps up to (and with) the named one.</summary>
+        private async Task<Dictionary<string, InstructionExecutePluginResult>> PlaySampleUntil(string last, Action<string> afterStep = null)
+        {
+            await engine.LoggedOn(Sample);
+            var results = new Dictionary<string, InstructionExecutePluginResult>();
+            foreach (var step in Sample.Instructions)
+            {
+                var result = results[step.DisplayText] = await Play(step.Clone());
+                Assert.True(result.Status == InstructionRunStatus.Passed, $"{step.DisplayText}: {result.ErrorCode} {result.ErrorMessage}");
+                Assert.False(string.IsNullOrEmpty(result.Screenshot), step.DisplayText);
+                afterStep?.Invoke(step.DisplayText);
+                if (step.DisplayText == last) return results;
+            }
+            throw new InvalidOperationException("No sample step " + last);
+        }
+
+        [Fact]
+        public async Task Standard_and_capture_steps_change_the_stand_in_and_capture_values()
+        {
+            var expected = new Dictionary<string, (Func<object> Actual, object Value)>
+            {
+                ["Press Enter in window 'SAP Easy Access'"] = (() => Session.Info.Transaction, "VA01"),
+                ["Enter \"1000\" in 'Sales Organization'"] = (() => Find<GuiCTextField>("wnd[0]/usr/ctxtVBAK-VKORG").Text, "1000"),
+                ["Select Pumps in Division - Value key: \"10\""] = (() => Find<GuiComboBox>("wnd[0]/usr/cmbVBAK-SPART").Key, "10"),
+                ["Set the Create with reference checkbox"] = (() => Find<GuiCheckBox>("wnd[0]/usr/chkRV45A-REFERENCE").Selected, true),
+                ["Unset the Create with reference checkbox"] = (() => Find<GuiCheckBox>("wnd[0]/usr/chkRV45A-REFERENCE").Selected, false),
+                ["Press button \"Continue\""] = (() => Session.ActiveWindow.Text, "Create Standard Order: Overview"),
+                // Item 80 is the 8th row of a table showing 5: the player scrolls to it.
+                ["Enter \"M-800\" in the 'Material' column of item 80"] = (() =>
+                {
+                    var table = Find<GuiTableControl>(Table);
+                    return table.GetCell(7 - table.VerticalScrollbar.Position, 1).Text;
+                }, "M-800"),
+                ["Select tab \"Item Overview\""] = (() => Find<GuiTab>("wnd[0]/usr/tabsTAXI_TABSTRIP_OVERVIEW/tabpT02").Children.Count > 0, true),
+                ["Select 'High priority'"] = (() => Find<GuiRadioButton>("wnd[0]/usr/tabsTAXI_TABSTRIP_OVERVIEW/tabpT02/radRV45A-PRIO_HIGH").Selected, true),
+                ["Press button \"Save (Ctrl+S)\""] = (() => Session.ActiveWindow.Text, "Save Document"),
+                ["Close window 'Do you want to save the sales order?'"] = (() => Session.ActiveWindow.Text, "Create Standard Order: Overview"),
+                ["Press F3 in window 'Create Standard Order: Overview'"] = (() => Session.ActiveWindow.Text, "Create Sales Documents"),
+                ["Enter \"95\" in the 'Quantity' column of material M-900"] = (() => Find<GuiGridView>("wnd[0]/usr/cntlGRID1/shell").GetCellValue(8, "MENGE"), "95"),
+                ["Click on button \"Set Filter\" in the \"GridView\" toolbar"] = (() => Status, "Filter set"),
+                ["Click on button \"Refresh\" in the toolbar"] = (() => Status, "List refreshed"),
+                ["Select node \"Production\" in the \"Organization\" tree"] = (() => Find<GuiTree>("wnd[0]/usr/cntlTREE/shell").SelectedNode, "N3"),
+                ["Expand node \"Production\" in the \"Organization\" tree"] = (() => Find<GuiTree>("wnd[0]/usr/cntlTREE/shell").GetNodeTop("N4") >= 0, true),
+                ["Double-click node \"Sales\" in the \"Organization\" tree"] = (() => Status, "Sales chosen"),
+                ["Enter \"New note\" in the text editor"] = (() => Find<GuiTextedit>("wnd[0]/usr/cntlEDITOR/shell").Text, "New note"),
+            };
+            var checkedSteps = new List<string>();
+
+            var results = await PlaySampleUntil("Enter \"New note\" in the text editor", step =>
+            {
+                if (!expected.TryGetValue(step, out var check)) return;
+                Assert.True(Equals(check.Value, check.Actual()), $"{step}: {check.Actual()}");
+                checkedSteps.Add(step);
+            });
+
+            Assert.Equal(expected.Count, checkedSteps.Count);
+            Assert.Equal(new[] { "1000", "95", "Sales" }, results.Values.OfType<CaptureElementInstructionPlayerResult>().Select(r => r.CaptureValue));
+        }
+
+        [Fact]
+        public async Task Failed_steps_carry_the_locator_messages_the_message_check_and_the_checkers_warnings()
+        {
+            // Ends on the order overview, whose status bar shows the error E 00 055 of an empty required field.
+            var results = await PlaySampleUntil("Check the message \"Fill in all required entry fields\"");
+            Assert.Equal("Fill in all required entry fields", Status);
+
+            var otherMessage = Step("Check the message \"Fill in all required entry fields\"");
+            otherMessage.SapGuiMessageNumber = "056";
+            var mismatch = await Play(otherMessage);
+            Assert.Equal(ErrorCodes.ActualSapMessageNotMatch, mismatch.ErrorCode);
+            Assert.Equal("The actual SAP message doesn't match the expected message", mismatch.ErrorMessage);
+
+            // The sales organization field is not on this screen; at 120 DPI the position locator is
+            // skipped and the layout checker warns.
+            var handler = IocContainer.Resolve<SapGuiHandler>();
+            var missing = Step("Enter \"1000\" in 'Sales Organization'");
+            InstructionExecutePluginResult notFound;
+            handler.SapScreenDPI = 120;
+            Environment.SetEnvironmentVariable("USER32_STANDIN_DPI", "120");
+            try
+            {
+                notFound = await Play(missing);
+            }
+            finally
+            {
+                handler.SapScreenDPI = 96;
+                Environment.SetEnvironmentVariable("USER32_STANDIN_DPI", null);
+            }
+            Assert.Equal(InstructionRunStatus.Failed, notFound.Status);
+            Assert.Equal(ErrorCodes.ElementNotFound, notFound.ErrorCode);
+            var location = missing.Selectors.Single(s => s.MustBeRunWith == MustBeRunWith.SapGui_Location);
+            Assert.Contains("96 DPI", notFound.LocatorMessages[location.Id.Value]);
+            Assert.Contains(notFound.Warnings, w => w.Code == "SapStatusBarMessage" && w.Message.Contains("an error: Fill in all required entry fields"));
+            Assert.Contains(notFound.Warnings, w => w.Code == "SapScreenDpiChanged");
+
+            var renamed = Step("Enter \"M-800\" in the 'Material' column of item 80");
+            // The table has no 21st row, and its "Material" column is recorded under another title.
+            renamed.TableData.FindRowNumber = 20;
+            renamed.TableRowData.Single(c => c.Header == "Material").Header = "Material No.";
+            var tableFailure = await Play(renamed);
+            Assert.Equal(InstructionRunStatus.Failed, tableFailure.Status);
+            Assert.Contains(tableFailure.Warnings, w => w.Code == "SapTableColumnMismatch" && w.Details.Contains("missing or renamed: 'Material No.'"));
+        }
+
+        [Fact]
+        public async Task Screenshot_key_and_command_steps_act_on_the_session()
+        {
+            await PlaySampleUntil("Press Enter in window 'SAP Easy Access'");
+
+            var screenshot = await Play(Step("Take a screenshot after 1 second"));
+            Assert.Equal(InstructionRunStatus.Passed, screenshot.Status);
+            Assert.False(string.IsNullOrEmpty(screenshot.Screenshot));
+
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Send keys F3"))).Status);
+            Assert.Equal("SESSION_MANAGER", Session.Info.Transaction);
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Send keys Ctrl+Home"))).Status);
+
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Send command \"/oZALV\""))).Status);
+            Assert.Equal(2, ((GuiConnection)Session.Parent).Children.Count);
+        }
+
+        [Fact]
+        public async Task Screenshot_key_and_command_steps_reject_bad_values()
+        {
+            await engine.LoggedOn(Sample);
+            var cases = new (PlayableScriptWebInstruction Step, ErrorCodes Code, string Message)[]
+            {
+                (SubStep(PlayableScriptInstructionSubType.TakeScreenshot), ErrorCodes.InvalidTakesCreenshotInstruction, "TakeScreenshot command is missing the delay (Seconds) parameter"),
+                (SubStep(PlayableScriptInstructionSubType.TakeScreenshot, "Seconds=1.5"), ErrorCodes.InvalidTakesCreenshotInstruction, "TakeScreenshot delay must be a whole number of seconds"),
+                (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys="), ErrorCodes.InvalidInstruction, "Invalid keys"),
+                (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=[]"), ErrorCodes.InvalidInstruction, "Invalid keys"),
+                (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=F3"), ErrorCodes.ExceptionOccurredWhileExecutingInstruction, "Error sending keys"),
+                (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=[\"Ctrl\",\"Foo\"]"), ErrorCodes.ExceptionOccurredWhileExecutingInstruction, "Unknown key: Foo"),
+                (SubStep(PlayableScriptInstructionSubType.SendCommand, "command="), ErrorCodes.SendCommandInvalidInstruction, "Invalid command"),
+            };
+            foreach (var (step, code, message) in cases)
+            {
+                var result = await Play(step);
+                Assert.Equal(InstructionRunStatus.Failed, result.Status);
+                Assert.Equal((code, message), (result.ErrorCode, result.ErrorMessage));
+            }
+            Assert.Equal("SESSION_MANAGER", Session.Info.Transaction);
+        }
+
+        [Fact]
+        public async Task Switch_session_matches_by_title_number_program_and_transaction()
+        {
+            await engine.LoggedOn(Sample);
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Send command \"/oZALV\""))).Status);
+            // ses[0] shows SAP Easy Access (SAPLSMTR_NAVIGATION), ses[1] the material list (ZALV, ZMATLIST).
+            var cases = new (string MatchBy, string Value, string Operator, string Session)[]
+            {
+                ("Title", "Material List", "Equals", "ses[1]"), ("Title", "SAP Easy", "StartsWith", "ses[0]"), ("Title", "List", "EndsWith", "ses[1]"),
+                ("Title", "Easy", "", "ses[0]"), ("SessionNumber", "2", "", "ses[1]"), ("Program", "SAPLSMTR_NAVIGATION", "", "ses[0]"), ("Transaction", "ZALV", "", "ses[1]"),
+            };
+            foreach (var (matchBy, value, op, session) in cases)
+            {
+                var result = await Play(SubStep(PlayableScriptInstructionSubType.SwitchSession, "MatchBy=" + matchBy, "MatchValue=" + value, "MatchOperator=" + op));
+                Assert.True(result.Status == InstructionRunStatus.Passed, $"{matchBy} {op} {value}: {result.ErrorMessage}");
+                Assert.Contains(session, engine.Player.GetCurrentSessionId());
+            }
+
+            var none = await Play(SubStep(PlayableScriptInstructionSubType.SwitchSession, "MatchBy=Title", "MatchValue=Nothing"));
+            Assert.Equal(ErrorCodes.SwitchSessionNotFound, none.ErrorCode);
+            Assert.StartsWith("SAP session where Title contains 'Nothing' was not found in connection", none.ErrorMessage);
+            var ambiguous = await Play(SubStep(PlayableScriptInstructionSubType.SwitchSession, "MatchBy=Title", "MatchValue=a"));
+            Assert.Equal(ErrorCodes.SwitchSessionNotFound, ambiguous.ErrorCode);
+            Assert.StartsWith("More than one SAP session where Title contains 'a'", ambiguous.ErrorMessage);
+            var invalid = await Play(SubStep(PlayableScriptInstructionSubType.SwitchSession, "MatchBy=Color", "MatchValue=red"));
+            Assert.Equal(ErrorCodes.SwitchSessionInvalidInstruction, invalid.ErrorCode);
+            Assert.Contains("ses[1]", engine.Player.GetCurrentSessionId());
+        }
+
+        [Fact]
+        public async Task Highlight_reports_each_locator_found_or_not()
+        {
+            await PlaySampleUntil("Press Enter in window 'SAP Easy Access'");
+            var step = Step("Enter \"1000\" in 'Sales Organization'");
+
+            var (found, result) = engine.Player.HighlightElementsByLocators(step, CancellationToken.None);
+            Assert.True(found);
+            Assert.Equal(step.Selectors[0].Id, result.LocatorId);
+            Assert.Equal("Found GuiCTextField /app/con[0]/ses[0]/wnd[0]/usr/ctxtVBAK-VKORG", result.Message);
+
+            var label = step.Selectors.Single(s => s.MustBeRunWith == MustBeRunWith.ByLabelSelector);
+            Assert.True(engine.Player.HighlightElementsByLocator(step, label, CancellationToken.None).Item2.IsFound);
+
+            var wrong = new WebSelector { Id = Guid.NewGuid(), Type = SelectorType.SapGuiComponentId, IsEnabled = true, Value = "/app/con[0]/ses[0]/wnd[0]/usr/ctxtNOTHERE" };
+            var (ran, missing) = engine.Player.HighlightElementsByLocator(step, wrong, CancellationToken.None);
+            Assert.True(ran);
+            Assert.False(missing.IsFound);
+            Assert.StartsWith("Element not found", missing.Message);
+
+            step.Selectors = new List<WebSelector> { wrong };
+            var (anyFound, last) = engine.Player.HighlightElementsByLocators(step, CancellationToken.None);
+            Assert.False(anyFound);
+            Assert.Equal(wrong.Id, last.LocatorId);
+        }
+    }
+}
