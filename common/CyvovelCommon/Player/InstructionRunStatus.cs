@@ -1,12 +1,12 @@
-using Cyvovel.Infra.Data.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace CyvovelCommon.Player
 {
     /// <summary>
     /// Outcome of an instruction. Pass and Success are other names of Passed (same value).
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum InstructionRunStatus
     {
         Passed = 0,

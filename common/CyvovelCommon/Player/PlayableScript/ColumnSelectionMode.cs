@@ -1,5 +1,5 @@
-using Cyvovel.Infra.Data.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace CyvovelCommon.Player.PlayableScript
 {
@@ -7,7 +7,7 @@ namespace CyvovelCommon.Player.PlayableScript
     /// How the target column of a table instruction is found: by the header of the selected
     /// recorded cell, or by its position (TableData.SelectedColumnIndex; ByIndex = Index).
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum ColumnSelectionMode
     {
         ByHeader = 0,

@@ -1,14 +1,14 @@
-using Cyvovel.Infra.Data.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace CyvovelCommon.Player.PlayableScript
 {
     /// <summary>
     /// How the key column of a table is found: by its position (TableData.DefaultIdColumnOrder)
     /// or by the header of the recorded key cell. Each way has several names (the player's name
-    /// first, which is the one written to a script).
+    /// first).
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum KeyColumnMode
     {
         FirstColumn = 0,

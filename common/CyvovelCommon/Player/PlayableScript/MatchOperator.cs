@@ -1,5 +1,5 @@
-using Cyvovel.Infra.Data.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace CyvovelCommon.Player.PlayableScript
 {
@@ -7,7 +7,7 @@ namespace CyvovelCommon.Player.PlayableScript
     /// How a recorded value is compared with the value on the screen. Also parsed from user text
     /// ("Equals, Contains, StartsWith or EndsWith"). IsIdentical is another name of Equals.
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum MatchOperator
     {
         Equals = 0,

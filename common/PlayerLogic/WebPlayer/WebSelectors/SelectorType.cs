@@ -1,16 +1,15 @@
-using Cyvovel.Infra.Data.Enums;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace PlayerLogic.WebPlayer.WebSelectors
 {
     /// <summary>
-    /// Kind of a locator. Names that mean the same kind share one value (the player's name first,
-    /// which is the one written to a script):
+    /// Kind of a locator. Names that mean the same kind share one value (the player's name first):
     /// a SAP GUI component found as its MustBeRunWith says (SapGuiComponentSelector = SapGuiAccess
     /// written by the recorder = WithGUID written by the AI = SapGuiComponentId),
     /// a label (LabelSelector = SapGuiLabel), a screen position (LocationSelector = SapGuiLocation).
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum SelectorType
     {
         None = 0,

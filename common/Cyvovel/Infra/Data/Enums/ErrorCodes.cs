@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace Cyvovel.Infra.Data.Enums
 {
@@ -7,7 +8,7 @@ namespace Cyvovel.Infra.Data.Enums
     /// value (UnExpectedError = UnexpectedError, ELEMENT_NOT_FOUND = ElementNotFound,
     /// UNSUPPORTED_COMMAND = CommandNotSupported, TABLE_CELL_MISMATCH = TableCellValueMismatch).
     /// </summary>
-    [JsonConverter(typeof(EnumAliasConverter))]
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum ErrorCodes
     {
         None = 0,
