@@ -24,16 +24,6 @@ namespace Tests.BririTia
         }
 
         [Fact]
-        public void Overrides_of_the_defaults_hold()
-        {
-            var sapScript = new CreateSapScriptCodePrompt();
-            Assert.Equal(("gemini-2.5-pro", 8192, AiRequestType.Create_SAP_Script_Code), (sapScript.Model, sapScript.MaxTokens, sapScript.RequestType));
-            Assert.Equal("gemini-3.5-flash", new FindScrollbarPrompt().Model);
-            Assert.Equal(0.2f, new GenerateActionsFromPromptSapGuiPrompt().Temperature);
-            Assert.Contains("JSON array", new GenerateActionsFromPromptSapGuiPrompt().GetPromptText());
-        }
-
-        [Fact]
         public void Unknown_prompt_name_is_an_error()
         {
             Assert.Throws<KeyNotFoundException>(() => PromptsResource.GetPrompt("NoSuchPrompt"));

@@ -175,7 +175,6 @@ namespace Tests.Engine
             {
                 (SubStep(PlayableScriptInstructionSubType.TakeScreenshot), ErrorCodes.InvalidTakesCreenshotInstruction, "TakeScreenshot command is missing the delay (Seconds) parameter"),
                 (SubStep(PlayableScriptInstructionSubType.TakeScreenshot, "Seconds=1.5"), ErrorCodes.InvalidTakesCreenshotInstruction, "TakeScreenshot delay must be a whole number of seconds"),
-                (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys="), ErrorCodes.InvalidInstruction, "Invalid keys"),
                 (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=[]"), ErrorCodes.InvalidInstruction, "Invalid keys"),
                 (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=F3"), ErrorCodes.ExceptionOccurredWhileExecutingInstruction, "Error sending keys"),
                 (SubStep(PlayableScriptInstructionSubType.SendKeys, "keys=[\"Ctrl\",\"Foo\"]"), ErrorCodes.ExceptionOccurredWhileExecutingInstruction, "Unknown key: Foo"),

@@ -129,9 +129,9 @@ namespace Cyvovel.SapGui.Screenshot
         }
 
         /// <summary>
-        /// Scrolls the component into view before it is captured: a grid is scrolled to its
-        /// current cell row, a table control to the row of the cell, when they are outside the
-        /// visible rows.
+        /// Scrolls the component into view before it is captured: a grid view is scrolled to its
+        /// current cell row when that row is outside the visible rows, an APO grid to its current
+        /// cell row. Other components are left as they are.
         /// </summary>
         public void EnsureComponentVisible(GuiVComponent component)
         {

@@ -14,7 +14,7 @@ namespace Cyvovel.Infra
     {
         private const int CmdTimeoutMs = 30000;
 
-        /// <summary>Returns what the command printed, or the id of the started process.</summary>
+        /// <summary>Returns cmd's exit code, or the id of the started process.</summary>
         public string ExecuteCommand(string command)
         {
             if (Path.DirectorySeparatorChar == '\\')
@@ -29,22 +29,18 @@ namespace Cyvovel.Infra
             return process == null ? string.Empty : $"started process {process.Id}";
         }
 
+        // cmd's output is not redirected: the program that start launches would inherit the pipe
+        // ends and keep a read open until it exits. cmd itself ends once the program is launched.
         private static string RunWithCmd(string command)
         {
             var startInfo = new ProcessStartInfo("cmd.exe", "/c start " + command)
             {
                 UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                CreateNoWindow = true
             };
             using (var process = Process.Start(startInfo))
             {
-                var output = new StringBuilder();
-                output.Append(process.StandardOutput.ReadToEnd());
-                output.Append(process.StandardError.ReadToEnd());
-                process.WaitForExit(CmdTimeoutMs);
-                return output.ToString().Trim();
+                return process.WaitForExit(CmdTimeoutMs) ? $"cmd exit code {process.ExitCode}" : "cmd did not end in time";
             }
         }
 

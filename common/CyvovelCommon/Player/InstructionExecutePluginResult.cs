@@ -44,7 +44,7 @@ namespace CyvovelCommon.Player
         /// <summary>Message per locator (selector id) from the last element search.</summary>
         public Dictionary<Guid, string> LocatorMessages { get; set; } = new Dictionary<Guid, string>();
 
-        /// <summary>Name of the parameter a captured value goes to, and the captured value.</summary>
+        /// <summary>The captured value that goes to the step's parameter, and the value read.</summary>
         public string AssignParameterValue { get; set; }
         public string ActualValue { get; set; }
 
