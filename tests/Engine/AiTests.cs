@@ -119,6 +119,11 @@ namespace Tests.Engine
             var refused = await Play(Step("", subType: PlayableScriptInstructionSubType.WsAction));
             Assert.Equal(ErrorCodes.AIDidntGeneratedAction, refused.ErrorCode);
             Assert.StartsWith("Insufficient data", refused.ErrorMessage);
+
+            // The AI's "Next" marker first: no step runs on this screen.
+            var nextFirst = await Play(Step("Next. Uncheck Create with reference", subType: PlayableScriptInstructionSubType.WsAction));
+            Assert.Equal((InstructionRunStatus.Failed, "AI didn't generate any actions from the given prompt"), (nextFirst.Status, nextFirst.ErrorMessage));
+            Assert.True(((GuiCheckBox)Session.FindById("wnd[0]/usr/chkRV45A-REFERENCE")).Selected);
         }
 
         [Fact]

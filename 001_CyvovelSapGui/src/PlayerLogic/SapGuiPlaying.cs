@@ -152,7 +152,8 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                     }
                     else if (executableSteps.Count > 1)
                         playResult = await ExecuteMultiStepActionWithAI(
-                            sapInstruction, instructionConfig, executableSteps, token);
+                            sapInstruction, instructionConfig, executableSteps, token)
+                            ?? new WebInstructionPlayerResult(InstructionRunStatus.Failed, "AI didn't generate any actions from the given prompt", ErrorCodes.InstructionPlayUnknownError) { AiRawResponse = conversionError };
                     else if (executableSteps.Count == 1)
                     {
                         // With exactly one step, the step text replaces the prompt and runs as an
@@ -1012,8 +1013,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
             {
                 executePluginResult = InstructionExecutePluginResult.BuildResult(false, "Element is not enabled", ErrorCodes.ElementNotEnabled);
             }
-            // This throws if the capture returned null. The outer catch then reports it.
-            executePluginResult.Screenshot = screenShot.Bitmap;
+            executePluginResult.Screenshot = screenShot?.Bitmap;
             executePluginResult.ScreenshotId = Guid.NewGuid();
             return executePluginResult;
 
@@ -1122,7 +1122,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                 var rectangle = screenshotManager.GetHighlightRectangle(guiComponent as GuiVComponent, sapInstruction);
                 var screenShot = screenshotManager.Capture(guiHandler.GuiSession, rectangle);
                 result.ScreenshotId = Guid.NewGuid();
-                result.Screenshot = screenShot.Bitmap;
+                result.Screenshot = screenShot?.Bitmap;
                 var guiComponentHandel = handlerFactory.GetHandlerForCapture(guiComponent);
                 if (guiComponentHandel != null)
                 {
@@ -1133,7 +1133,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                     {
                         result = guiResult;
                         result.ScreenshotId = Guid.NewGuid();
-                        result.Screenshot = screenShot.Bitmap;
+                        result.Screenshot = screenShot?.Bitmap;
                     }
                 }
                 else
