@@ -497,7 +497,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             // The column name from the location is used only for a GuiTableControl with a
             // non-empty location. Otherwise it is looked up from the cell id and name.
-            var columnName = aiResult.type == "GuiTableControl" && aiResult.location != "" ? valueColumnName : _sapGuiGlobalFunctions.GetNameOfCoulmn(aiResult.id, aiResult.name);
+            var columnName = aiResult.type == "GuiTableControl" && !string.IsNullOrEmpty(aiResult.location) ? valueColumnName : _sapGuiGlobalFunctions.GetNameOfCoulmn(aiResult.id, aiResult.name);
             FillSapInstructionFields(scriptInstructionTable, aiResult, false);
 
             // Picks the first column whose key appears in columnName. When nothing matches,
@@ -545,15 +545,13 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             var sapControl = new SapGridView(controlId, null, "", true);
             // Matches a column title against the AI field exactly or by substring, without regard
-            // to case. A null field throws a NullReferenceException here.
+            // to case. A result without a field (a toolbar or selection action) matches no column.
             var matchedEntry = sapControl.Data
-                .FirstOrDefault(d => d.Item2.ToUpper() == aiResult.field.ToUpper() ||
-                                     d.Item2.ToUpper().Contains(aiResult.field.ToUpper()));
+                .FirstOrDefault(d => aiResult.field != null && (d.Item2.ToUpper() == aiResult.field.ToUpper() ||
+                                     d.Item2.ToUpper().Contains(aiResult.field.ToUpper())));
 
-            // && binds tighter than ||, so the retry with "Document" runs whenever the field is
-            // "Doc. no.", even if the first lookup matched. For "DocumentNo" it runs only when no
-            // match was found.
-            if (string.IsNullOrEmpty(matchedEntry.Item1) && aiResult.@field == "DocumentNo" || aiResult.@field == "Doc. no.")
+            // When no column matched, "DocumentNo" and "Doc. no." are retried as "Document".
+            if (string.IsNullOrEmpty(matchedEntry.Item1) && (aiResult.@field == "DocumentNo" || aiResult.@field == "Doc. no."))
             {
                     aiResult.@field = "Document";
                     matchedEntry = sapControl.Data
