@@ -38,17 +38,19 @@ namespace Cyvovel.SapGui.SapGuiObjects
         public SAPComponent(GuiComponent guiComponent, bool initParent = true, string componentType = null)
         {
             _sapGuiHandler = IocContainer.Resolve<SapGuiHandler>();
+            // The type cached on this thread is taken and cleared before anything is read, so it
+            // applies to this construction only, even when the component is null or a read throws.
+            var cachedComponentType = _cachedComponentType;
+            _cachedComponentType = null;
             try
             {
                 if (guiComponent != null)
                 {
                     Id = guiComponent.Id;
                     Name = guiComponent.Name;
-                    // An explicit componentType wins, then a type cached on this thread, then the
-                    // COM Type. The cache is cleared right after, so it applies to one
-                    // construction only.
-                    Type = componentType ?? _cachedComponentType ?? guiComponent.Type.Trim();
-                    _cachedComponentType = null;
+                    // An explicit componentType wins, then the type cached on this thread, then
+                    // the COM Type.
+                    Type = componentType ?? cachedComponentType ?? guiComponent.Type.Trim();
                     ContainerType = guiComponent.ContainerType;
                     ParentId = guiComponent.Parent?.id ?? "";
 

@@ -31,7 +31,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
             }
             // get rid of iconic label. 
             if (string.IsNullOrEmpty(ControlVisualDesc) &&
-                IconName != "B_SPCE")
+                !string.IsNullOrEmpty(IconName) && IconName != "B_SPCE")
             {
                 ControlVisualDesc = "Icon - " + IconName;
             }

@@ -63,9 +63,9 @@ namespace Cyvovel.SapGui.SapGuiObjects
                         logger.Error(LogCyvovelContext.SapGui, $"GuiCTextField LeftLabel) {ex}");
                     }
                 }
-                // Unlike a plain text field, this one never falls back to the accessibility
-                // tooltip, so the description can end up empty.
-                ControlVisualDesc = string.IsNullOrEmpty(LeftLabelText) ? DefaultTooltip : LeftLabelText;
+                // As for a plain text field: left label, then default tooltip, then accessibility
+                // tooltip.
+                ControlVisualDesc = string.IsNullOrEmpty(LeftLabelText) ? (string.IsNullOrEmpty(DefaultTooltip) ? AccTooltip : DefaultTooltip) : LeftLabelText;
                 ComponentValue = Text.Trim();
             }
             catch (Exception ex)

@@ -94,12 +94,12 @@ public class SAPVComponent : SAPComponent
     public virtual Rectangle GetHighlightRectangle(string node = "", GuiVComponent guiVComponent = null)
     {
         // A zero width means the size could not be read or the element is not laid out, so the
-        // parent's rectangle found through the tree is used; Value throws if that lookup returns
-        // null.
+        // parent's rectangle found through the tree is used, or an empty rectangle when the tree
+        // has none.
         if (Width == 0)
         {
             Rectangle? rectangleOfParentByTree = _sapGuiGlobalFunctions.GetRectangleOfParentByTree(ParentId);
-            return rectangleOfParentByTree.Value;
+            return rectangleOfParentByTree ?? Rectangle.Empty;
         }
         return new Rectangle(ScreenLeft, ScreenTop, Width, Height);
     }
