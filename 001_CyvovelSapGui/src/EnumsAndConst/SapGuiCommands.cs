@@ -161,11 +161,10 @@ namespace Cyvovel.SapGui.EnumsAndConst
         public enum GuiComboBoxCommands
         {
             /// <summary>
-            /// The CellDescription lacks the closing quote after {selectedValue}, which the
-            /// Description has. {selectedValueDesc} is a third placeholder, holding the readable
-            /// form of the chosen key.
+            /// {selectedValueDesc} is a third placeholder, holding the readable form of the chosen
+            /// key.
             /// </summary>
-            [CommandDescription(Description = "Select {selectedValueDesc} in {SAPGUIControlVisualDesc} - Value key: \"{selectedValue}\" ", CellDescription = "Select {selectedValueDesc} in the {SAPGUIControlVisualDesc} column - Value key: \"{selectedValue}")]
+            [CommandDescription(Description = "Select {selectedValueDesc} in {SAPGUIControlVisualDesc} - Value key: \"{selectedValue}\" ", CellDescription = "Select {selectedValueDesc} in the {SAPGUIControlVisualDesc} column - Value key: \"{selectedValue}\"")]
             key,
             [CommandDescription(Description = "Select value \"{selectedValue}\" in {SAPGUIControlVisualDesc}", CellDescription = "Select value \"{selectedValue}\" in the '{SAPGUIControlVisualDesc}' column")]
             value,
@@ -395,11 +394,7 @@ namespace Cyvovel.SapGui.EnumsAndConst
         /// </summary>
         public enum GuiAbapEditorCommands
         {
-            /// <summary>
-            /// The escaped backslashes make a literal backslash appear before each quote in the
-            /// resulting text, unlike the other entries.
-            /// </summary>
-            [CommandDescription("Select menu \\\"{selectedValue} \\\" in \\\"{SAPGUIControlVisualDesc} \\\"")]
+            [CommandDescription("Select menu \"{selectedValue}\" in \"{SAPGUIControlVisualDesc}\"")]
             selectContextMenuItem,
             [CommandDescription("Sort '{SAPGUIControlVisualDesc}' ")]
             sortSelectedLines,
