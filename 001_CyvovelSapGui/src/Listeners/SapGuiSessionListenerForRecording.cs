@@ -51,6 +51,7 @@ namespace Cyvovel.SapGui.Listeners
         public bool isFocusAfterMaximizeOrMinimize = false;
         public Cyvovel.SapGui.Screenshot.SapScreenshot SapScreenshot;
         Task _screenshotTask;
+        Task _lastFocusScreenshotTask;
         public Rectangle rectangle;
         public Cyvovel.SapGui.Screenshot.SapScreenshot SapScreenshotLastFocus;
         public Dictionary<string, Cyvovel.SapGui.Screenshot.SapScreenshot> focusScreenshot = new Dictionary<string, Cyvovel.SapGui.Screenshot.SapScreenshot>();
@@ -389,10 +390,10 @@ namespace Cyvovel.SapGui.Listeners
                 if (_sapGuiVKeyActionHandler.IsF4Clicked == false && LastChangeBeforeStartReq != null &&
                     _sapGuiGlobalFunctions.IsGuiComponentToRecordInFocus(LastChangeBeforeStartReq.Type))
                 {
-                    // The capture runs in the background. It must finish before SortEventChanges
-                    // reads SapScreenshotLastFocus, or the Focus action goes out without a
-                    // picture.
-                    _ = Task.Run(() =>
+                    // The capture runs in the background. SortEventAndSendToQueue waits for it
+                    // before handing SapScreenshotLastFocus to SortEventChanges, so the Focus
+                    // action gets this request's picture.
+                    _lastFocusScreenshotTask = Task.Run(() =>
                     {
                         SapScreenshotLastFocus = _screenshotManagerForSapGui.Capture(_sapGuiHandler.GuiSession);
                     });
@@ -664,34 +665,38 @@ namespace Cyvovel.SapGui.Listeners
                         }
                     }
 
-                    // Attach screenshot from focusScreenshot if available.
-                    if (changeEntity.CommandList[1] == "getAbsoluteRow")
+                    // Attach screenshot from focusScreenshot if available. The lock keeps the
+                    // background writes of CaptureScreenshot out while screenshots are taken out.
+                    lock (focusScreenshot)
                     {
-                        _ = int.TryParse(changeEntity.CommandList[2], out var absoluteRow);
-                        // The screenshot key for a table row is the cell id ending in ",row]".
-                        // Example: absoluteRow 7 matches the key "…/txtCELL[3,7]" for that
-                        // component. A row that does not parse becomes 0.
-                        var screenshotKey = focusScreenshot
-                            .Where(x => x.Key.Contains(changeEntity.SAPComponent.Id) && x.Key.Contains($",{absoluteRow}]"))
-                            .Select(x => x.Key).FirstOrDefault();
-                        if (!string.IsNullOrEmpty(screenshotKey))
+                        if (changeEntity.CommandList[1] == "getAbsoluteRow")
                         {
-                            instruction.Screenshot = focusScreenshot[screenshotKey];
-                            focusScreenshot.Remove(screenshotKey);
-                            Logger.Debug(LogCyvovelContext.Technology, $"Attached screenshot by row key: {screenshotKey}");
+                            _ = int.TryParse(changeEntity.CommandList[2], out var absoluteRow);
+                            // The screenshot key for a table row is the cell id ending in ",row]".
+                            // Example: absoluteRow 7 matches the key "…/txtCELL[3,7]" for that
+                            // component. A row that does not parse becomes 0.
+                            var screenshotKey = focusScreenshot
+                                .Where(x => x.Key.Contains(changeEntity.SAPComponent.Id) && x.Key.Contains($",{absoluteRow}]"))
+                                .Select(x => x.Key).FirstOrDefault();
+                            if (!string.IsNullOrEmpty(screenshotKey))
+                            {
+                                instruction.Screenshot = focusScreenshot[screenshotKey];
+                                focusScreenshot.Remove(screenshotKey);
+                                Logger.Debug(LogCyvovelContext.Technology, $"Attached screenshot by row key: {screenshotKey}");
+                            }
                         }
-                    }
-                    else if (focusScreenshot.ContainsKey(changeEntity.SAPComponent.Id))
-                    {
-                        instruction.Screenshot = focusScreenshot[changeEntity.SAPComponent.Id];
-                        focusScreenshot.Remove(changeEntity.SAPComponent.Id);
-                        Logger.Debug(LogCyvovelContext.Technology, $"Attached screenshot by component id: {changeEntity.SAPComponent.Id}");
-                    }
-                    else if (changeEntity.SAPComponent.Id == LastFocusBeforeStartReq?.Id && SapScreenshotLastFocus != null ||
-                             changeEntity.SAPComponent.Id == previousFocusId && SapScreenshotLastFocus != null)
-                    {
-                        instruction.Screenshot = SapScreenshotLastFocus;
-                        Logger.Debug(LogCyvovelContext.Technology, $"Attached fallback screenshot to: {changeEntity.SAPComponent.Id}");
+                        else if (focusScreenshot.ContainsKey(changeEntity.SAPComponent.Id))
+                        {
+                            instruction.Screenshot = focusScreenshot[changeEntity.SAPComponent.Id];
+                            focusScreenshot.Remove(changeEntity.SAPComponent.Id);
+                            Logger.Debug(LogCyvovelContext.Technology, $"Attached screenshot by component id: {changeEntity.SAPComponent.Id}");
+                        }
+                        else if (changeEntity.SAPComponent.Id == LastFocusBeforeStartReq?.Id && SapScreenshotLastFocus != null ||
+                                 changeEntity.SAPComponent.Id == previousFocusId && SapScreenshotLastFocus != null)
+                        {
+                            instruction.Screenshot = SapScreenshotLastFocus;
+                            Logger.Debug(LogCyvovelContext.Technology, $"Attached fallback screenshot to: {changeEntity.SAPComponent.Id}");
+                        }
                     }
 
                     if (instruction.Screenshot != null)
@@ -821,13 +826,12 @@ namespace Cyvovel.SapGui.Listeners
                     if (_sapGuiVKeyActionHandler.IsF4Clicked && !_sapGuiVKeyActionHandler.FlagRecordInInternalWindow)
                     {
                         Logger.Info(LogCyvovelContext.Technology, "Adding item to BuildInstructionsDictionary due to IsF4Clicked");
-                        BuildInstructionsDictionary.Add(changeEntity, null);
+                        BuildInstructionsDictionary[changeEntity] = null;
                         addedToDictionary = true;
                     }
 
-                    // An entity can match more than one deferral rule above. Each match adds it to
-                    // the dictionary again, and Dictionary.Add throws on a duplicate key, which
-                    // ends the loop through the outer catch.
+                    // An entity can match more than one deferral rule above. The last rule sets
+                    // the entry instead of adding it, so a second match keeps one deferred entry.
                     if (!addedToDictionary)
                     {
                         List<SAPGuiAction> instructions = HandleSessionChange(changeEntity);
@@ -971,6 +975,8 @@ namespace Cyvovel.SapGui.Listeners
                     isFocusAfterMaximizeOrMinimize = false;
                 }
 
+                // Waits at most 2000 ms for the pre-request capture started at StartRequest.
+                _lastFocusScreenshotTask?.Wait(2000);
                 lock (startRequestLock)
                 {
                     Logger.Debug(LogCyvovelContext.Technology, "Lock acquired on startRequestLock");
@@ -981,13 +987,23 @@ namespace Cyvovel.SapGui.Listeners
                     var sapGuiActionsTemp = new List<SAPGuiAction>(sapGuiActions);
                     sapGuiActions.Clear();
 
+                    // The screenshots and the snapshot-mode flag of this request are handed over
+                    // and reset here, on the event thread, so a late sort cannot reset what the
+                    // next request sets.
+                    var sapScreenshotTemp = SapScreenshot;
+                    SapScreenshot = null;
+                    var sapScreenshotLastFocusTemp = SapScreenshotLastFocus;
+                    SapScreenshotLastFocus = null;
+                    var overrideStandardRecordingTemp = overrideStandardRecording;
+                    overrideStandardRecording = false;
+
                     Logger.Debug(LogCyvovelContext.Technology, $"Dispatching SortEventChanges with {actionFocusTemp.Count} focus actions and {sapGuiActionsTemp.Count} sapGuiActions");
                     // Sorting and queueing run off the scripting event thread. The lists handed
                     // over are private copies, so events arriving meanwhile go into the cleared
                     // fields and belong to the next request.
                     _ = Task.Run(() =>
                     {
-                        SortEventChanges(actionFocusTemp, sapGuiActionsTemp, lastFocus);
+                        SortEventChanges(actionFocusTemp, sapGuiActionsTemp, lastFocus, sapScreenshotTemp, sapScreenshotLastFocusTemp, overrideStandardRecordingTemp);
                     });
                 }
                 Logger.Info(LogCyvovelContext.Technology, "===> End SortEventAndSendToQueue");
@@ -1134,12 +1150,15 @@ namespace Cyvovel.SapGui.Listeners
                                     {
                                         actionFocus.Add(previousFocusId);
 
+                                        // The id is read now, because previous focus is updated
+                                        // below before the capture runs.
+                                        var leftFocusId = previousFocusId;
                                         _ = Task.Run(() =>
                                         {
                                             // The capture runs after focus has moved, under the id
                                             // of the field that was left, and is picked up later
                                             // by HandleSessionChange.
-                                            CaptureScreenshot(Session, NewFocusedControl, previousFocusId);
+                                            CaptureScreenshot(Session, NewFocusedControl, leftFocusId);
                                         });
                                     }
                                     // Previous focus is updated whether or not the old field was
@@ -1206,13 +1225,17 @@ namespace Cyvovel.SapGui.Listeners
             {
                 Cyvovel.SapGui.Screenshot.SapScreenshot sapScreenshot = _screenshotManagerForSapGui.Capture(session);
                 // An existing screenshot for the same field is replaced, because Dictionary.Add
-                // throws on a duplicate key.
-                if (focusScreenshot.ContainsKey(previosFocusId))
+                // throws on a duplicate key. The lock keeps this background write apart from
+                // HandleSessionChange, which takes the screenshots out on the event thread.
+                lock (focusScreenshot)
                 {
-                    focusScreenshot.Remove(previosFocusId);
-                }
+                    if (focusScreenshot.ContainsKey(previosFocusId))
+                    {
+                        focusScreenshot.Remove(previosFocusId);
+                    }
 
-                focusScreenshot.Add(previosFocusId, sapScreenshot);
+                    focusScreenshot.Add(previosFocusId, sapScreenshot);
+                }
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
@@ -1277,8 +1300,9 @@ namespace Cyvovel.SapGui.Listeners
                             {
                                 Logger.Debug(LogCyvovelContext.Technology, "Detected F4 on editable text field in wnd[0]");
                                 // Value help is recorded as a popup flow only for a changeable
-                                // field. A read-only field leaves the flag as it was.
-                                if (previousFocusComponent.Changeable)
+                                // field. A read-only field, or one no longer known after a focus
+                                // failure reset it, leaves the flag as it was.
+                                if (previousFocusComponent?.Changeable == true)
                                 {
                                     _sapGuiVKeyActionHandler.FlagRecordInInternalWindow = false;
                                 }
@@ -1642,7 +1666,8 @@ namespace Cyvovel.SapGui.Listeners
        
             return false;
         }
-        private void SortEventChanges(List<string> actionFocusTemp, List<SAPGuiAction> sapGuiActionsTemp, SAPGuiAction lastFocus = null)
+        private void SortEventChanges(List<string> actionFocusTemp, List<SAPGuiAction> sapGuiActionsTemp, SAPGuiAction lastFocus,
+            Cyvovel.SapGui.Screenshot.SapScreenshot sapScreenshot, Cyvovel.SapGui.Screenshot.SapScreenshot sapScreenshotLastFocus, bool snapshotMode)
         {
             try
             {
@@ -1672,13 +1697,13 @@ namespace Cyvovel.SapGui.Listeners
 
                     if (lastFocusEvent != null)
                     {
-                        if (string.IsNullOrEmpty(lastFocusEvent.Screenshot) && SapScreenshot != null)
+                        if (string.IsNullOrEmpty(lastFocusEvent.Screenshot) && sapScreenshot != null)
                         {
-                            lastFocusEvent.Screenshot = SapScreenshot.Bitmap;
+                            lastFocusEvent.Screenshot = sapScreenshot.Bitmap;
                             lastFocusEvent.ScreenshotId = Guid.NewGuid().ToString();
                             if (lastFocusEvent.Screenshot != null)
                             {
-                                lastFocusEvent.Screenshot = _screenshotManagerForSapGui.DrawHighlightRectangle(SapScreenshot, LastFocusBeforeStartReq.GetHighlightRectangle());
+                                lastFocusEvent.Screenshot = _screenshotManagerForSapGui.DrawHighlightRectangle(sapScreenshot, LastFocusBeforeStartReq.GetHighlightRectangle());
                             }
                         }
                         sortedEvents.Add(lastFocusEvent);
@@ -1691,9 +1716,9 @@ namespace Cyvovel.SapGui.Listeners
                     {
                         // In complex-table mode every action is kept, text fields included,
                         // because the snapshot comparison is the only thing that produced them.
-                        if (_sapGuiGlobalFunctions.IsGuiComponentTextField(action.SapGuiComponentType) == false || overrideStandardRecording)
+                        if (_sapGuiGlobalFunctions.IsGuiComponentTextField(action.SapGuiComponentType) == false || snapshotMode)
                         {
-                            if (overrideStandardRecording == true && action.SapGuiAction.ToLower() == "text" && action.TableData != null)
+                            if (snapshotMode == true && action.SapGuiAction.ToLower() == "text" && action.TableData != null)
                             {
                                 // Complex-table text edits are replayed by matching the table's
                                 // state, not by row coordinates, because the snapshot does not
@@ -1723,9 +1748,9 @@ namespace Cyvovel.SapGui.Listeners
                         if (sortedEvents.Count > 0)
                         {
                             var lastAction = actionsNotRecord.Last();
-                            if (lastAction.Screenshot == null && SapScreenshot != null)
+                            if (lastAction.Screenshot == null && sapScreenshot != null)
                             {
-                                lastAction.Screenshot = SapScreenshot.Bitmap;
+                                lastAction.Screenshot = sapScreenshot.Bitmap;
                                 lastAction.ScreenshotId = Guid.NewGuid().ToString();
                             }
                             // The held-back text-field action is placed before the last sorted
@@ -1741,10 +1766,6 @@ namespace Cyvovel.SapGui.Listeners
                     }
 
 
-                    // The shared change screenshot is cleared once, after the main ordering, so
-                    // the next request cannot attach it to an unrelated action.
-                    SapScreenshot = null;
-
                     // Status-bar validations and capture-element actions are skipped in the loop
                     // above and appended here, so they always come after the user's own steps.
                     foreach (var action in sapGuiActionsTemp)
@@ -1755,13 +1776,12 @@ namespace Cyvovel.SapGui.Listeners
                         }
                     }
 
-                    // The pre-request screenshot is used and cleared only when it is attached, so
-                    // the next request starts without a screenshot from this one.
-                    if (lastFocus != null && SapScreenshotLastFocus != null)
+                    // The pre-request screenshot, handed over by SortEventAndSendToQueue, goes on
+                    // the Focus action.
+                    if (lastFocus != null && sapScreenshotLastFocus != null)
                     {
-                        lastFocus.Screenshot = SapScreenshotLastFocus.Bitmap;
+                        lastFocus.Screenshot = sapScreenshotLastFocus.Bitmap;
                         lastFocus.ScreenshotId = Guid.NewGuid().ToString();
-                        SapScreenshotLastFocus = null;
                         var count = sortedEvents.Where(x => x.IsSystemMessageAction).ToList().Count();
                         // With a single event the formula would give a negative index once a
                         // message is counted, so the Focus goes first instead.
@@ -1770,8 +1790,9 @@ namespace Cyvovel.SapGui.Listeners
                             // The Focus action goes in front of the last ordinary action and the
                             // trailing system-message actions. Example: with 6 sorted events, 2 of
                             // them status-bar messages, the index is 6 - (1 + 2) = 3, so it lands
-                            // before the final user action and both messages.
-                            sortedEvents.Insert(sortedEvents.Count - (1 + count), lastFocus);
+                            // before the final user action and both messages. With no ordinary
+                            // action it goes first, in front of the messages.
+                            sortedEvents.Insert(Math.Max(0, sortedEvents.Count - (1 + count)), lastFocus);
                         }
                         else
                         {
@@ -1813,8 +1834,6 @@ namespace Cyvovel.SapGui.Listeners
                         _recorderLogic.PassEventToTempQueue(action.MessageTempInstruction);
                     }
                 }
-                // Standard recording without override resetting
-                overrideStandardRecording = false;
             }
             catch (Exception ex)
             {
