@@ -63,7 +63,8 @@ namespace SAPFEWSELib
         private readonly GuiTableControl _t;
         private readonly int _i;
         internal GuiTableColumn(GuiTableControl t, int i) : base(t.Visible().Where((c, n) => n % t.Cols.Count == i)) { _t = t; _i = i; }
-        public string Title => _t.Cols[_i].title ?? "";
+        // A column without a title answers null, as the scripting API hands an empty title over.
+        public string Title => _t.Cols[_i].title;
         public bool Fixed => _t.Cols[_i].@fixed;
         public string IconName => _t.Cols[_i].icon ?? "";
         public string Tooltip => _t.Cols[_i].tooltip ?? "";

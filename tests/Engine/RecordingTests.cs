@@ -65,6 +65,8 @@ namespace Tests.Engine
             Assert.Equal("Enter \"1001\" in 'Sold-To Party'", Step(steps, "text", "ctxtKUAGV-KUNNR").DisplayText);
             Assert.Equal("Enter \"Rush order\" in 'Description'", Step(steps, "text", "txtVBAK-KTEXT").DisplayText);
             Assert.Equal("Enter \"7\" in the 'Order Quantity' column", Step(steps, "text", "txtRV45A-KWMENG[2,1]").DisplayText);
+            // A field left for another one keeps the screenshot taken as focus moved.
+            Assert.All(new[] { "ctxtKUAGV-KUNNR", "txtVBAK-KTEXT" }, id => Assert.False(string.IsNullOrEmpty(Step(steps, "text", id).Screenshot), id));
             Assert.Equal("Select tab \"Item Overview\"", Step(steps, "select", "tabpT02").DisplayText);
             Assert.Equal("9", Step(steps, "modifyCell", "cntlGRID1/shell").SelectedValue);
             Assert.Contains("Refresh", Step(steps, "pressButton", "cntlTOOLBAR/shell").DisplayText);
@@ -79,6 +81,30 @@ namespace Tests.Engine
             var session = IocContainer.Resolve<SapGuiHandler>().GuiSession;
             Assert.Equal("ZORG", session.Info.Transaction);
             Assert.Equal("N3", ((GuiTree)session.FindById("wnd[0]/usr/cntlTREE/shell")).SelectedNode);
+        }
+
+        [Fact]
+        public async Task A_table_with_an_untitled_key_column_and_a_grid_row_with_an_empty_cell_record_their_row_data()
+        {
+            const string table = "wnd[0]/usr/tblZBINSTOCK_TC/txtZBIN-MENGE[1,0]";
+            var steps = await Record(new[]
+            {
+                new UserAction { Id = "wnd[0]/tbar[0]/okcd", Member = "SetFocus" },
+                new UserAction { Id = "wnd[0]/tbar[0]/okcd", Member = "Text", Args = { "/nZBIN" } },
+                new UserAction { Id = "wnd[0]", Member = "SendVKey", Args = { 0 } },
+                new UserAction { Id = table, Member = "SetFocus" },
+                new UserAction { Id = table, Member = "Text", Args = { "5" } },
+                new UserAction { Id = "wnd[0]", Member = "SendVKey", Args = { 0 } },
+                new UserAction { Id = "wnd[0]/usr/cntlGRID2/shell", Member = "SetCurrentCell", Args = { 0, "MENGE" } },
+                new UserAction { Id = "wnd[0]/usr/cntlGRID2/shell", Member = "ModifyCell", Args = { 0, "MENGE", "6" } },
+                new UserAction { Id = "wnd[0]/usr/cntlGRID2/shell", Member = "PressEnter" },
+            });
+
+            foreach (var step in new[] { Step(steps, "text", "txtZBIN-MENGE[1,0]"), Step(steps, "modifyCell", "cntlGRID2/shell") })
+            {
+                Assert.True(step.TableData != null && step.TableRowData?.Count > 0, step.DisplayText);
+            }
+            await Replay(steps);
         }
 
         [Fact]

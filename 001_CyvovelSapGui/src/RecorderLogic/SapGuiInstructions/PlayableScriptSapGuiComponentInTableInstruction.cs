@@ -79,7 +79,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 logger.Info(cyvovelContext, $"find matching columnID");
                 // The key column is the last fixed column whose title does not contain "status" in
                 // any letter case.
-                var columnID = sapParentTable.Columns.LastOrDefault(x => x.SapTableColumn != null && x.SapTableColumn.Fixed && !x.SapTableColumn.Title.ToLower().Contains("status") );
+                var columnID = sapParentTable.Columns.LastOrDefault(x => x.SapTableColumn != null && x.SapTableColumn.Fixed && x.SapTableColumn.Title?.ToLower().Contains("status") != true);
                 // Both fields null means LastOrDefault found no fixed column. In that case the
                 // first column of the table becomes the key column.
                 if (columnID.ColumnName == null && columnID.SapTableColumn == null)
@@ -315,7 +315,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 }
 
                 logger.Info(cyvovelContext, $"find matching columnID");
-                var columnID = sapParentTable.Columns.LastOrDefault(x => x.SapTableColumn != null && x.SapTableColumn.Fixed && !x.SapTableColumn.Title.ToLower().Contains("status"));
+                var columnID = sapParentTable.Columns.LastOrDefault(x => x.SapTableColumn != null && x.SapTableColumn.Fixed && x.SapTableColumn.Title?.ToLower().Contains("status") != true);
                 if (columnID.ColumnName == null && columnID.SapTableColumn == null)
                 {
                     logger.Info(cyvovelContext, "columnID = first or default");
@@ -499,7 +499,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         Header = header.properties.Text,
                         DisplayHeader = header.properties.Text,
                         IsSelected = cellLocation.ColumnNumber == location.ColumnNumber,
-                        IsEnabled = !string.IsNullOrEmpty(cell.properties.Text) && !currentValueIsDate,
+                        IsEnabled = !string.IsNullOrEmpty(cellValue) && !currentValueIsDate,
                         IsIdCell = i == 1,
                         IsConfirmedExpression = false,
                         Id = cell.properties.Id
@@ -1024,7 +1024,8 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
 
             foreach (var col in sapGridView.Data)
             {
-                string cellValue = guiGridView.GetCellValue(row, col.Header);
+                // An empty cell can come back as null; it is read as an empty string.
+                string cellValue = guiGridView.GetCellValue(row, col.Header) ?? string.Empty;
                 // Shows a checked checkbox cell as true
                 if (cellValue.ToUpper() == "X")
                 {
