@@ -96,7 +96,7 @@ namespace Cyvovel.SapGui.RecorderLogic
                         var sapTable = new SapGridView(guiGridView, null, "", true);
                         var columnCellFocuse = sapTable.CurrentCellColumn;
                         currentFocusedComponent.ControlVisualDesc = sapTable.Data.FirstOrDefault(x => x.Item1 == columnCellFocuse).Item2;
-                        openedWindowSelectedValue = guiGridView.GetCellValue(Convert.ToInt16(sapTable.CurrentCellRow), columnCellFocuse);
+                        openedWindowSelectedValue = guiGridView.GetCellValue(Convert.ToInt32(sapTable.CurrentCellRow), columnCellFocuse);
 
                     }
                     else

@@ -519,6 +519,7 @@ public class SapGuiInstructionBuilder
                     {
                         // No selectable cell on this row: play the row itself.
                         Logger.Error(LogCyvovelContext.SapGui, $"getAbsoluteRow: no cell in CellsByRows for row={rowNumber}");
+                        _VariablesBuilder.FillEvidenceAndVariables(solsaZaInstruction);
                         return solsaZaInstruction;
                     }
                     else
