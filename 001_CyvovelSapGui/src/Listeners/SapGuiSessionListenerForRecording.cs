@@ -987,23 +987,13 @@ namespace Cyvovel.SapGui.Listeners
                     var sapGuiActionsTemp = new List<SAPGuiAction>(sapGuiActions);
                     sapGuiActions.Clear();
 
-                    // The screenshots and the snapshot-mode flag of this request are handed over
-                    // and reset here, on the event thread, so a late sort cannot reset what the
-                    // next request sets.
-                    var sapScreenshotTemp = SapScreenshot;
-                    SapScreenshot = null;
-                    var sapScreenshotLastFocusTemp = SapScreenshotLastFocus;
-                    SapScreenshotLastFocus = null;
-                    var overrideStandardRecordingTemp = overrideStandardRecording;
-                    overrideStandardRecording = false;
-
                     Logger.Debug(LogCyvovelContext.Technology, $"Dispatching SortEventChanges with {actionFocusTemp.Count} focus actions and {sapGuiActionsTemp.Count} sapGuiActions");
                     // Sorting and queueing run off the scripting event thread. The lists handed
                     // over are private copies, so events arriving meanwhile go into the cleared
                     // fields and belong to the next request.
                     _ = Task.Run(() =>
                     {
-                        SortEventChanges(actionFocusTemp, sapGuiActionsTemp, lastFocus, sapScreenshotTemp, sapScreenshotLastFocusTemp, overrideStandardRecordingTemp);
+                        SortEventChanges(actionFocusTemp, sapGuiActionsTemp, lastFocus);
                     });
                 }
                 Logger.Info(LogCyvovelContext.Technology, "===> End SortEventAndSendToQueue");
@@ -1666,8 +1656,7 @@ namespace Cyvovel.SapGui.Listeners
        
             return false;
         }
-        private void SortEventChanges(List<string> actionFocusTemp, List<SAPGuiAction> sapGuiActionsTemp, SAPGuiAction lastFocus,
-            Cyvovel.SapGui.Screenshot.SapScreenshot sapScreenshot, Cyvovel.SapGui.Screenshot.SapScreenshot sapScreenshotLastFocus, bool snapshotMode)
+        private void SortEventChanges(List<string> actionFocusTemp, List<SAPGuiAction> sapGuiActionsTemp, SAPGuiAction lastFocus = null)
         {
             try
             {
@@ -1697,13 +1686,13 @@ namespace Cyvovel.SapGui.Listeners
 
                     if (lastFocusEvent != null)
                     {
-                        if (string.IsNullOrEmpty(lastFocusEvent.Screenshot) && sapScreenshot != null)
+                        if (string.IsNullOrEmpty(lastFocusEvent.Screenshot) && SapScreenshot != null)
                         {
-                            lastFocusEvent.Screenshot = sapScreenshot.Bitmap;
+                            lastFocusEvent.Screenshot = SapScreenshot.Bitmap;
                             lastFocusEvent.ScreenshotId = Guid.NewGuid().ToString();
                             if (lastFocusEvent.Screenshot != null)
                             {
-                                lastFocusEvent.Screenshot = _screenshotManagerForSapGui.DrawHighlightRectangle(sapScreenshot, LastFocusBeforeStartReq.GetHighlightRectangle());
+                                lastFocusEvent.Screenshot = _screenshotManagerForSapGui.DrawHighlightRectangle(SapScreenshot, LastFocusBeforeStartReq.GetHighlightRectangle());
                             }
                         }
                         sortedEvents.Add(lastFocusEvent);
@@ -1716,9 +1705,9 @@ namespace Cyvovel.SapGui.Listeners
                     {
                         // In complex-table mode every action is kept, text fields included,
                         // because the snapshot comparison is the only thing that produced them.
-                        if (_sapGuiGlobalFunctions.IsGuiComponentTextField(action.SapGuiComponentType) == false || snapshotMode)
+                        if (_sapGuiGlobalFunctions.IsGuiComponentTextField(action.SapGuiComponentType) == false || overrideStandardRecording)
                         {
-                            if (snapshotMode == true && action.SapGuiAction.ToLower() == "text" && action.TableData != null)
+                            if (overrideStandardRecording == true && action.SapGuiAction.ToLower() == "text" && action.TableData != null)
                             {
                                 // Complex-table text edits are replayed by matching the table's
                                 // state, not by row coordinates, because the snapshot does not
@@ -1748,9 +1737,9 @@ namespace Cyvovel.SapGui.Listeners
                         if (sortedEvents.Count > 0)
                         {
                             var lastAction = actionsNotRecord.Last();
-                            if (lastAction.Screenshot == null && sapScreenshot != null)
+                            if (lastAction.Screenshot == null && SapScreenshot != null)
                             {
-                                lastAction.Screenshot = sapScreenshot.Bitmap;
+                                lastAction.Screenshot = SapScreenshot.Bitmap;
                                 lastAction.ScreenshotId = Guid.NewGuid().ToString();
                             }
                             // The held-back text-field action is placed before the last sorted
@@ -1766,6 +1755,10 @@ namespace Cyvovel.SapGui.Listeners
                     }
 
 
+                    // The shared change screenshot is cleared once, after the main ordering, so
+                    // the next request cannot attach it to an unrelated action.
+                    SapScreenshot = null;
+
                     // Status-bar validations and capture-element actions are skipped in the loop
                     // above and appended here, so they always come after the user's own steps.
                     foreach (var action in sapGuiActionsTemp)
@@ -1776,12 +1769,13 @@ namespace Cyvovel.SapGui.Listeners
                         }
                     }
 
-                    // The pre-request screenshot, handed over by SortEventAndSendToQueue, goes on
-                    // the Focus action.
-                    if (lastFocus != null && sapScreenshotLastFocus != null)
+                    // The pre-request screenshot is used and cleared only when it is attached, so
+                    // the next request starts without a screenshot from this one.
+                    if (lastFocus != null && SapScreenshotLastFocus != null)
                     {
-                        lastFocus.Screenshot = sapScreenshotLastFocus.Bitmap;
+                        lastFocus.Screenshot = SapScreenshotLastFocus.Bitmap;
                         lastFocus.ScreenshotId = Guid.NewGuid().ToString();
+                        SapScreenshotLastFocus = null;
                         var count = sortedEvents.Where(x => x.IsSystemMessageAction).ToList().Count();
                         // With a single event the formula would give a negative index once a
                         // message is counted, so the Focus goes first instead.
@@ -1834,6 +1828,8 @@ namespace Cyvovel.SapGui.Listeners
                         _recorderLogic.PassEventToTempQueue(action.MessageTempInstruction);
                     }
                 }
+                // Standard recording without override resetting
+                overrideStandardRecording = false;
             }
             catch (Exception ex)
             {
