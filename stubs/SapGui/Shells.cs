@@ -121,7 +121,8 @@ namespace SAPFEWSELib
         public void SelectNode(string key) { Node(key); Selected = Focus0 = key; Rec("M", "selectNode", key); }
         public void ExpandNode(string key) { Node(key); Trip(() => Exp[key] = true, "M", "expandNode", key); }
         public void CollapseNode(string key) { Node(key); Trip(() => Exp[key] = false, "M", "collapseNode", key); }
-        public void PressKey(string key) => Trip(() => { if (Selected != "") Ses.Act(this, Node(Selected)); }, "M", "pressKey", key);
+        private static readonly string[] KeyNames = { "F1", "F2", "F4", "Enter", "Delete", "Insert", "Up", "Down", "Left", "Right", "Home", "End", "PageUp", "PageDown", "Space" };
+        public void PressKey(string key) { if (!KeyNames.Contains(key)) throw Err("Invalid key: " + key, 613); Trip(() => { if (Selected != "") Ses.Act(this, Node(Selected)); }, "M", "pressKey", key); }
         public void DoubleClickNode(string key) { var n = Node(key); Trip(() => Ses.Act(this, n), "M", "doubleClickNode", key); }
         public void DoubleClickItem(string key, string item) { var n = Node(key); Trip(() => Ses.Act(this, n), "M", "doubleClickItem", key, item); }
         public void ClickLink(string key, string item) { var n = Node(key); Trip(() => Ses.Act(this, n), "M", "clickLink", key, item); }

@@ -106,6 +106,43 @@ namespace Tests.Engine
         }
 
         [Fact]
+        public async Task Grid_clicks_tree_keys_and_toggle_buttons_act_on_the_recorded_target()
+        {
+            await PlaySampleUntil("Press Enter to start ZALV");
+            // The recorded row 21 is not in the grid; the cursor stays on M-100's material, whose click shows "Material selected".
+            foreach (var command in new[] { "clickCurrentCell", "doubleClickCurrentCell" })
+            {
+                Find<GuiGridView>("wnd[0]/usr/cntlGRID1/shell").SetCurrentCell(0, "MATNR");
+                var click = Step("Enter \"95\" in the 'Quantity' column of material M-900");
+                click.SapGuiCommandType = command;
+                click.SapGuiCommandValue = new List<string> { "M", command };
+                click.TableData.FindRowNumber = 20;
+                var result = await Play(click);
+                Assert.True(result.Status == InstructionRunStatus.Failed, $"{command}: {result.Status} {Status}");
+                Assert.NotEqual("Material selected", Status);
+            }
+
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Enter transaction code \"/nZORG\""))).Status);
+            Assert.Equal(InstructionRunStatus.Passed, (await Play(Step("Press Enter to start ZORG"))).Status);
+            var pressKey = Step("Double-click node \"Sales\" in the \"Organization\" tree");
+            pressKey.SapGuiCommandType = "pressKey";
+            pressKey.SapGuiCommandValue = new List<string> { "M", "pressKey", "Enter" };
+            var keyResult = await Play(pressKey);
+            Assert.True(keyResult.Status == InstructionRunStatus.Passed, $"{keyResult.ErrorCode} {keyResult.ErrorMessage}");
+            Assert.Equal("Sales chosen", Status);
+
+            // A toggle step of an old script carries neither the icon name nor a description.
+            var toggle = Step("Press button \"Continue\"");
+            toggle.Selectors = new List<WebSelector> { new WebSelector { Id = Guid.NewGuid(), Type = SelectorType.SapGuiComponentId, IsEnabled = true, Value = "/app/con[0]/ses[0]/wnd[0]/usr/btnTREE_TOGGLE" } };
+            toggle.SapGuiComponentName = "TREE_TOGGLE";
+            toggle.SapGuiTransaction = "ZORG";
+            toggle.SapGuiIconName = null;
+            toggle.SapGuiControlVisualDesc = null;
+            var toggleResult = await Play(toggle);
+            Assert.True(toggleResult.Status == InstructionRunStatus.Passed, $"{toggleResult.ErrorCode} {toggleResult.ErrorMessage}");
+        }
+
+        [Fact]
         public async Task Failed_steps_carry_the_locator_messages_the_message_check_and_the_checkers_warnings()
         {
             // Ends on the order overview, whose status bar shows the error E 00 055 of an empty required field.

@@ -118,8 +118,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsHandler
                                     logger.Info(LogCyvovelContext.Plugin, $"Legacy logic - Could not infer expand/collapse from ControlVisualDesc, falling back to text/tooltip matching");
                                     
                                     // Fall back to text/tooltip matching
-                                    if ((!string.IsNullOrEmpty(guiButton.Tooltip) && instruction.SapGuiControlVisualDesc.Contains(guiButton.Tooltip)) ||
-                                        (!string.IsNullOrEmpty(guiButton.Text) && instruction.SapGuiControlVisualDesc.Contains(guiButton.Text)))
+                                    if ((!string.IsNullOrEmpty(guiButton.Tooltip) && instruction.SapGuiControlVisualDesc?.Contains(guiButton.Tooltip) == true) ||
+                                        (!string.IsNullOrEmpty(guiButton.Text) && instruction.SapGuiControlVisualDesc?.Contains(guiButton.Text) == true))
                                     {
                                         logger.Info(LogCyvovelContext.Plugin, $"Legacy logic - Text/Tooltip matches, pressing button");
                                         SetStageExecutingHandler();

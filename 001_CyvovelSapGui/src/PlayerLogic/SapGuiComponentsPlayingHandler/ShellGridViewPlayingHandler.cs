@@ -137,9 +137,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
-                            // A failure to move the cursor is only logged and the double click
-                            // still runs on whatever cell is current; pressButtonCurrentCell fails
-                            // the step in the same situation.
+                            // A failure to move the cursor fails the step, so the double click
+                            // never runs on another cell, as with pressButtonCurrentCell.
                             try
                             {
                                 guiGridView.SetCurrentCell(rowNumber, columnName);
@@ -147,6 +146,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             catch (Exception setCurrCellEx)
                             {
                                 logger.Error(LogCyvovelContext.SapGui, $"SetCurrentCell before double click failed, row {rowNumber} column {columnName}: {setCurrCellEx.Message}");
+                                throw;
                             }
 
                             guiGridView.DoubleClickCurrentCell();
@@ -266,10 +266,9 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             catch (Exception setCurrCellEx)
                             {
                                 logger.Error(LogCyvovelContext.SapGui, $"SetCurrentCell before click failed, row {rowNumber} column {columnName}: {setCurrCellEx.Message}");
+                                throw;
                             }
 
-                            // The click runs even when moving the cursor failed above, so it may
-                            // land on a different cell than the one recorded.
                             guiGridView.ClickCurrentCell();
 
 

@@ -52,8 +52,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
             if (guiTree == null)
                 throw new InvalidCastException("Component is not a GuiTree");
 
-            // SapGuiCommandValue is positional: index 2 holds the node text or key, index 3 the
-            // column name. Lists with fewer entries leave these as empty strings.
+            // SapGuiCommandValue is positional: index 2 holds the node text or key (for pressKey the
+            // key name), index 3 the column name. Lists with fewer entries leave these as empty strings.
             var columnName = instruction.SapGuiCommandValue?.Count > 3 ? instruction.SapGuiCommandValue[3] : "";
 
             var nodeText = "";
@@ -147,7 +147,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         guiTree.CollapseNode(nodeKey);
                         return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                     case Cyvovel.SapGui.EnumsAndConst.SapGuiCommands.TreeShellCommands.pressKey:
-                        guiTree.PressKey(nodeKey);
+                        // The node is selected above; entry 2 holds the recorded key name.
+                        guiTree.PressKey(nodeText);
                         return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                     case Cyvovel.SapGui.EnumsAndConst.SapGuiCommands.TreeShellCommands.doubleClickNode:
                         guiTree.DoubleClickNode(nodeKey);
