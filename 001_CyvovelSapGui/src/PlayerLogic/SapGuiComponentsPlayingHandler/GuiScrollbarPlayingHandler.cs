@@ -52,9 +52,10 @@ public class GuiScrollbarPlayingHandler : BaseGuiComponentPlayingHandler
             {
                 case GuiScrollbarCommands.position:
 
-                    // An empty or non-numeric value leaves position at 0, so the scrollbar is set
-                    // to 0.
-                    _ = int.TryParse(selectedValue, out position);
+                    // An empty or non-numeric value fails the step and leaves the scrollbar as it is.
+                    if (!int.TryParse(selectedValue, out position))
+                        return InstructionExecutePluginResult.BuildResult(false,
+                            $"Scrollbar position '{selectedValue}' is not a number", ErrorCodes.InvalidInstruction);
                     guiScrollbar.Position = position;
                     return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
             }

@@ -59,13 +59,12 @@ public class GuiStatusbarPlayingHandler : BaseGuiComponentPlayingHandler
                         _sapGuiGlobalFunctions.GetObjectTreeStringStandartPropertiesSafely(
                                 _sapGuiHandler.GuiSession.Id, "", "");
                     // Plain string equality of the two snapshots; with no change the bar is
-                    // focused and virtual key 1 is sent twice to the active window in place of the
-                    // double-click. The step passes in both branches.
+                    // focused and virtual key 2 (F2, the double-click key) is sent to the active
+                    // window in place of the double-click. The step passes in both branches.
                     if (objectTreeStringStandartPropertiesLocal == objectTreeStringStandartPropertiesFinal)
                     {
                         guiStatusBar.SetFocus();
-                        _sapGuiHandler.GuiSession.ActiveWindow.SendVKey(1);
-                        _sapGuiHandler.GuiSession.ActiveWindow.SendVKey(1);
+                        _sapGuiHandler.GuiSession.ActiveWindow.SendVKey(2);
                     }
 
                     return new InstructionExecutePluginResult(InstructionRunStatus.Passed);

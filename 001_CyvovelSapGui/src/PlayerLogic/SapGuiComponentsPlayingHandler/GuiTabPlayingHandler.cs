@@ -78,7 +78,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 }
             }
             logger.Warn("Unsupported command: {0}", instruction.SapGuiCommandType);
-            return InstructionExecutePluginResult.BuildResult(false, $"Action {instruction.SapGuiCommandType} is not supported for GuiTab.", ErrorCodes.UnexpectedError, null, null);
+            return InstructionExecutePluginResult.BuildResult(false, $"Action {instruction.SapGuiCommandType} is not supported for GuiTab.", ErrorCodes.PlatformActionkNotSupported, null, null);
         }
 
         #endregion

@@ -54,8 +54,11 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
             }
             // Entries 1 to 3 are read for every command, so the value list needs at least four
             // entries even for openFile or closeFile. A missing or non-numeric number, such as
-            // "abc", leaves fileNumber at 0.
-            _ = int.TryParse(instruction.SapGuiCommandValue[1], out int fileNumber);
+            // "abc", fails every command but openFile, which takes no number.
+            if (!int.TryParse(instruction.SapGuiCommandValue[1], out int fileNumber) && instruction.SapGuiCommandType != nameof(GuiUtilsCommands.openFile))
+            {
+                return InstructionExecutePluginResult.BuildResult(false, $"File number '{instruction.SapGuiCommandValue[1]}' is not a number", ErrorCodes.InvalidInstruction, null, null);
+            }
             // Only write and writeLine use content, and only openFile uses openfilename.
             string content = instruction.SapGuiCommandValue[2];
             string openfilename = instruction.SapGuiCommandValue[3];
@@ -82,7 +85,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 }
             }
             logger.Warn("Unsupported command: {0}", instruction.SapGuiCommandType);
-            return InstructionExecutePluginResult.BuildResult(false, $"Action {instruction.SapGuiCommandType} is not supported for GuiUtils.", ErrorCodes.UnexpectedError, null, null);
+            return InstructionExecutePluginResult.BuildResult(false, $"Action {instruction.SapGuiCommandType} is not supported for GuiUtils.", ErrorCodes.PlatformActionkNotSupported, null, null);
         }
 
         #endregion

@@ -130,7 +130,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 InstructionExecutePluginResult result = InstructionExecutePluginResult.BuildResult(
                     false,
                     hasSingleMismatch ? $"Value mismatch detected in the '{singleRowMismatch.First().Value.ColumnName}' column" : "Table found but cell not found",
-                    hasSingleMismatch ? ErrorCodes.ReplayingFailed : ErrorCodes.RowValuesMismatch);
+                    hasSingleMismatch ? ErrorCodes.RowValuesMismatch : ErrorCodes.ReplayingFailed);
 
                 // Mismatch details are attached only when at least one row was reported.
                 if (rowEx.MismatchColumnsByRow != null && rowEx.MismatchColumnsByRow.Count > 0)

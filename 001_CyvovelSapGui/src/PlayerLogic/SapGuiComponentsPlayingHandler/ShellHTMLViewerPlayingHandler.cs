@@ -77,7 +77,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             string newValue = selectedValueVar.Value;
                             string fieldName = fieldIdVar.Value;
 
-                            // Each name=value pair for the field is replaced up to the next '&'.
+                            // Each name=value pair for the field (the name at the start or after
+                            // '&' or '?') is replaced up to the next '&'.
                             // For field "qty" and value "5", "a=1&qty=3&b=2" becomes
                             // "a=1&qty=5&b=2". The list is rewritten in place, so the instruction
                             // keeps the new value afterwards.
@@ -86,7 +87,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                                 if (instruction.SapGuiCommandValue[i].Contains(fieldName + "="))
                                 {
                                     instruction.SapGuiCommandValue[i] = Regex.Replace(instruction.SapGuiCommandValue[i],
-                                        Regex.Escape(fieldName) + "=[^&]*",
+                                        "(?<![^&?])" + Regex.Escape(fieldName) + "=[^&]*",
                                         fieldName + "=" + newValue);
                                 }
                             }

@@ -111,6 +111,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         // ID.
                         if (instruction.SapGuiCommandValue == null)
                         {
+                            SetStageExecutingHandler();
                             guiToolbarControl.PressButton(selectedValue);
                         }
                         else
