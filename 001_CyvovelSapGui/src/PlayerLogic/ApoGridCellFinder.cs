@@ -100,13 +100,14 @@ namespace Cyvovel.SapGui.PlayerLogic
 
                 case FindRowStrategy.ByIdColumnValue:
                     {
-                        // Only cells whose Id equals the resolved key column number are compared.
-                        // For example, if the key column resolves to 3, only cells with Id "3" are
-                        // compared. If no recorded cell has that Id, the list is empty and the
-                        // first row matches.
+                        // The recorded key cell is compared in the resolved key column, which may
+                        // have moved since recording. In IndexBased mode, or without a key cell,
+                        // the recorded cell whose Id equals the resolved column is compared.
                         int idColumn = ResolveIdColumn(grid, tableData, cells);
-                        List<CellData> comparables = cells
-                            .Where(x => x.Id == idColumn.ToString()).ToList();
+                        CellData keyCell = cells.FirstOrDefault(x => x.IsIdCell);
+                        List<CellData> comparables = tableData.KeyColumnMode != KeyColumnMode.IndexBased && keyCell != null
+                            ? new List<CellData> { new CellData { Id = idColumn.ToString(), Header = keyCell.Header, Value = keyCell.Value, MatchOperator = keyCell.MatchOperator } }
+                            : cells.Where(x => x.Id == idColumn.ToString()).ToList();
                         return FindRowByValues(grid, tableData.ShouldReturnFirstRow, comparables);
                     }
 

@@ -111,14 +111,22 @@ namespace Cyvovel.SapGui.PlayerLogic
                                 sapInstruction.TableData.SapGuiTableType = sapInstruction.AiSapGuiTableType.Value;
                             }
                             //if need to perform GetGuiComponentForTable after AI locator
-                            var result = await ProccessComponentForTable(guiComponent, sapInstruction);
-                            guiComponent = result.Item1;
-                            // Restores the recorded table type, so the instruction is left as it
-                            // was for later runs. The restore happens only if a swap was made.
-                            if (tmpAiTableType != null)
+                            (SAPFEWSELib.GuiComponent?, InstructionExecutePluginResult?) result;
+                            try
                             {
-                                sapInstruction.TableData.SapGuiTableType = tmpAiTableType.Value;
+                                result = await ProccessComponentForTable(guiComponent, sapInstruction);
                             }
+                            finally
+                            {
+                                // Restores the recorded table type, also when the table lookup
+                                // throws, so the instruction is left as it was for later runs. The
+                                // restore happens only if a swap was made.
+                                if (tmpAiTableType != null)
+                                {
+                                    sapInstruction.TableData.SapGuiTableType = tmpAiTableType.Value;
+                                }
+                            }
+                            guiComponent = result.Item1;
                             if (guiComponent != null)
                             {
                                 InstructionExecutePluginResult instructionExecutePluginResult = new InstructionExecutePluginResult(InstructionRunStatus.Success);
@@ -1369,7 +1377,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                 return (tableComponent, null);
             }
 
-            if (sapInstruction.TableData.SapGuiTableType == SapGuiTableType.SimpleGridView)
+            // An APO grid is the target as well: its handler finds the cell from the recorded row.
+            if (sapInstruction.TableData.SapGuiTableType == SapGuiTableType.SimpleGridView || sapInstruction.TableData.SapGuiTableType == SapGuiTableType.ApoGrid)
             {
                 return (tableComponent, null);
             }
