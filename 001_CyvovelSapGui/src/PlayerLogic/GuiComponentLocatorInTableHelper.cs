@@ -472,7 +472,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var coulmnTitleOfIdCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell)?.Header ?? string.Empty;
                     // When no column title matches, the default tuple gives a null name to
                     // GetCoulmnIndexByName. The bounds check below handles a negative result.
-                    var idCell = sapTable.Columns.FirstOrDefault(x => x.Item2.Title.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper()).Item1;
+                    var idCell = sapTable.Columns.FirstOrDefault(x => x.Item2?.Title?.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper()).Item1;
                     idCoulmnIndex = sapTable.GetCoulmnIndexByName(idCell);
                 }
 
@@ -524,7 +524,10 @@ namespace Cyvovel.SapGui.PlayerLogic
             logger.Info(LogCyvovelContext.guiExecute, $"Starting search for values: {string.Join(", ", cellsToCompare.Select(c => $"{c.Header}={c.Value}"))}");
             
             // SEARCH CURRENT VIEWPORT ONLY - Don't scroll, just search what's visible
-            var (currentViewportMatch, updatedIsColWroted, currentViewportMismatches) = SearchInCurrentViewport(childrenByRow, cellsToCompare, isColumnWroteToLog, sapTable, isStopWhenFound, matchingRowIndex, scrollOffset: 0);            
+            // The cached keys are page rows, or absolute rows when read at the scroll position, so
+            // the offset of the first key to the scroll position gives mismatches absolute rows.
+            var (currentViewportMatch, updatedIsColWroted, currentViewportMismatches) = SearchInCurrentViewport(childrenByRow, cellsToCompare, isColumnWroteToLog, sapTable, isStopWhenFound, matchingRowIndex,
+                scrollOffset: GetGuiTableControlFromSAPTable(sapTable).VerticalScrollbar.Position - childrenByRow.Keys.FirstOrDefault());
             isColumnWroteToLog = updatedIsColWroted;
             foreach (var kvp in currentViewportMismatches)
             {
@@ -763,12 +766,12 @@ namespace Cyvovel.SapGui.PlayerLogic
                         if (!isMatch)
                         {
                             rowIsMatch = false;
-                            logger.Info(LogCyvovelContext.guiExecute, $"Row: {row.Key} Cell: {cellData.Header} value {cellData.Value} is not match to: {foundCell?.properties.Text}");
+                            logger.Info(LogCyvovelContext.guiExecute, $"Row: {row.Key} Cell: {cellData.Header} value {cellData.Value} is not match to: {cellText}");
                             mismatchInfo[cellData.Header] = new ColumnMismatchInfo
                             {
                                 ColumnName = cellData.Header,
                                 RecordedValue = cellData.Value,
-                                CurrentValue = foundCell?.properties.Text ?? string.Empty
+                                CurrentValue = cellText ?? string.Empty
                             };
                         }
                     }
@@ -910,9 +913,10 @@ namespace Cyvovel.SapGui.PlayerLogic
                     }
                 }
 
-                // When no recorded cell lies in the key column, the list holds a single null
-                // entry.
-                return FindRowByValuesInternalWindow(tableData.ShouldReturnFirstRow, childrenByRow, [tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).ColumnNumber == idCoulmnIndex).FirstOrDefault()]);
+                // When no recorded cell lies in the key column, there is no key to find the row by.
+                var keyCell = tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).ColumnNumber == idCoulmnIndex).FirstOrDefault()
+                    ?? throw new TableRowNotFoundException("Table found but cell not found", new());
+                return FindRowByValuesInternalWindow(tableData.ShouldReturnFirstRow, childrenByRow, [keyCell]);
             }
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByRowValues)

@@ -206,7 +206,8 @@ namespace Cyvovel.SapGui.SapGuiObjects
                 if (headerInd != -1)
                 {
                     // If column is the first one in the header row (index 0), use the lastRow index
-                    if (headerInd == 0) return lastInd;
+                    // when the lastRow has the column
+                    if (headerInd == 0 && lastInd != -1) return lastInd;
                     // lastRow missing the column or agreeing with the header — use the header index
                     if (lastInd == -1 || lastInd == headerInd) return headerInd;
                     logger.Debug(LogCyvovelContext.SapGui, $"Header/lastRow index mismatch for '{columnName}' — falling back to Columns list");
