@@ -1014,11 +1014,14 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     // header is matched to a grid title ignoring case.
                     string coulmnTitleOfIdCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell).Header;
                     (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper());
-                    // When no grid title matches, idCoulmnIndex stays "", and no recorded cell has
-                    // that Id. The search then runs with an empty cell list.
+                    // When no grid title matches, the Id cell is compared by its recorded column.
                     if (coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || coulmnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || coulmnTechAndTitleAndIsKeyAndTooltip.IsKey || coulmnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
                     {
                         idCoulmnIndex = coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
+                    }
+                    else
+                    {
+                        idCoulmnIndex = tableRowData.First(x => x.IsIdCell).Id;
                     }
                 }
                 return FindRowByValuesForGuiGrid(tableData.ShouldReturnFirstRow, tableRowData.Where(x => x.Id == idCoulmnIndex).ToList(), sapGridView, guiGridView);
@@ -1671,7 +1674,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 // "wnd[0]/usr".
                 while (!string.IsNullOrEmpty(fullId))
                 {
-                    var component = _sapGuiHandler.GuiSession.FindById(fullId) as GuiVComponent;
+                    var component = _sapGuiHandler.GuiSession.FindById(fullId, false) as GuiVComponent;
                     if (component != null && component.Width > 0 && component.Height > 0)
                     {
                         return new Rectangle(component.ScreenLeft, component.ScreenTop, component.Width, component.Height);
@@ -1702,8 +1705,8 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         public static string FixBrokenJson(string json)
         {
             // Pattern: "Text":""Controls"" -> "Text":"Controls"
-            // This handles cases where the JSON has an extra double-quote at the start
-            Regex regex = new Regex(@"""Text""\s*:\s*""""(?<inner>[^""]+?)""(?=,|\})");
+            // This handles cases where the JSON has an extra double-quote at the start, and at the end as well
+            Regex regex = new Regex(@"""Text""\s*:\s*""""(?<inner>[^""]+?)""""?(?=,|\})");
             string fixedJson = regex.Replace(json, match =>
             {
                 string key = "Text";
