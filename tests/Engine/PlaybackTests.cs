@@ -280,5 +280,108 @@ namespace Tests.Engine
             Assert.False(anyFound);
             Assert.Equal(wrong.Id, last.LocatorId);
         }
+
+        /// <summary>A copy of the sample step with this display text, pointed at another component with its recorded table.</summary>
+        private static PlayableScriptWebInstruction TableStep(string text, string id, string type, string command, TableData table, params CellData[] cells)
+        {
+            var step = Step(text);
+            step.Selectors = new List<WebSelector> { new WebSelector { Id = Guid.NewGuid(), Type = SelectorType.SapGuiComponentSelector, IsEnabled = true, Value = "/app/con[0]/ses[0]/" + id, ComponentType = type } };
+            step.SapGuiComponentType = type;
+            step.SapGuiCommandType = command;
+            step.TableData = table;
+            step.TableRowData = cells.ToList();
+            return step;
+        }
+
+        [Fact]
+        public async Task Table_rows_are_found_by_the_key_cell_when_its_column_moved_or_was_renamed()
+        {
+            await engine.LoggedOn(Sample);
+            Session.SendCommand("/nZAPO");
+            // Recorded when the grid had a leading column: the key "Product" was column 1, now it is column 0.
+            var apo = TableStep("Enter \"95\" in the 'Quantity' column of material M-900", "wnd[0]/usr/cntlAPO/shell", "GuiShell", "setCellValue",
+                new TableData { SapGuiTableType = SapGuiTableType.ApoGrid, FindRowStrategy = FindRowStrategy.ByIdColumnValue, KeyColumnMode = KeyColumnMode.Title, FindRowNumber = 1, ShouldReturnFirstRow = true },
+                new CellData { Id = "1", Header = "Product", Value = "P-200", IsIdCell = true, IsEnabled = true },
+                new CellData { Id = "2", Header = "Location", Value = "L1", IsEnabled = true },
+                new CellData { Id = "3", Header = "Demand", Value = "20", IsEnabled = true, IsSelected = true });
+            apo.SapGuiComponentSubType = "ApoGrid";
+            apo.SapGuiCommandValue = new List<string> { "M", "setCellValue", "3", "1", "25" };
+            apo.SelectedValue = "25";
+            var played = await Play(apo);
+            Assert.True(played.Status == InstructionRunStatus.Passed, played.ErrorCode + " " + played.ErrorMessage);
+            var grid = Find<GuiApoGrid>("wnd[0]/usr/cntlAPO/shell");
+            Assert.Equal(("10", "25"), (grid.GetCellValue(2, 0), grid.GetCellValue(2, 1)));
+
+            // A popup list recorded two characters further right: no recorded cell lies in the live "Plant" column.
+            Find<GuiButton>("wnd[0]/tbar[1]/btn[8]").Press();
+            var popup = TableStep("Enter \"95\" in the 'Quantity' column of material M-900", "wnd[1]/usr/lbl[12,4]", "GuiLabel", "setFocus",
+                new TableData { SapGuiTableType = SapGuiTableType.ModalWindows, FindRowStrategy = FindRowStrategy.FindByKeyColumn, KeyColumnMode = KeyColumnMode.SelectedCellDefaultIDColumn, ShouldReturnFirstRow = true },
+                new CellData { Id = "/app/con[0]/ses[0]/wnd[1]/usr/lbl[3,4]", Header = "Plant", Value = "1100", IsIdCell = true, IsEnabled = true },
+                new CellData { Id = "/app/con[0]/ses[0]/wnd[1]/usr/lbl[14,4]", Header = "Name", Value = "Berlin", IsEnabled = true, IsSelected = true });
+            var notFound = await Play(popup);
+            Assert.Equal((InstructionRunStatus.Failed, ErrorCodes.TABLE_ROW_NOT_FOUND, "Table found but cell not found"), (notFound.Status, notFound.ErrorCode, notFound.ErrorMessage));
+            Find<GuiButton>("wnd[1]/tbar[0]/btn[0]").Press();
+
+            // The grid's key column "Material" is recorded under another title; its recorded column still names it.
+            Session.SendCommand("/nZALV");
+            var renamed = Step("Enter \"95\" in the 'Quantity' column of material M-900");
+            renamed.TableData.FindRowStrategy = FindRowStrategy.FindByKeyColumn;
+            renamed.TableRowData.Single(c => c.IsIdCell).Header = "Material No.";
+            renamed.SelectedValue = "42";
+            var modified = await Play(renamed);
+            Assert.True(modified.Status == InstructionRunStatus.Passed, modified.ErrorCode + " " + modified.ErrorMessage);
+            var alv = Find<GuiGridView>("wnd[0]/usr/cntlGRID1/shell");
+            Assert.Equal(("5", "42"), (alv.GetCellValue(0, "MENGE"), alv.GetCellValue(8, "MENGE")));
+        }
+
+        [Fact]
+        public async Task Row_mismatches_of_a_scrolled_table_name_their_absolute_rows()
+        {
+            // The item 80 step scrolls the table down to its 8th row.
+            await PlaySampleUntil("Enter \"M-800\" in the 'Material' column of item 80");
+            var step = Step("Enter \"M-800\" in the 'Material' column of item 80");
+            step.TableData.FindRowStrategy = FindRowStrategy.FindByRowValues;
+            step.TableRowData.Single(c => c.Header == "Material").Value = "M-999";
+
+            var result = await Play(step);
+            Assert.Equal(InstructionRunStatus.Failed, result.Status);
+            // Item 80 differs only in its material; it is the 8th row.
+            var single = result.MismatchColumns.Where(r => r.Value.Count == 1).ToList();
+            Assert.Equal(new[] { "8" }, single.Select(r => r.Key));
+            Assert.Equal("M-800", single[0].Value["Material"].CurrentValue);
+        }
+
+        [Fact]
+        public async Task Ai_fallback_on_a_table_step_keeps_the_recorded_table_type()
+        {
+            using var model = new GeminiStub.GeminiStubServer(GeminiStub.GeminiStubServer.FreePort());
+            model.Start();
+            Environment.SetEnvironmentVariable("BRIRITIA_AI_BASE_URL", model.BaseUrl);
+            try
+            {
+                await engine.LoggedOn(Sample);
+                Session.SendCommand("/nVA01");
+                // The table is not on this screen; the model answers with a text field, a type that
+                // has no table lookup, so the lookup fails.
+                var step = Step("Enter \"M-800\" in the 'Material' column of item 80");
+                step.DisplayText = "Enter '2000' in Sales Organization";
+                step.UseAiPlaybackSelfHealing = true;
+                var result = await engine.Player.Execute(step, new InstructionConfiguration { UseAiFallback = true }, CancellationToken.None);
+                Assert.Equal(InstructionRunStatus.Failed, result.Status);
+                Assert.True(model.RequestCount > 0);
+                Assert.Equal(SapGuiTableType.TableSample, step.TableData.SapGuiTableType);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BRIRITIA_AI_BASE_URL", null);
+            }
+        }
+
+        [Fact]
+        public void Object_tree_text_wrapped_in_extra_quotes_is_repaired()
+        {
+            var repaired = SapGuiGlobalFunctions.FixBrokenJson("{\"children\":[{\"properties\":{\"Id\":\"/app/con[0]\",\"Text\":\"\"Controls\"\",\"Name\":\"x\"}}]}");
+            Assert.Equal("Controls", Newtonsoft.Json.Linq.JObject.Parse(repaired)["children"][0]["properties"]["Text"].ToString());
+        }
     }
 }
