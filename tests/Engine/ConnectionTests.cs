@@ -71,6 +71,19 @@ namespace Tests.Engine
             Assert.False(player.GetSapGuiVersion(missing.Connection.ExePath).isSucess);
         }
 
+        [Fact]
+        public async Task Logon_by_connection_name_passes_the_saved_name_as_it_is()
+        {
+            var byName = EngineFixture.Logon("TRAINER", "Train2024");
+            byName.Connection.SID = "";
+            byName.Connection.ConnectionName = "S4T - Test & Training";
+            byName.Connection.Client = "500";
+
+            var player = await engine.LoggedOn(byName);
+            Assert.Equal("S4T - Test & Training", IocContainer.Resolve<SapGuiConnectionHandler>().DescribeConnection());
+            player.CloseApp();
+        }
+
         private static (int, int, bool) ValueTuple((string version, int major, int build, bool ok) version) => (version.major, version.build, version.ok);
     }
 }

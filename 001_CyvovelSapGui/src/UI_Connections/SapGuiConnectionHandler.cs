@@ -416,7 +416,8 @@ namespace Cyvovel.SapGui.UI_Connections
                 string connectionDescriptionForLog;
 
                 // The SID is used unless the settings ask for the connection name or no SID is
-                // set. In that case the saved connection description is passed quoted.
+                // set. In that case the saved connection description is passed quoted, without
+                // caret escapes: cmd keeps a caret inside double quotes.
                 if (!connectionSettings.UseConnectionNameAsDefault && !string.IsNullOrEmpty(connectionSettings.SID))
                 {
                     connectionDescription = "-system=" + EscapeCmdArgument(connectionSettings.SID);
@@ -427,8 +428,7 @@ namespace Cyvovel.SapGui.UI_Connections
                 }
                 else
                 {
-                    var escapedConnectionName = EscapeCmdArgument(connectionSettings.ConnectionName);
-                    connectionDescription = "-desc=\"" + escapedConnectionName + "\"";
+                    connectionDescription = "-desc=\"" + connectionSettings.ConnectionName + "\"";
                     connectionDescriptionForLog = "-desc=\"" + connectionSettings.ConnectionName + "\"";
                     logger.Info(LogCyvovelContext.SapGui, connectionSettings.UseConnectionNameAsDefault
                         ? "Using ConnectionName for connection (UseConnectionNameAsDefault=true)"

@@ -3,8 +3,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 
 internal static class Program
 {
@@ -13,8 +11,7 @@ internal static class Program
         var dir = Path.Combine(Path.GetTempPath(), "sapgui-standin", "spool");
         Directory.CreateDirectory(dir);
         var name = DateTime.UtcNow.Ticks + "-" + Guid.NewGuid().ToString("N");
-        // Caret escapes of the Windows command line ("^&" for "&") are undone.
-        File.WriteAllLines(Path.Combine(dir, name + ".tmp"), args.Select(a => Regex.Replace(a, @"\^(.)", "$1")));
+        File.WriteAllLines(Path.Combine(dir, name + ".tmp"), args);
         File.Move(Path.Combine(dir, name + ".tmp"), Path.Combine(dir, name + ".txt"));
         var saplogon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "saplogon.exe");
         // SAP Logon is started with its own standard streams, so a caller reading this program's output is not held open by it.
