@@ -27,7 +27,8 @@ namespace SAPFEWSELib
 
         internal IEnumerable<GuiSession> Sessions => Cons.SelectMany(c => c.K.Cast<GuiSession>());
 
-        /// <summary>Opens the SAP Logon entry with this description (or system id) on its logon screen.</summary>
+        /// <summary>Opens the SAP Logon entry with this description (or system id) on its logon screen. With sync false it
+        /// returns at once and the session appears a moment later.</summary>
         public GuiConnection OpenConnection(string description, object sync = null, object raise = null)
         {
             var sys = ScreenFile.Get().systems.FirstOrDefault(s => s.name == description || s.sid == description);
@@ -44,7 +45,8 @@ namespace SAPFEWSELib
                 con.Seg = "/app/con[" + n + "]";
                 Cons.Add(con);
             }
-            con.NewSession(null, null);
+            if (sync is bool b && !b) Task.Delay(500).ContinueWith(_ => con.NewSession(null, null));
+            else con.NewSession(null, null);
             return con;
         }
 

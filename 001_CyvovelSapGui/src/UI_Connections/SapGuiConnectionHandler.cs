@@ -1215,7 +1215,7 @@ namespace Cyvovel.SapGui.UI_Connections
                         throw new SapGuiConnectionException("Failed to Get GuiApplication after multiple attempts.");
                     }
 
-                    var guiConnection = guiApplication.OpenConnection(savedConnectionName, false, true);
+                    var guiConnection = guiApplication.OpenConnection(savedConnectionName, true, true);
                     var guiSession = (GuiSession)guiConnection.Sessions.Item(0);
                     // Test tool mode is set on the new session before any other use of it.
                     guiSession.TestToolMode = TestToolModeValue;
