@@ -60,8 +60,8 @@ namespace Cyvovel.SapGui.Listeners
         }
 
         /// <summary>
-        /// Unlike the application listener, this method always clears the handler's current
-        /// session, even if another session is still active.
+        /// Like the application listener, this method clears the handler's current session only
+        /// when the destroyed session is the current one, or when either id cannot be read.
         /// </summary>
         private void GuiSession_Destroy(GuiSession session)
         {
@@ -100,6 +100,12 @@ namespace Cyvovel.SapGui.Listeners
             // EndRequest is called with true to end the destroyed session's recorder; a session
             // without a recorder is skipped.
             currentRecorder?.EndRequest(session, true);
+            var destroyedId = SapGuiHandler.SafeSessionId(session);
+            var currentId = SapGuiHandler.SafeSessionId(_sapGuiHandler.GuiSession);
+            if (currentId != "" && destroyedId != "" && destroyedId != currentId)
+            {
+                return;
+            }
             _sapGuiHandler.GuiSession = null;
             _sapGuiHandler.LastConnectionSID = "";
         }

@@ -39,7 +39,9 @@ namespace Cyvovel.SapGui.Screenshot
             {
                 return bitMaps[0];
             }
-            return CombineBitmaps(bitMaps, hWnd1);
+            var combinedBitmap = CombineBitmaps(bitMaps, hWnd1);
+            Array.ForEach(bitMaps, bitmap => bitmap.Dispose());
+            return combinedBitmap;
         }
 
         private static Bitmap CaptureWindow(ScreenshotWindowDataModel hwnd)

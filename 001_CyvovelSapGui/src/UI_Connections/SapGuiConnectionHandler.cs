@@ -399,7 +399,8 @@ namespace Cyvovel.SapGui.UI_Connections
         /// <summary>
         /// Starts SAP GUI with the shortcut executable and then attaches to the newest connection.
         /// Any failure is turned into a status and never thrown, except that a failure inside the
-        /// attach step is rethrown only when the fallback match also fails.
+        /// attach step is rethrown only when the fallback match also fails. A cancelled token is
+        /// thrown as an OperationCanceledException.
         /// </summary>
         public async Task<(SapGuiConnectionStatus, string)> OpenByCommandAndConnect(
             ConnectionSettings connectionSettings,
@@ -607,6 +608,10 @@ namespace Cyvovel.SapGui.UI_Connections
                 logger.Error(ex, LogCyvovelContext.SapGui, "Fail OpenAndConnect:");
                 return (SapGuiConnectionStatus.FAILED, "");
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 // The outer catch reports a wrong shortcut executable name before treating the
@@ -756,7 +761,7 @@ namespace Cyvovel.SapGui.UI_Connections
                 var guiApplication = await GetGuiApplication();
                 var count = GetSessionsCount(guiApplication);
 
-                if (sapGuiHandler.GuiApplication.Connections.Count > 1 || count > 1)
+                if (guiApplication.Connections.Count > 1 || count > 1)
                 {
                     return SapGuiConnectionStatus.FAILED_MULTI_SESSIONS;
                 }
@@ -1122,9 +1127,9 @@ namespace Cyvovel.SapGui.UI_Connections
             }
             catch (Exception ex)
             {
-                // The catch reports a wrong SAP Logon executable name, as given by ExePath, before
-                // treating the failure as a general one.
-                if (connectionSettings.ExePath.Contains("saplogon.exe") == false)
+                // The catch reports a wrong SAP Logon executable name, as given by
+                // ExePathSapVisually, before treating the failure as a general one.
+                if (connectionSettings.ExePathSapVisually.Contains("saplogon.exe") == false)
                 {
                     return (SapGuiConnectionStatus.FAILED_FILE_NAME_SAPLOGON, "");
                 }

@@ -84,7 +84,8 @@ namespace Cyvovel.SapGui.UI_Connections.ConnectionObjects
             catch (Exception ex)
             {
                 logger.Error(ex, LogCyvovelContext.SapGui, "IsEqualTo GuiSession failed");
-                return true;
+                // A session whose info cannot be read is not the target.
+                return false;
             }
         }
 
