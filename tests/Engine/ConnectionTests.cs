@@ -32,7 +32,7 @@ namespace Tests.Engine
         [Fact]
         public async Task Logon_through_SAP_Logon_fills_the_logon_screen_and_the_connection_closes()
         {
-            var player = await engine.LoggedOn(EngineFixture.Logon(visual: true));
+            var player = await engine.LoggedOn(EngineFixture.Logon("TESTER", "Test1234", visual: true));
             Assert.True(player.IsConnectedToSap());
 
             IocContainer.Resolve<SapGuiConnectionHandler>().CloseConnection();
