@@ -312,6 +312,12 @@ namespace Tests.Engine
             var grid = Find<GuiApoGrid>("wnd[0]/usr/cntlAPO/shell");
             Assert.Equal(("10", "25"), (grid.GetCellValue(2, 0), grid.GetCellValue(2, 1)));
 
+            // Found by all its values, recorded in the live layout, the row differs from P-200's only in its location.
+            apo.TableData.FindRowStrategy = FindRowStrategy.FindByRowValues;
+            apo.TableRowData = new[] { "P-200", "L2", "25" }.Select((v, i) => new CellData { Id = i.ToString(), Header = apo.TableRowData[i].Header, Value = v, IsEnabled = true }).ToList();
+            var mismatch = await Play(apo);
+            Assert.Equal((ErrorCodes.RowValuesMismatch, "Value mismatch detected in the 'Location' column"), (mismatch.ErrorCode, mismatch.ErrorMessage));
+
             // A popup list recorded two characters further right: no recorded cell lies in the live "Plant" column.
             Find<GuiButton>("wnd[0]/tbar[1]/btn[8]").Press();
             var popup = TableStep("Enter \"95\" in the 'Quantity' column of material M-900", "wnd[1]/usr/lbl[12,4]", "GuiLabel", "setFocus",
