@@ -328,6 +328,20 @@ namespace Tests.Engine
             Assert.Equal((InstructionRunStatus.Failed, ErrorCodes.TABLE_ROW_NOT_FOUND, "Table found but cell not found"), (notFound.Status, notFound.ErrorCode, notFound.ErrorMessage));
             Find<GuiButton>("wnd[1]/tbar[0]/btn[0]").Press();
 
+            // A table control whose key column has no title: no title matches, and all values find the row.
+            Session.SendCommand("/nZBIN");
+            const string bin = "/app/con[0]/ses[0]/wnd[0]/usr/tblZBINSTOCK_TC";
+            var untitled = TableStep("Enter \"M-800\" in the 'Material' column of item 80", "wnd[0]/usr/tblZBINSTOCK_TC/txtZBIN-MENGE[1,1]", "GuiTextField", "text",
+                new TableData { TableName = "ZBINSTOCK_TC", TableXpath = bin, SapGuiTableType = SapGuiTableType.TableSample, FindRowStrategy = FindRowStrategy.FindByKeyColumn, KeyColumnMode = KeyColumnMode.SelectedCellDefaultIDColumn, ShouldReturnFirstRow = true },
+                new CellData { Id = bin + "/txtZBIN-LGPLA[0,1]", Header = "", Value = "B-02", IsIdCell = true, IsEnabled = true },
+                new CellData { Id = bin + "/txtZBIN-MENGE[1,1]", Header = "Quantity", Value = "7", IsEnabled = true, IsSelected = true });
+            untitled.SapGuiComponentName = "ZBIN-MENGE";
+            untitled.SapGuiTransaction = "ZBIN";
+            untitled.SelectedValue = untitled.Variables.Single().Value = "8";
+            var typed = await Play(untitled);
+            Assert.True(typed.Status == InstructionRunStatus.Passed, typed.ErrorCode + " " + typed.ErrorMessage);
+            Assert.Equal("8", Find<GuiTextField>("wnd[0]/usr/tblZBINSTOCK_TC/txtZBIN-MENGE[1,1]").Text);
+
             // The grid's key column "Material" is recorded under another title; its recorded column still names it.
             Session.SendCommand("/nZALV");
             var renamed = Step("Enter \"95\" in the 'Quantity' column of material M-900");
