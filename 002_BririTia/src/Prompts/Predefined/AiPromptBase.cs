@@ -1,4 +1,5 @@
 using BririTia.Interfaces;
+using BririTia.Models;
 using System.Collections.Generic;
 using BririTia.Helpers.Localization;
 
@@ -14,7 +15,7 @@ namespace BririTia.Prompts.Predefined
         public virtual AiType AiType => AiType.Gemini;
 
         // Default 'Gemini' Chat Model:
-        public virtual string Model => "gemini-3.5-flash";
+        public virtual string Model => DefaultModels.GeminiFlash;
 
         // Default Temperature:
         public virtual float Temperature { get; } = 0.0f;

@@ -1,4 +1,5 @@
 using BririTia.Interfaces;
+using BririTia.Models;
 using System.Collections.Generic;
 using BririTia.Helpers.Localization;
 
@@ -13,7 +14,7 @@ namespace BririTia.Prompts.Predefined
 
         public override string PromptName => "CreateSapScriptCode";
 
-        public override string Model => "gemini-2.5-pro";
+        public override string Model => DefaultModels.GeminiPro;
         
         /// <summary>
         /// 8192 output tokens leave room for generated script code.

@@ -12,7 +12,7 @@ namespace BririTia.Prompts.Predefined
         public override string PromptName => "GenerateActionsFromPromptSapGui";
         public override int MaxTokens => 1500;
         /// <summary>
-        /// Only this prompt lowers the temperature; the others use whatever AiPromptBase supplies.
+        /// Only this prompt sets its own temperature; the others use whatever AiPromptBase supplies.
         /// </summary>
         public override float Temperature => 0.2f; // keep it low to prevent AI from hallucinating and being too creative
         public override List<string> MetricTags => new() { "vision", "action-generation", "task-decomposition", "sapgui" };
