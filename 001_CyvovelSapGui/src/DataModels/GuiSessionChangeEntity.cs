@@ -37,7 +37,7 @@ namespace Cyvovel.SapGui.DataModels
                 var activeWindowId = session.ActiveWindow.Id;
                 if (sapGuiHandler.GuiSession != null && !string.IsNullOrEmpty(activeWindowId) && !activeWindowId.Contains("wnd[0]"))
                 {
-                    InternalWindowJsonTree = sapGuiGlobalFunctions.GetObjectTreeStringStandartPropertiesSafely(activeWindowId);
+                    InternalWindowJsonTree = sapGuiGlobalFunctions.GetObjectTreeStringStandardPropertiesSafely(activeWindowId);
                 }
             }
             catch (Exception ex)

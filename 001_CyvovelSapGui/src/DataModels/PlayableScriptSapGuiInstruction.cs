@@ -55,7 +55,7 @@ namespace Cyvovel.SapGui.DataModels
         public bool Enabled { get; set; } = true;
         public bool AddedByCyvovel { get; set; }
         public bool IsCaptureElement { get; set; }
-        public bool IsImmediatlyInsturction { get; set; }
+        public bool IsImmediatelyInstruction { get; set; }
         public bool IsManuallyCreated { get; set; }
         public bool IsNewTransaction { get; set; }
         public bool IsOtherDescription { get; set; }
@@ -113,7 +113,7 @@ namespace Cyvovel.SapGui.DataModels
             Enabled = other.Enabled;
             AddedByCyvovel = other.AddedByCyvovel;
             IsCaptureElement = other.IsCaptureElement;
-            IsImmediatlyInsturction = other.IsImmediatlyInsturction;
+            IsImmediatelyInstruction = other.IsImmediatelyInstruction;
             IsManuallyCreated = other.IsManuallyCreated;
             IsNewTransaction = other.IsNewTransaction;
             IsOtherDescription = other.IsOtherDescription;

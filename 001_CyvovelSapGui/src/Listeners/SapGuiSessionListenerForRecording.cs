@@ -401,7 +401,7 @@ namespace Cyvovel.SapGui.Listeners
                     // Records where a focused coordinate table was before the navigation,
                     // so the Focus instruction replays in the same table.
                     LastWindowTreeBeforeStartReq = IsMainWindowCoordinateTable(LastChangeBeforeStartReq.Id, session.ActiveWindow.Id)
-                        ? _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(session.ActiveWindow.Id)
+                        ? _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(session.ActiveWindow.Id)
                         : null;
                     // Re-read the table's visible cells when a navigation command is pending.
                     LastTableScrollPositionBeforeStartReq = IsPendingNavigationCommand()

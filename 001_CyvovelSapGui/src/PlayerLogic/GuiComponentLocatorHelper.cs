@@ -223,7 +223,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     }, sapInstruction), null);
                 }
 
-                var window = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(_sapGuiHandler.GuiSession!.ActiveWindow.Id);
+                var window = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(_sapGuiHandler.GuiSession!.ActiveWindow.Id);
                 var windowChild = window?.children?.FirstOrDefault();
                 // The first child of the window tree is the container whose children are grouped
                 // into lines. A missing child means there is nothing to search.
@@ -865,7 +865,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 // addresses the field next to a label rather than the label itself.
                 if (componentType == "GuiLabel")
                 {
-                    var result = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(frameWindow.Id);
+                    var result = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(frameWindow.Id);
 
                     string labelId = result?.children?.Any() == true
                         ? FindLabelIdInJson(result.children[0], labelText)
@@ -924,7 +924,7 @@ namespace Cyvovel.SapGui.PlayerLogic
         {
             try
             {
-                var result = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(_sapGuiHandler.GuiSession.ActiveWindow.Id);
+                var result = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(_sapGuiHandler.GuiSession.ActiveWindow.Id);
                 if (result?.children == null || !result.children.Any())
                     return null;
 
@@ -960,7 +960,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
                 // An "Offset[horizontal,vertical]" key re-targets the focused component by relative grid
                 // position (cells, positive = right/down)
-                var result = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(frameWindow.Id);
+                var result = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(frameWindow.Id);
                 string componentId = result?.children?.Any() == true
                     ? ApplyLabelOffset(result.children[0], focusedComponent.Id, internalKey)
                     : focusedComponent.Id;
@@ -1408,7 +1408,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var activeWindow = new SAPModalWindow(
                         _sapGuiHandler.GuiSession.ActiveWindow as SAPFEWSELib.GuiModalWindow);
 
-                    var result = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(activeWindow.Id);
+                    var result = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(activeWindow.Id);
 
                     var childrenByRow = _sapGuiGlobalFunctions.GroupChildrenByLineNumber(result.children.FirstOrDefault());
                     int guiCoulmnIndex = _guiComponentLocatorInTableHelper.GetGuiCoulmnIndexForInternalWindow(tableRowData, tableData, childrenByRow);

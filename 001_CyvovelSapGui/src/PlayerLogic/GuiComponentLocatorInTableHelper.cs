@@ -213,7 +213,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     return (Cell, null);
                 }
 
-                string incorrectColumnNameByJSON = sapGuiGlobalFunctions.GetNameOfCoulmn(id, Cell.Name);
+                string incorrectColumnNameByJSON = sapGuiGlobalFunctions.GetNameOfColumn(id, Cell.Name);
                 logger.Info(LogCyvovelContext.guiExecute, "incorrectColumnNameByJSON " + incorrectColumnNameByJSON + " ");
                 var cellDataFromRecording = tableRowData.Where(x => x.Id.Contains(GuiCoulmnNameForPlaying)).FirstOrDefault();
 
@@ -232,7 +232,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var cellsInRow = tableControl.CellsByRows.ContainsKey(guiRowIndex - CurrentPosition) ? tableControl.CellsByRows[guiRowIndex - CurrentPosition] : null;
                     if (cellsInRow != null)
                     {
-                        var cellByName = cellsInRow.FirstOrDefault(c => sapGuiGlobalFunctions.GetNameOfCoulmn(c.properties.Id, c.properties.Name).Contains(GuiCoulmnNameForPlaying));
+                        var cellByName = cellsInRow.FirstOrDefault(c => sapGuiGlobalFunctions.GetNameOfColumn(c.properties.Id, c.properties.Name).Contains(GuiCoulmnNameForPlaying));
                         if (cellByName != null)
                         {
                             logger.Info(LogCyvovelContext.guiExecute, $"Found correct cell by name in row: id='{cellByName.properties.Id}'");
@@ -471,9 +471,9 @@ namespace Cyvovel.SapGui.PlayerLogic
                 {
                     var coulmnTitleOfIdCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell)?.Header ?? string.Empty;
                     // When no column title matches, the default tuple gives a null name to
-                    // GetCoulmnIndexByName. The bounds check below handles a negative result.
+                    // GetColumnIndexByName. The bounds check below handles a negative result.
                     var idCell = sapTable.Columns.FirstOrDefault(x => x.Item2?.Title?.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper()).Item1;
-                    idCoulmnIndex = sapTable.GetCoulmnIndexByName(idCell);
+                    idCoulmnIndex = sapTable.GetColumnIndexByName(idCell);
                 }
 
                 // An out-of-range key index would break the tableRowData lookup. The search then
@@ -715,7 +715,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 {
                     Child foundCell = row.Value.FirstOrDefault(child =>
                     {
-                        var coulmnName = sapGuiGlobalFunctions.GetNameOfCoulmn(child.properties.Id, child.properties.Name);
+                        var coulmnName = sapGuiGlobalFunctions.GetNameOfColumn(child.properties.Id, child.properties.Name);
                         // The longest matching technical name wins, so a column whose name is
                         // contained in another's does not take its cells.
                         var matchingColumn = sapTable.Columns.Where(x => !string.IsNullOrEmpty(x.ColumnName) && coulmnName.Contains(x.ColumnName)).OrderByDescending(x => x.ColumnName.Length).FirstOrDefault();
@@ -840,10 +840,10 @@ namespace Cyvovel.SapGui.PlayerLogic
             // element name decides.
             if (foundByTitle.Count == 1)
             {
-                return tableControl.GetCoulmnIndexByName(foundByTitle[0].ColumnName);
+                return tableControl.GetColumnIndexByName(foundByTitle[0].ColumnName);
             }
 
-            return tableControl.GetCoulmnIndexByName(selectedCoulmn.ElementInsideCellXpath);
+            return tableControl.GetColumnIndexByName(selectedCoulmn.ElementInsideCellXpath);
         }
 
         private string GetGuiCoulmnNameForGuiTable(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl)

@@ -425,7 +425,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 if (_sapGuiGlobalFunctions.GetGuiComponent(fullPath, "GuiSimpleContainer", "") is GuiSimpleContainer gui)
                 {
                     var sapSimp = new SAPSimpleContainer(gui, true, null, false, true);
-                    sapScriptInstruction.FillTabelInformation(sapSimp, aiResult.id);
+                    sapScriptInstruction.FillTableInformation(sapSimp, aiResult.id);
                     if (string.IsNullOrEmpty(sapScriptInstruction.ControlVisualDesc))
                     {
                         try
@@ -488,7 +488,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 }
             }
 
-            sapScriptInstruction.FillTabelInformation(instruction.Uid, sapControl, controlId, row, aiResult.name);
+            sapScriptInstruction.FillTableInformation(instruction.Uid, sapControl, controlId, row, aiResult.name);
 
             // Convert to script instruction
             var scriptInstructionTable = ConvertToWebInstruction(sapScriptInstruction);
@@ -497,7 +497,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             // The column name from the location is used only for a GuiTableControl with a
             // non-empty location. Otherwise it is looked up from the cell id and name.
-            var columnName = aiResult.type == "GuiTableControl" && !string.IsNullOrEmpty(aiResult.location) ? valueColumnName : _sapGuiGlobalFunctions.GetNameOfCoulmn(aiResult.id, aiResult.name);
+            var columnName = aiResult.type == "GuiTableControl" && !string.IsNullOrEmpty(aiResult.location) ? valueColumnName : _sapGuiGlobalFunctions.GetNameOfColumn(aiResult.id, aiResult.name);
             FillSapInstructionFields(scriptInstructionTable, aiResult, false);
 
             // Picks the first column whose key appears in columnName. When nothing matches,

@@ -557,7 +557,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
 
     public bool IsConnectedToSap()
     {
-        bool isConnected = guiConnectionHandler.CheckAlreadyConnected().isSessionAlreadyIsConnected;
+        bool isConnected = guiConnectionHandler.CheckAlreadyConnected().isSessionAlreadyConnected;
         return isConnected;
     }
 

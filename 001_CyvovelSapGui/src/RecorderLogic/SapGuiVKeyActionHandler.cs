@@ -120,7 +120,7 @@ namespace Cyvovel.SapGui.RecorderLogic
                     var parentTable = (object)guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusParent as Cyvovel.SapGui.SapGuiObjects.SAPTableControl;
                     if (parentTable != null)
                     {
-                        var columnName = m_sapGuiGlobalFunctions.GetNameOfCoulmn(guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusId, guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusName);
+                        var columnName = m_sapGuiGlobalFunctions.GetNameOfColumn(guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusId, guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusName);
                         // Takes the first column whose key is contained in the focused field's
                         // column name.
                         currentFocusedComponent.ControlVisualDesc = parentTable.Columns.FirstOrDefault(x => columnName.Contains(x.Item1)).Item2.Title;
@@ -174,7 +174,7 @@ namespace Cyvovel.SapGui.RecorderLogic
                 currentFocusedComponent.ComponentName = previousFocusText;
                 currentFocusedComponent.ComponentId = previousFocusId;
                 var componentInstruction = m_sapGuiInstructionBuilder.CreateInstructionForSimpleAction(guiSessionChangeAndAction, SapGuiTableType.None);
-                componentInstruction.IsImmediatlyInsturction = true;
+                componentInstruction.IsImmediatelyInstruction = true;
                 instructionsLst.Add(componentInstruction);
             }
 

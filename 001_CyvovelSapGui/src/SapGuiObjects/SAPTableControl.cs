@@ -148,7 +148,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
             try
             {
                 FlagUpdatedContent = true;
-                var children = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(Id, Name, Type).children[0].children;
+                var children = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(Id, Name, Type).children[0].children;
                 this.CellsByRows = children
                     .GroupBy(x => {
                             var Id = x.properties.Id;
@@ -180,7 +180,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         /// Searches both lastRow and the header row, then cross-validates indexes.
         /// Falls back to the Columns list if ordering is inconsistent.
         /// </summary>
-        internal int GetCoulmnIndexByName(string columnName)
+        internal int GetColumnIndexByName(string columnName)
         {
             // Cells are read only when no read has been made yet; after the first call the cached
             // rows are reused until InitCells is called again.
@@ -188,7 +188,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
             {
                 InitCells();
             }
-            Func<Child, string> getColumnName = x => _sapGuiGlobalFunctions.GetNameOfCoulmn(x.properties.Id, x.properties.Name);
+            Func<Child, string> getColumnName = x => _sapGuiGlobalFunctions.GetNameOfColumn(x.properties.Id, x.properties.Name);
             try
             {
                 var firstRowCell = SapGuiGlobalFunctions.FindByColumnName(CellsByRows.First().Value, getColumnName, columnName);

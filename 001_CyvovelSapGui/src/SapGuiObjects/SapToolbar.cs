@@ -70,7 +70,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         /// Returns the first button whose tooltip matches exactly, or an empty string when none
         /// does; a null tooltip here throws.
         /// </summary>
-        internal string FindButtonIDByText(GuiToolbarControl guiToolbarControl, string selectedValue)
+        internal string FindButtonIDByTooltip(GuiToolbarControl guiToolbarControl, string selectedValue)
         {
             for (var ind = 0; ind < guiToolbarControl.ButtonCount; ind++)
             {

@@ -882,7 +882,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             var length = end - start;
             var rowIndex = int.Parse(id.Substring(start, length));
 
-            var columnName = GetNameOfCoulmn(id, name);
+            var columnName = GetNameOfColumn(id, name);
 
             return (columnName, rowIndex);
         }
@@ -895,7 +895,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// <returns>
         /// The resolved column name if found; otherwise, an empty <see cref="string"/>.
         /// </returns>
-        public string GetNameOfCoulmn(string id, string name)
+        public string GetNameOfColumn(string id, string name)
         {
             // A full column path given as name wins when the Id contains it. This keeps names with
             // slashes from being cut at their last slash.
@@ -1395,7 +1395,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// <param name="guiGridView">The SAP GUI GridView object.</param>
         /// <param name="sapGridView">The wrapper object mapping column titles to technical IDs.</param>
         /// <returns>The target column ID string.</returns>
-        public string GetGuiCoulmnIndexForGuiGrid(List<CellData> tableRowData, TableData tableData, GuiGridView guiGridView, SapGridView sapGridView)
+        public string GetGuiColumnIndexForGuiGrid(List<CellData> tableRowData, TableData tableData, GuiGridView guiGridView, SapGridView sapGridView)
         {
             // In index mode, SelectedColumnIndex must have a value and be within the range of the
             // cached columns. Otherwise indexing throws.
@@ -1553,7 +1553,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// <returns>
         /// The SAP GUI object tree with standard properties only.
         /// </returns>
-        public Root GetObjectTreeStandartPropertiesSafely(string id, string name = "", string type = "")
+        public Root GetObjectTreeStandardPropertiesSafely(string id, string name = "", string type = "")
         {
             return GetObjectTreeSafely(SapGuiProperties.StandardProperties, id, name, type);
         }
@@ -1564,7 +1564,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// <returns>
         /// The SAP GUI object tree as a <see cref="string"/>.
         /// </returns>
-        public string GetObjectTreeStringStandartPropertiesSafely(string id, string name = "", string type = "")
+        public string GetObjectTreeStringStandardPropertiesSafely(string id, string name = "", string type = "")
         {
             return GetObjectTreeStringSafely(SapGuiProperties.StandardPropertiesWithValue, id, name, type);
         }

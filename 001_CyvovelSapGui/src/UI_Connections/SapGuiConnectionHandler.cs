@@ -90,8 +90,8 @@ namespace Cyvovel.SapGui.UI_Connections
             bool? isFullScreen = false)
             
         {
-            var (isSessionAlreadyIsConnected, isSameLoginDetails) = CheckAlreadyConnected();
-            if (isSessionAlreadyIsConnected)
+            var (isSessionAlreadyConnected, isSameLoginDetails) = CheckAlreadyConnected();
+            if (isSessionAlreadyConnected)
             {
                 return SapGuiConnectionStatus.OK;
             }
@@ -217,8 +217,8 @@ namespace Cyvovel.SapGui.UI_Connections
 
             logger.Info(LogCyvovelContext.SapGui, $"Try connect to SAP GUI. SID:{connectionSettings.SID} client:{connectionSettings.Client} user:{connectionSettings.User} exe path:{connectionSettings.ExePath} ExePathSapVisually{connectionSettings.ExePathSapVisually}");
 
-            var (isSessionAlreadyIsConnected, isSameLoginDetails) = CheckAlreadyConnected(connectionSettings);
-            if (isSessionAlreadyIsConnected)
+            var (isSessionAlreadyConnected, isSameLoginDetails) = CheckAlreadyConnected(connectionSettings);
+            if (isSessionAlreadyConnected)
             {
                 // The session is connected, but to another SID. It is marked as closed by us
                 // before CloseSession and then replaced by the connect below.
@@ -277,7 +277,7 @@ namespace Cyvovel.SapGui.UI_Connections
         /// differs. A session that fails IsEqualTo under the same SID gives (false, false), so the
         /// caller goes on to look for or open another session.
         /// </summary>
-        public (bool isSessionAlreadyIsConnected, bool isSameLoginDetails) CheckAlreadyConnected(ConnectionSettings? connectionSettings = null)
+        public (bool isSessionAlreadyConnected, bool isSameLoginDetails) CheckAlreadyConnected(ConnectionSettings? connectionSettings = null)
         {
             if (sapGuiHandler.GuiSession != null && sapGuiHandler.GuiConnection != null && sapGuiHandler.GuiApplication != null)
             {

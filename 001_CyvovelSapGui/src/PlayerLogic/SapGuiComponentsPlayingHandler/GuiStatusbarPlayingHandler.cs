@@ -49,14 +49,14 @@ public class GuiStatusbarPlayingHandler : BaseGuiComponentPlayingHandler
                     // The session's object tree is captured before and after the double-click;
                     // equal snapshots mean the click changed nothing on screen.
                     objectTreeStringStandartPropertiesLocal =
-                        _sapGuiGlobalFunctions.GetObjectTreeStringStandartPropertiesSafely(
+                        _sapGuiGlobalFunctions.GetObjectTreeStringStandardPropertiesSafely(
                                 _sapGuiHandler.GuiSession.Id, "", "");
                     // Marked after the first snapshot, so only the click and the second snapshot
                     // happen in the executing stage.
                     SetStageExecutingHandler();
                     guiStatusBar.DoubleClick();
                     objectTreeStringStandartPropertiesFinal =
-                        _sapGuiGlobalFunctions.GetObjectTreeStringStandartPropertiesSafely(
+                        _sapGuiGlobalFunctions.GetObjectTreeStringStandardPropertiesSafely(
                                 _sapGuiHandler.GuiSession.Id, "", "");
                     // Plain string equality of the two snapshots; with no change the bar is
                     // focused and virtual key 2 (F2, the double-click key) is sent to the active

@@ -98,7 +98,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             int rowNumber = 0;
                             rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             string columnName = "";
-                            columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             guiGridView.SetCurrentCell(rowNumber, columnName);
@@ -135,7 +135,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                                 return new InstructionExecutePluginResult(InstructionRunStatus.Pass);
                             }
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
                             // A failure to move the cursor fails the step, so the double click
                             // never runs on another cell, as with pressButtonCurrentCell.
@@ -159,7 +159,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.GridViewShellCommands.modifyCell:
                         {
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             guiGridView.ModifyCell(rowNumber, columnName, selectedValue);
@@ -174,7 +174,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             // This case never marks the stage as executing, unlike the other cell
                             // commands.
                             string columnName = "";
-                            columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
 
                             guiGridView.CurrentCellColumn = columnName;
 
@@ -186,7 +186,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.GridViewShellCommands.pressEnter:
                         {
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             // The cell has to be current first because PressEnter acts on the
@@ -202,7 +202,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.GridViewShellCommands.modifyCheckbox:
                         {
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             // Text that does not parse as a boolean, such as "X" or an empty
                             // value, leaves the flag false and clears the checkbox.
                             bool.TryParse(selectedValue, out bool bselected);
@@ -218,7 +218,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.GridViewShellCommands.modifyCheckboxUnset:
                         {
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             guiGridView.ModifyCheckBox(rowNumber, columnName, false);
@@ -231,7 +231,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.GridViewShellCommands.pressF4:
                         {
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             // The cell has to be current first because PressF4 opens the value
@@ -256,7 +256,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                                 return new InstructionExecutePluginResult(InstructionRunStatus.Pass);
                             }
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
                             // Ensure the current cell is set before clicking (SAP may have changed it during playback)
                             try
@@ -335,7 +335,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         }
                     case SapGuiCommands.GridViewShellCommands.contextMenu:
                         {
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             // The column is selected first so that the context menu opens for that
@@ -358,7 +358,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                             }
 
                             int rowNumber = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             // Ensure the current cell is correct before pressing the button.
@@ -384,7 +384,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         }
                     case SapGuiCommands.GridViewShellCommands.selectColumn:
                         {
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             guiGridView.SelectColumn(columnName);
@@ -393,7 +393,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         }
                     case SapGuiCommands.GridViewShellCommands.deselectColumn:
                         {
-                            string columnName = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
+                            string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGuiObj);
                             SetStageExecutingHandler();
 
                             guiGridView.DeselectColumn(columnName);
@@ -536,7 +536,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 SapGridView sapGridView = new SapGridView(guiGridView, null);
                 // The row and column are resolved the same way as during playback, so capture
                 // reads the cell a playback step would act on.
-                string columnIndex = _sapGuiGlobalFunctions.GetGuiCoulmnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
+                string columnIndex = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
                 int guiRowIndex = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
                 result.CaptureValue = guiGridView.GetCellValue(guiRowIndex, columnIndex);
                 

@@ -76,7 +76,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         // selectedValue may be button text or a button ID. When a button with that
                         // text is found, its ID is pressed. Otherwise the value is passed on as
                         // given.
-                        string id = sapToolbarComponent.FindButtonIDByText(guiToolbarControl, selectedValue);
+                        string id = sapToolbarComponent.FindButtonIDByTooltip(guiToolbarControl, selectedValue);
                         if (!string.IsNullOrEmpty(id))
                         {
                             selectedValue = id;

@@ -66,7 +66,7 @@ public class SapGuiInstructionBuilder
         // "SP" is followed by the text action and the selected value. The step is marked
         // immediate, and the table branches below wrap it.
         sapGuiInstruction.CommandArray = ["SP", sapGuiInstruction.Action, sapGuiInstruction.ComponentValue];
-        sapGuiInstruction.IsImmediatlyInsturction = true ;
+        sapGuiInstruction.IsImmediatelyInstruction = true ;
 
         // The component is looked up again in the live session so its parent can be checked for a
         // table control, a grid or a simple container.
@@ -76,7 +76,7 @@ public class SapGuiInstructionBuilder
         {
             var sapTableControl = _sapGuiHandler.GetOrCreateTableControl(guiTableControl, "");
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(tableComponent.Id, sapTableControl, guiTableControl, tableComponent.Name);
+            plaableInstruction.FillTableInformation(tableComponent.Id, sapTableControl, guiTableControl, tableComponent.Name);
             _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
             return plaableInstruction;
         }
@@ -88,7 +88,7 @@ public class SapGuiInstructionBuilder
             sapGuiInstruction.Action = SapGuiCommands.GridViewShellCommands.modifyCell.ToString();
             var sapGridView = new SapGridView(guiGridView); 
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(guiGridView, sapGridView, guiGridView.CurrentCellRow); 
+            plaableInstruction.FillTableInformation(guiGridView, sapGridView, guiGridView.CurrentCellRow); 
             _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
             return plaableInstruction;
         }
@@ -100,7 +100,7 @@ public class SapGuiInstructionBuilder
         {
             var sapSimpleContainer = new SAPSimpleContainer(simpleContainer,initHeadersForFictitiousTable:true);
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(sapSimpleContainer, tableComponent.Id);
+            plaableInstruction.FillTableInformation(sapSimpleContainer, tableComponent.Id);
             if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
             {
                 try
@@ -192,7 +192,7 @@ public class SapGuiInstructionBuilder
         {
             var sapTableControl = _sapGuiHandler.GetOrCreateTableControl(tableControl, "");
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(capturedSapGuiComponent.Id, sapTableControl, tableControl, capturedSapGuiComponent.Name);
+            plaableInstruction.FillTableInformation(capturedSapGuiComponent.Id, sapTableControl, tableControl, capturedSapGuiComponent.Name);
             _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
             return plaableInstruction;
         }
@@ -232,7 +232,7 @@ public class SapGuiInstructionBuilder
                 Logger.Info(LogCyvovelContext.SapGui, $"Fix row index for GridView: original row={row}, adjusted to={row - 1}");
                 row--;
             }
-            plaableInstruction.FillTabelInformation(guiGridView, sapGridView, row, null, columnName);
+            plaableInstruction.FillTableInformation(guiGridView, sapGridView, row, null, columnName);
             _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
             return plaableInstruction;
         }
@@ -279,7 +279,7 @@ public class SapGuiInstructionBuilder
         {
             var sapSimpleContainer = new SAPSimpleContainer(simpleContainerParent, initHeadersForFictitiousTable: true);
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(sapSimpleContainer, guiVComponent.Id);
+            plaableInstruction.FillTableInformation(sapSimpleContainer, guiVComponent.Id);
             if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
             {
                 try
@@ -298,7 +298,7 @@ public class SapGuiInstructionBuilder
         // Fix SPA-9574: Main window coordinate-based components need table info for playback
         if (_sapGuiGlobalFunctions.IsMainWindowCoordinateComponent(capturedSapGuiComponent.Id, _sapGuiHandler.GuiSession.ActiveWindow.Id))
         {
-            var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(_sapGuiHandler.GuiSession.ActiveWindow.Id);
+            var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(_sapGuiHandler.GuiSession.ActiveWindow.Id);
             if (mainWindowRoot != null)
             {
                 var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
@@ -526,7 +526,7 @@ public class SapGuiInstructionBuilder
                     {
                         // need to return table info
                         var playableScriptInstructionTable = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                        playableScriptInstructionTable.FillTabelInformation(tableCell.properties.Id, sapTableControl, guiComponentTable, tableCell.properties.Name);
+                        playableScriptInstructionTable.FillTableInformation(tableCell.properties.Id, sapTableControl, guiComponentTable, tableCell.properties.Name);
                         _VariablesBuilder.FillEvidenceAndVariables(playableScriptInstructionTable);
                         // The recorded row is located by its index at playback, because a click on
                         // the row selector carries no cell value to match on.
@@ -545,7 +545,7 @@ public class SapGuiInstructionBuilder
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
             var guiComponent = _sapGuiGlobalFunctions.GetGuiComponent(guiSessionParentSapTableControl.Id, guiSessionParentSapTableControl.Name, guiSessionParentSapTableControl.Type);
             var guiTableControl = guiComponent as GuiTableControl;
-            plaableInstruction.FillTabelInformation(guiSessionChangeAndAction.SAPComponent.Id, guiSessionParentSapTableControl, guiTableControl, guiSessionChangeAndAction.SAPComponent.Name);
+            plaableInstruction.FillTableInformation(guiSessionChangeAndAction.SAPComponent.Id, guiSessionParentSapTableControl, guiTableControl, guiSessionChangeAndAction.SAPComponent.Name);
             _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
             return plaableInstruction;
         }
@@ -590,13 +590,13 @@ public class SapGuiInstructionBuilder
                         solsaZaInstruction.Action = SapGuiCommands.GridViewShellCommands.modifyCheckboxUnset.ToString();
                     }
                 }
-                // -1 as the row is passed on unchanged to FillTabelInformation together with the
+                // -1 as the row is passed on unchanged to FillTableInformation together with the
                 // command list.
                 var parentGuiComponent = _sapGuiGlobalFunctions.GetGuiComponent(sapGridView.Id, sapGridView.Name, sapGridView.Type) as GuiGridView;
                 
                 // need to return table info
                 var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTabelInformation(parentGuiComponent, sapGridView, -1, guiSessionChangeAndAction.CommandList);
+                plaableInstruction.FillTableInformation(parentGuiComponent, sapGridView, -1, guiSessionChangeAndAction.CommandList);
                 _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
                 return plaableInstruction;
             }
@@ -606,7 +606,7 @@ public class SapGuiInstructionBuilder
         if (simpleContainerSapTableControl is not null && guiSessionChangeAndAction.SAPComponent.Id.EndsWith("]") == true)
         {
             var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTabelInformation(simpleContainerSapTableControl, guiSessionChangeAndAction.SAPComponent.Id);
+            plaableInstruction.FillTableInformation(simpleContainerSapTableControl, guiSessionChangeAndAction.SAPComponent.Id);
             if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
             {
                 try
@@ -658,7 +658,7 @@ public class SapGuiInstructionBuilder
             // even when the focused id ends in ']'.
             if (action != SapGuiCommands.WindowCommands.sendVKey.ToString())
             {
-                var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandartPropertiesSafely(guiSessionChangeAndAction.SAPSession.ActiveWindow.Id);
+                var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(guiSessionChangeAndAction.SAPSession.ActiveWindow.Id);
                 if (mainWindowRoot != null)
                 {
                     var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
@@ -765,7 +765,7 @@ public class SapGuiInstructionBuilder
                 {
                     Logger.Info(LogCyvovelContext.SapGui, "CreateInstructionForSystemFocus: table not on screen, using state captured at StartRequest");
                     var snapshotInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                    snapshotInstruction.FillTabelInformation(sapVComponent.Id, sapTableControl, null, sapVComponent.Name, tableScrollPositionBeforeNavigation);
+                    snapshotInstruction.FillTableInformation(sapVComponent.Id, sapTableControl, null, sapVComponent.Name, tableScrollPositionBeforeNavigation);
                     if (snapshotInstruction.TableData != null && snapshotInstruction.TableRowData?.Count > 0)
                     {
                         _VariablesBuilder.FillEvidenceAndVariables(snapshotInstruction);
@@ -775,7 +775,7 @@ public class SapGuiInstructionBuilder
                 }
                 if (guiComponentTable == null)
                 {
-                    string columnName = _sapGuiGlobalFunctions.GetNameOfCoulmn(sapVComponent.Id, sapVComponent.Name);
+                    string columnName = _sapGuiGlobalFunctions.GetNameOfColumn(sapVComponent.Id, sapVComponent.Name);
                     // The column is matched when the column name contains the table column's key.
                     // If nothing matches, FirstOrDefault returns a default tuple whose Item2 is
                     // null, and the description is left as it was.
@@ -791,7 +791,7 @@ public class SapGuiInstructionBuilder
                     sapTableControl.FlagUpdatedContent = false;
                 }
                 var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTabelInformation(sapVComponent.Id, sapTableControl, guiComponentTable, sapVComponent.Name);
+                plaableInstruction.FillTableInformation(sapVComponent.Id, sapTableControl, guiComponentTable, sapVComponent.Name);
                 _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
                 return plaableInstruction;
             }
@@ -800,7 +800,7 @@ public class SapGuiInstructionBuilder
             if(simpleContainerSapTableControl is not  null && sapVComponent.Id.EndsWith("]") == true)
             {
                 var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTabelInformation(simpleContainerSapTableControl, sapVComponent.Id);
+                plaableInstruction.FillTableInformation(simpleContainerSapTableControl, sapVComponent.Id);
                 if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
                 {
                     try

@@ -32,7 +32,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             _sapGuiGlobalFunctions = sapGuiGlobalFunctions;
         }
 
-        internal void FillTabelInformation( string cellId, SAPTableControl sapParentTable, GuiTableControl guiTableControl, string cellName = null, int? scrollPositionOverride = null)
+        internal void FillTableInformation( string cellId, SAPTableControl sapParentTable, GuiTableControl guiTableControl, string cellName = null, int? scrollPositionOverride = null)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             // Rows are keyed by absolute row number. This relies on InitCells having used the same
             // scroll offset.
             var selctedRow = sapTableControl.CellsByRows.FirstOrDefault(x => x.Key == location.RowNumber).Value;
-            var indexAmountOfSelectedColumn = selctedRow.IndexOf(selctedRow.FirstOrDefault(x => _sapGuiGlobalFunctions.GetNameOfCoulmn(x.properties.Id, x.properties.Name) == columnIDName));
+            var indexAmountOfSelectedColumn = selctedRow.IndexOf(selctedRow.FirstOrDefault(x => _sapGuiGlobalFunctions.GetNameOfColumn(x.properties.Id, x.properties.Name) == columnIDName));
 
             var columnDuplicateCounter = new Dictionary<string, int>();
 
@@ -127,7 +127,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     // Several columns can match when one column name is a substring of another. In
                     // that case the one whose name equals the cell's Name is preferred. If none
                     // matches at all, First throws, and this cell is logged and skipped.
-                    var collIDByName = sapTableControl.Columns.Where(x => _sapGuiGlobalFunctions.GetNameOfCoulmn(cell.properties.Id, cell.properties.Name).Contains(x.ColumnName)).ToList();
+                    var collIDByName = sapTableControl.Columns.Where(x => _sapGuiGlobalFunctions.GetNameOfColumn(cell.properties.Id, cell.properties.Name).Contains(x.ColumnName)).ToList();
                     SAPTableColumn tableColumn = null;
                     if (collIDByName.Count > 1)
                     {
@@ -263,7 +263,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
         {
             // The key column's position in the table becomes the default id column order used for
             // playback.
-            var columnOrder = sapTableControl.GetCoulmnIndexByName(columnIDName);
+            var columnOrder = sapTableControl.GetColumnIndexByName(columnIDName);
             var tableData = new TableData
             {
                 TableName = sapTableControl.Name,
@@ -285,7 +285,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
         /// Same as the cell-id overload, but the caller supplies the visible row and column
         /// directly. The scrollbar offset is always applied here; there is no override.
         /// </summary>
-        internal void FillTabelInformation( string cellId, SAPTableControl sapParentTable, GuiTableControl guiTableControl, int row, string columnName)
+        internal void FillTableInformation( string cellId, SAPTableControl sapParentTable, GuiTableControl guiTableControl, int row, string columnName)
         {
             try
             {
@@ -842,7 +842,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             return $"Col. {columnNumber}";
         }
 
-        internal void FillTabelInformation(GuiGridView guiGridView, SapGridView sapGridView, int coll = -1, List<string> commandList = null, string currentCellColumnName = "")
+        internal void FillTableInformation(GuiGridView guiGridView, SapGridView sapGridView, int coll = -1, List<string> commandList = null, string currentCellColumnName = "")
         {
             try
             {
@@ -1096,7 +1096,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             return tableData;
         }
 
-        public void FillTabelInformation(SAPSimpleContainer sapSimpleContainer, string cellId)
+        public void FillTableInformation(SAPSimpleContainer sapSimpleContainer, string cellId)
         {
             try
             {
