@@ -68,20 +68,17 @@ namespace Cyvovel.SapGui.SapGuiObjects
                                 var guiTableControl = guiComponent.Parent as GuiTableControl;
                                 // Table-control parents come from the handler rather than a new
                                 // wrapper, so children of one table can share one object.
-                                var tableControl = _sapGuiHandler.GetOrCreateTableControl(guiTableControl);
-                                Parent = tableControl;
+                                Parent = _sapGuiHandler.GetOrCreateTableControl(guiTableControl);
                             }
                             else if (pType == "GuiShell" && Type != "GuiShell")
                             {
                                 var guiShell = guiComponent.Parent as GuiShell;
-                                var shell = new SapShell(guiShell, pType);
-                                Parent = shell;
+                                Parent = new SapShell(guiShell, pType);
                             }
                             else if (pType == "GuiContainerShell" && Type != "GuiContainerShell")
                             {
                                 var guiContainerShell = guiComponent.Parent as GuiContainerShell;
-                                var containerShell = new SAPContainerShell(guiContainerShell, "GuiContainerShell");
-                                Parent = containerShell;
+                                Parent = new SAPContainerShell(guiContainerShell, "GuiContainerShell");
                             }
                             else if (pType == "GuiSimpleContainer" && Type != "GuiSimpleContainer")
                             {
@@ -93,8 +90,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
                                 {
                                     indexed = true;
                                 }
-                                var simpleContainer = new SAPSimpleContainer(guiSimpleContainer, indexed, pType);
-                                Parent = simpleContainer;
+                                Parent = new SAPSimpleContainer(guiSimpleContainer, indexed, pType);
                             }
                         }
                     }

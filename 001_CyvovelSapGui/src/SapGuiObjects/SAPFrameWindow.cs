@@ -38,8 +38,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
                     // parents leave SystemFocusParent null.
                     if (guiFrameWindow.SystemFocus.Parent is GuiTableControl guiTableControl && !((object)guiFrameWindow.SystemFocus is GuiTableControl))
                     {
-                        var tableControl = _sapGuiHandler.GetOrCreateTableControl(guiTableControl);
-                        SystemFocusParent = tableControl;
+                        SystemFocusParent = _sapGuiHandler.GetOrCreateTableControl(guiTableControl);
                     }
                 }
             }

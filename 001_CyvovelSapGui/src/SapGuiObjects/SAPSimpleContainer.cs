@@ -87,12 +87,11 @@ namespace Cyvovel.SapGui.SapGuiObjects
             Children = new List<SAPVComponent>();
             // Each direct child is wrapped without deep initialisation; these wrappers feed the
             // column grouping below.
-            var judu = guiSimpleContainer.Children;
-            for (int i = 0; i < judu.Count; i++)
+            var children = guiSimpleContainer.Children;
+            for (int i = 0; i < children.Count; i++)
             {
-                var v = judu.ElementAt(i);
-                SAPVComponent ri = new SAPVComponent((GuiVComponent)v, false, null);
-                Children.Add(ri);
+                var v = children.ElementAt(i);
+                Children.Add(new SAPVComponent((GuiVComponent)v, false, null));
             }
             // Header lookup reads the parent's object tree, so it runs only when asked for.
             if (initHeadersForFictitiousTable)

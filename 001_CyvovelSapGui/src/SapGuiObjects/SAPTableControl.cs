@@ -127,9 +127,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         {
             try
             {
-                int columnsCount = control.Columns.Count;
-
-                return columnsCount.ToString();
+                return control.Columns.Count.ToString();
             }
             catch (Exception ex)
             {
@@ -143,7 +141,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         /// Builds CellsByRows from the object tree: the key is the row index parsed from each cell
         /// id plus the scroll offset, so keys are absolute row numbers.
         /// </summary>
-        public void InitCells(int verticalScrollPsition = 0)
+        public void InitCells(int verticalScrollPosition = 0)
         {
             try
             {
@@ -155,16 +153,16 @@ namespace Cyvovel.SapGui.SapGuiObjects
                             // The row index is the text between the last comma and the last
                             // closing bracket, e.g. "...[3,12]" gives 12; with an offset of 40
                             // that row is stored under key 52.
-                            var indxEnd = Id.LastIndexOf(',') + 1;
-                            var lastInx = Id.LastIndexOf(']');
-                            var length = lastInx - indxEnd;
+                            var rowStart = Id.LastIndexOf(',') + 1;
+                            var rowEnd = Id.LastIndexOf(']');
+                            var length = rowEnd - rowStart;
                             // A cell id without that shape makes int.Parse or Substring throw, and
                             // the whole dictionary is then left as it was before.
-                            return int.Parse(Id.Substring(indxEnd, length));
+                            return int.Parse(Id.Substring(rowStart, length));
                         }
                         )
                     .ToDictionary(
-                        group => group.Key + verticalScrollPsition,
+                        group => group.Key + verticalScrollPosition,
                         group => group.ToList()
                     );
 
@@ -176,7 +174,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
         }
 
         /// <summary>
-        /// Get index Coulmn By Name.
+        /// Get index Column By Name.
         /// Searches both lastRow and the header row, then cross-validates indexes.
         /// Falls back to the Columns list if ordering is inconsistent.
         /// </summary>

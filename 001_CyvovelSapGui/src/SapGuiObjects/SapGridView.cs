@@ -110,7 +110,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
 
                 // Only the first key column is detected; once one is found, IsColumnKey is no
                 // longer called and every later column records false.
-                bool checkTrueFounded = false;
+                bool keyColumnFound = false;
                 for (int i = 0; i < ColumnOrder.Count; i++)
                 {
 
@@ -129,19 +129,19 @@ namespace Cyvovel.SapGui.SapGuiObjects
                         logger.Error(ex, LogCyvovelContext.User, "ColumnTitle");
                     }
 
-                    string diplayColumnTitle = "";
+                    string displayColumnTitle = "";
                     try
                     {
-                        diplayColumnTitle = guiGridView.GetDisplayedColumnTitle(columnToDetect);
+                        displayColumnTitle = guiGridView.GetDisplayedColumnTitle(columnToDetect);
                     }
                     catch (Exception ex)
                     {
-                        diplayColumnTitle = "no name";
+                        displayColumnTitle = "no name";
                         logger.Error(ex, LogCyvovelContext.User, "DisplayCoulmnTitle");
                     }
 
                     bool colKey = false;
-                    if (checkTrueFounded == false)
+                    if (keyColumnFound == false)
                     {
                         try
                         {
@@ -149,7 +149,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
 
                             if (colKey)
                             {
-                                checkTrueFounded = colKey;
+                                keyColumnFound = colKey;
                             }
                         }
                         catch (Exception ex)
@@ -161,7 +161,7 @@ namespace Cyvovel.SapGui.SapGuiObjects
 
                     // Each tuple holds column ID, first title, key flag and displayed title, in
                     // on-screen column order.
-                    Data.Add((columnToDetect, columnTitle, colKey, diplayColumnTitle ?? ""));
+                    Data.Add((columnToDetect, columnTitle, colKey, displayColumnTitle ?? ""));
                 }
             }
             ControlVisualDesc = GridSubType;

@@ -54,16 +54,16 @@ namespace Cyvovel.SapGui.SapGuiObjects
         /// </summary>
         internal List<string> FindButtonIDs(GuiToolbarControl guiToolbarControl, string selectedValue)
         {
-            var SelectedIndex = new List<string>();
+            var buttonIds = new List<string>();
             for (var ind = 0; ind < guiToolbarControl.ButtonCount; ind++)
             {
                 var toolTip = guiToolbarControl.GetButtonTooltip(ind);
                 if (!string.IsNullOrEmpty(toolTip) && toolTip.Equals(selectedValue))
                 {
-                    SelectedIndex.Add(guiToolbarControl.GetButtonId(ind));
+                    buttonIds.Add(guiToolbarControl.GetButtonId(ind));
                 }
             }
-            return SelectedIndex;
+            return buttonIds;
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ internal class SapTree : SapShell
             // back to the item text in the last column.
             if (string.IsNullOrWhiteSpace(ComponentValue))
             {
-                var clumnName = "";
+                var lastColumnName = "";
                 var list = new List<string>();
                 foreach (dynamic columnName in guiTree.GetColumnNames())
                 {
@@ -81,9 +81,9 @@ internal class SapTree : SapShell
                 }
                 // Last() throws on a tree with no columns; the catch below logs it and
                 // ComponentValue stays empty.
-                clumnName = list.Last();
+                lastColumnName = list.Last();
 
-                ComponentValue = guiTree.GetItemText(NodeKey, clumnName);
+                ComponentValue = guiTree.GetItemText(NodeKey, lastColumnName);
             }
         }
         catch (Exception ex)
@@ -226,7 +226,7 @@ internal class SapTree : SapShell
     /// </summary>
     private static string GetHierarchyColumnName(GuiTree guiTree)
     {
-        if (guiTree.GetTreeType() != 2)
+        if (guiTree.GetTreeType() != (int)ETreeType.ColumnTree)
         {
             return "";
         }
