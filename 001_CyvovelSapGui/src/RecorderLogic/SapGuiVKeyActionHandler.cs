@@ -94,9 +94,9 @@ namespace Cyvovel.SapGui.RecorderLogic
                         var allwindowComponentF4 = m_sapGuiGlobalFunctions.GetGuiComponent(currentFocusedComponent.ComponentId, currentFocusedComponent.ComponentName, currentFocusedComponent.ComponentType);
                         var guiGridView = allwindowComponentF4 as SAPFEWSELib.GuiGridView;
                         var sapTable = new SapGridView(guiGridView, null, "", true);
-                        var columnCellFocuse = sapTable.CurrentCellColumn;
-                        currentFocusedComponent.ControlVisualDesc = sapTable.Data.FirstOrDefault(x => x.Item1 == columnCellFocuse).Item2;
-                        openedWindowSelectedValue = guiGridView.GetCellValue(Convert.ToInt32(sapTable.CurrentCellRow), columnCellFocuse);
+                        var focusedCellColumn = sapTable.CurrentCellColumn;
+                        currentFocusedComponent.ControlVisualDesc = sapTable.Data.FirstOrDefault(x => x.Item1 == focusedCellColumn).Item2;
+                        openedWindowSelectedValue = guiGridView.GetCellValue(Convert.ToInt32(sapTable.CurrentCellRow), focusedCellColumn);
 
                     }
                     else
@@ -117,7 +117,7 @@ namespace Cyvovel.SapGui.RecorderLogic
                     }
 
                     //if component is inside table
-                    var parentTable = (object)guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusParent as Cyvovel.SapGui.SapGuiObjects.SAPTableControl;
+                    var parentTable = guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusParent as Cyvovel.SapGui.SapGuiObjects.SAPTableControl;
                     if (parentTable != null)
                     {
                         var columnName = m_sapGuiGlobalFunctions.GetNameOfColumn(guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusId, guiSessionChangeAndAction.SAPSession.ActiveWindow.SystemFocusName);
@@ -185,11 +185,11 @@ namespace Cyvovel.SapGui.RecorderLogic
             if (currentFocusedComponent.ComponentType == "GuiCTextField")
             {
                 if (string.IsNullOrEmpty(newValue))
-                    newValue = new SAPTextField((object)allwindowComponent as SAPFEWSELib.GuiCTextField).Text;
+                    newValue = new SAPTextField(allwindowComponent as SAPFEWSELib.GuiCTextField).Text;
                 openedWindowSelectedValue = newValue;
             }
 
-            var instruction = m_sapGuiInstructionBuilder.CreateInstructionForOpenWindow(currentFocusedComponent, openedWindowSelectedValue, (object)allwindowComponent as SAPFEWSELib.GuiVComponent);
+            var instruction = m_sapGuiInstructionBuilder.CreateInstructionForOpenWindow(currentFocusedComponent, openedWindowSelectedValue, allwindowComponent as SAPFEWSELib.GuiVComponent);
             instruction.Screenshot = m_screenshotManager.Capture(_sapGuiHandler.GuiSession);
             instructionsLst.Add(instruction);
             // Clears the F4 state so the next F4 starts fresh and the recorder's temp queue is

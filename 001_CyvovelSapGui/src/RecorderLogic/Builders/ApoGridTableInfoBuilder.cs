@@ -112,11 +112,11 @@ public static class ApoGridTableInfoBuilder
             List<CellData> cellData = new();
             foreach (var cell in cells)
             {
-                // Id counts how many read columns share this title; untitled cells get 0 so they
+                // titleCount counts how many read columns share this title; untitled cells get 0 so they
                 // are never numbered as duplicates.
-                int id = string.IsNullOrEmpty(cell.Title) ? 0 : cells.Count(c => c.Title == cell.Title);
+                int titleCount = string.IsNullOrEmpty(cell.Title) ? 0 : cells.Count(c => c.Title == cell.Title);
                 int number = 0;
-                if (id > 1)
+                if (titleCount > 1)
                 {
                     // Duplicates are numbered 1, 2, ... in ascending column order, so three
                     // columns titled "Qty" become "Qty [duplicate 1/3]" through "Qty [duplicate
@@ -128,7 +128,7 @@ public static class ApoGridTableInfoBuilder
                 {
                     Value = cell.Value,
                     Header = cell.Title,
-                    DisplayHeader = number == 0 ? cell.Title : $"{cell.Title} [duplicate {number}/{id}]",
+                    DisplayHeader = number == 0 ? cell.Title : $"{cell.Title} [duplicate {number}/{titleCount}]",
                     IsSelected = cell.Column == selectedColumn,
                     IsEnabled = !string.IsNullOrEmpty(cell.Value),
                     IsIdCell = cell.Column == idColumn,

@@ -75,10 +75,10 @@ public class SapGuiInstructionBuilder
         if (guiTableControl != null)
         {
             var sapTableControl = _sapGuiHandler.GetOrCreateTableControl(guiTableControl, "");
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(tableComponent.Id, sapTableControl, guiTableControl, tableComponent.Name);
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(tableComponent.Id, sapTableControl, guiTableControl, tableComponent.Name);
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         var guiGridView = tableComponent as GuiGridView;
@@ -87,10 +87,10 @@ public class SapGuiInstructionBuilder
             sapGuiInstruction.ComponentSubType = "GridView";
             sapGuiInstruction.Action = SapGuiCommands.GridViewShellCommands.modifyCell.ToString();
             var sapGridView = new SapGridView(guiGridView); 
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(guiGridView, sapGridView, guiGridView.CurrentCellRow); 
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(guiGridView, sapGridView, guiGridView.CurrentCellRow); 
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         var simpleContainer = tableComponent.Parent as GuiSimpleContainer;
@@ -99,23 +99,23 @@ public class SapGuiInstructionBuilder
         if (simpleContainer != null && tableComponent.Id.EndsWith("]") == true)
         {
             var sapSimpleContainer = new SAPSimpleContainer(simpleContainer,initHeadersForFictitiousTable:true);
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(sapSimpleContainer, tableComponent.Id);
-            if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(sapGuiInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(sapSimpleContainer, tableComponent.Id);
+            if (String.IsNullOrEmpty(playableInstruction.ControlVisualDesc))
             {
                 try
                 {
                     // First throws when no cell is selected. The error is only logged, and the
                     // description stays empty.
-                    plaableInstruction.ControlVisualDesc = plaableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
+                    playableInstruction.ControlVisualDesc = playableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
                 }
                 catch (Exception e)
                 {
                     Logger.Error(LogCyvovelContext.SapGui, $"SAPSimpleContainer ControlVisualDesc is null: {e}");
                 }
             }
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
         _VariablesBuilder.FillEvidenceAndVariables(sapGuiInstruction);
 
@@ -130,8 +130,8 @@ public class SapGuiInstructionBuilder
             // A checkbox counts as a row check only when its header is in the first or second
             // column of the row. FindIndex returns -1 when no header matches, so that case gives
             // false.
-            int rowIndex =instruction.TableRowData.FindIndex(x => x.Header == instruction.ControlVisualDesc);
-            if (rowIndex == 0 || rowIndex == 1)
+            int cellIndex =instruction.TableRowData.FindIndex(x => x.Header == instruction.ControlVisualDesc);
+            if (cellIndex == 0 || cellIndex == 1)
             {
                 return true;
             }
@@ -191,10 +191,10 @@ public class SapGuiInstructionBuilder
         if (tableControl is not null)
         {
             var sapTableControl = _sapGuiHandler.GetOrCreateTableControl(tableControl, "");
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(capturedSapGuiComponent.Id, sapTableControl, tableControl, capturedSapGuiComponent.Name);
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(capturedSapGuiComponent.Id, sapTableControl, tableControl, capturedSapGuiComponent.Name);
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         // A GridView can also be captured without a cell.
@@ -217,14 +217,14 @@ public class SapGuiInstructionBuilder
         {
             Logger.Info(LogCyvovelContext.SapGui, "CreateInstructionForCaptureElement: guiComponent is GuiGridView");
             var sapGridView = new SapGridView(guiGridView);
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
             // A grid cell key has the form "Cell(<row>,<column>)", e.g. "Cell(5,MATNR)" gives row
             // 5 and column "MATNR". The earlier IsCellKey guard is what lets parts[1] be read
             // here; if the row text does not parse, row stays 0.
             string[] parts = nodeKey.Split(',');
             int.TryParse(parts[0].Replace("Cell(", ""), out int row);
             string columnName = parts[1].Replace(")", "");
-            plaableInstruction.ComponentValue = alternativeText;
+            playableInstruction.ComponentValue = alternativeText;
             // Some sessions report the grid row one higher than the row used at playback, so it is
             // lowered by one: a captured row 5 is stored as 4.
             if (_sapGuiGlobalFunctions.ShouldAdjustGridViewRowIndex())
@@ -232,9 +232,9 @@ public class SapGuiInstructionBuilder
                 Logger.Info(LogCyvovelContext.SapGui, $"Fix row index for GridView: original row={row}, adjusted to={row - 1}");
                 row--;
             }
-            plaableInstruction.FillTableInformation(guiGridView, sapGridView, row, null, columnName);
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            playableInstruction.FillTableInformation(guiGridView, sapGridView, row, null, columnName);
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         // APO grid: the captured cursor cell becomes a selectCell instruction.
@@ -244,7 +244,7 @@ public class SapGuiInstructionBuilder
             // grid. The cursor cell is read from that wrapper.
             var sapApoGrid = capturedSapGuiComponent as SapApoGrid
                              ?? new SapApoGrid(guiApoGrid, false);
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
             var cellValue = ApoGridCellReader.ReadCell(guiApoGrid, sapApoGrid.CurrentCellColumn, sapApoGrid.CurrentCellRow);
             // The step selects the grid cell with the column before the row, matching the cursor
             // cell read above.
@@ -256,18 +256,18 @@ public class SapGuiInstructionBuilder
                 sapApoGrid.CurrentCellRow.ToString()
             };
 
-            if (ApoGridTableInfoBuilder.TryFill(plaableInstruction, guiApoGrid, sapApoGrid, commandList))
+            if (ApoGridTableInfoBuilder.TryFill(playableInstruction, guiApoGrid, sapApoGrid, commandList))
             {
                 // An alternative text given by the caller takes precedence over the value read
                 // from the cell.
-                plaableInstruction.ComponentValue = String.IsNullOrEmpty(alternativeText) ? cellValue : alternativeText;
+                playableInstruction.ComponentValue = String.IsNullOrEmpty(alternativeText) ? cellValue : alternativeText;
 
                 Logger.Info(LogCyvovelContext.SapGui, $"ApoGrid capture recorded: cursor cell (column {sapApoGrid.CurrentCellColumn}, " +
                             $"row {sapApoGrid.CurrentCellRow}), nodeKey '{nodeKey}', " +
-                            $"alternativeText '{alternativeText}', value '{plaableInstruction.ComponentValue}'");
+                            $"alternativeText '{alternativeText}', value '{playableInstruction.ComponentValue}'");
 
-                _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                return plaableInstruction;
+                _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                return playableInstruction;
             }
 
             Logger.Warn(LogCyvovelContext.SapGui, $"ApoGrid capture: fell back to a plain capture, cursor cell (column {sapApoGrid.CurrentCellColumn}, " +
@@ -278,21 +278,21 @@ public class SapGuiInstructionBuilder
         if (simpleContainerParent is not null && capturedSapGuiComponent.Id.EndsWith("]") == true)
         {
             var sapSimpleContainer = new SAPSimpleContainer(simpleContainerParent, initHeadersForFictitiousTable: true);
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(sapSimpleContainer, guiVComponent.Id);
-            if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(sapSimpleContainer, guiVComponent.Id);
+            if (String.IsNullOrEmpty(playableInstruction.ControlVisualDesc))
             {
                 try
                 {
-                    plaableInstruction.ControlVisualDesc = plaableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
+                    playableInstruction.ControlVisualDesc = playableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
                 }
                 catch (Exception e)
                 {
                     Logger.Error(LogCyvovelContext.SapGui, $"SAPSimpleContainer ControlVisualDesc is null: {e}");
                 }
             }
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         // Fix SPA-9574: Main window coordinate-based components need table info for playback
@@ -301,12 +301,12 @@ public class SapGuiInstructionBuilder
             var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(_sapGuiHandler.GuiSession.ActiveWindow.Id);
             if (mainWindowRoot != null)
             {
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.IsGuiTable = false;
-                if (plaableInstruction.FillMainWindowTableInformation(capturedSapGuiComponent, mainWindowRoot))
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                playableInstruction.IsGuiTable = false;
+                if (playableInstruction.FillMainWindowTableInformation(capturedSapGuiComponent, mainWindowRoot))
                 {
-                    _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                    return plaableInstruction;
+                    _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                    return playableInstruction;
                 }
             }
         }
@@ -542,12 +542,12 @@ public class SapGuiInstructionBuilder
         var guiSessionParentSapTableControl = guiSessionChangeAndAction.SAPComponent.Parent as SAPTableControl;
         if (guiSessionParentSapTableControl != null && guiSessionChangeAndAction.SAPComponent.Id.EndsWith(']') == true)
         {
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
             var guiComponent = _sapGuiGlobalFunctions.GetGuiComponent(guiSessionParentSapTableControl.Id, guiSessionParentSapTableControl.Name, guiSessionParentSapTableControl.Type);
             var guiTableControl = guiComponent as GuiTableControl;
-            plaableInstruction.FillTableInformation(guiSessionChangeAndAction.SAPComponent.Id, guiSessionParentSapTableControl, guiTableControl, guiSessionChangeAndAction.SAPComponent.Name);
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            playableInstruction.FillTableInformation(guiSessionChangeAndAction.SAPComponent.Id, guiSessionParentSapTableControl, guiTableControl, guiSessionChangeAndAction.SAPComponent.Name);
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         // APO grid cell/row actions get table information; otherwise they fall through to the plain instruction below.
@@ -557,11 +557,11 @@ public class SapGuiInstructionBuilder
             var apoGridComponent = _sapGuiGlobalFunctions.GetGuiComponent(sapApoGrid.Id, sapApoGrid.Name, sapApoGrid.Type) as GuiApoGrid;
             if (apoGridComponent != null)
             {
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                if (ApoGridTableInfoBuilder.TryFill(plaableInstruction, apoGridComponent, sapApoGrid, guiSessionChangeAndAction.CommandList))
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                if (ApoGridTableInfoBuilder.TryFill(playableInstruction, apoGridComponent, sapApoGrid, guiSessionChangeAndAction.CommandList))
                 {
-                    _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                    return plaableInstruction;
+                    _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                    return playableInstruction;
                 }
 
                 Logger.Warn(LogCyvovelContext.SapGui, $"ApoGrid record: action '{action}' on {sapApoGrid.Id} fell back to a plain instruction (see the ApoGrid record warning above).");
@@ -595,31 +595,31 @@ public class SapGuiInstructionBuilder
                 var parentGuiComponent = _sapGuiGlobalFunctions.GetGuiComponent(sapGridView.Id, sapGridView.Name, sapGridView.Type) as GuiGridView;
                 
                 // need to return table info
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTableInformation(parentGuiComponent, sapGridView, -1, guiSessionChangeAndAction.CommandList);
-                _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                return plaableInstruction;
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                playableInstruction.FillTableInformation(parentGuiComponent, sapGridView, -1, guiSessionChangeAndAction.CommandList);
+                _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                return playableInstruction;
             }
         }
 
-        var simpleContainerSapTableControl = guiSessionChangeAndAction.SAPComponent.Parent as SAPSimpleContainer;
-        if (simpleContainerSapTableControl is not null && guiSessionChangeAndAction.SAPComponent.Id.EndsWith("]") == true)
+        var sapSimpleContainer = guiSessionChangeAndAction.SAPComponent.Parent as SAPSimpleContainer;
+        if (sapSimpleContainer is not null && guiSessionChangeAndAction.SAPComponent.Id.EndsWith("]") == true)
         {
-            var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-            plaableInstruction.FillTableInformation(simpleContainerSapTableControl, guiSessionChangeAndAction.SAPComponent.Id);
-            if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
+            var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+            playableInstruction.FillTableInformation(sapSimpleContainer, guiSessionChangeAndAction.SAPComponent.Id);
+            if (String.IsNullOrEmpty(playableInstruction.ControlVisualDesc))
             {
                 try
                 {
-                    plaableInstruction.ControlVisualDesc = plaableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
+                    playableInstruction.ControlVisualDesc = playableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
                 }
                 catch (Exception e)
                 {
                     Logger.Error(LogCyvovelContext.SapGui, $"SAPSimpleContainer ControlVisualDesc is null: {e}");
                 }
             }
-            _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-            return plaableInstruction;
+            _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+            return playableInstruction;
         }
 
         if (guiSessionChangeAndAction.SAPComponent is SAP_HTMLViewer sap_HTMLViewer)
@@ -661,15 +661,15 @@ public class SapGuiInstructionBuilder
                 var mainWindowRoot = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(guiSessionChangeAndAction.SAPSession.ActiveWindow.Id);
                 if (mainWindowRoot != null)
                 {
-                    var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                    plaableInstruction.IsGuiTable = false;
+                    var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                    playableInstruction.IsGuiTable = false;
                     // When the main-window tree cannot place the component, the code falls through
                     // and the plain instruction is returned.
-                    if (plaableInstruction.FillMainWindowTableInformation(guiSessionChangeAndAction.SAPComponent, mainWindowRoot))
+                    if (playableInstruction.FillMainWindowTableInformation(guiSessionChangeAndAction.SAPComponent, mainWindowRoot))
                     {
-                        var IsCheckRowInTable = CheckIfCheckRowInTable(plaableInstruction);
-                        _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction, IsCheckRowInTable);
-                        return plaableInstruction;
+                        var IsCheckRowInTable = CheckIfCheckRowInTable(playableInstruction);
+                        _VariablesBuilder.FillEvidenceAndVariables(playableInstruction, IsCheckRowInTable);
+                        return playableInstruction;
                     }
                 }
             }
@@ -683,15 +683,15 @@ public class SapGuiInstructionBuilder
                 var internalWindowRoot = _sapGuiGlobalFunctions.DeserializeWithLog(guiSessionChangeAndAction.InternalWindowJsonTree);
                 if (internalWindowRoot != null)
                 {
-                    var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                    plaableInstruction.IsGuiTable = false;
+                    var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                    playableInstruction.IsGuiTable = false;
                     // Unlike the main-window case, the result of filling from the internal window
                     // tree is not checked, so the table instruction is always returned once the
                     // tree deserializes.
-                    plaableInstruction.FillnternalWindowInformation(guiSessionChangeAndAction.SAPComponent, internalWindowRoot);
-                    bool IsCheckRowInTable = CheckIfCheckRowInTable(plaableInstruction);
-                    _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction, IsCheckRowInTable);
-                    return plaableInstruction;
+                    playableInstruction.FillInternalWindowInformation(guiSessionChangeAndAction.SAPComponent, internalWindowRoot);
+                    bool IsCheckRowInTable = CheckIfCheckRowInTable(playableInstruction);
+                    _VariablesBuilder.FillEvidenceAndVariables(playableInstruction, IsCheckRowInTable);
+                    return playableInstruction;
                 }
             }
         }
@@ -790,42 +790,42 @@ public class SapGuiInstructionBuilder
                 {
                     sapTableControl.FlagUpdatedContent = false;
                 }
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTableInformation(sapVComponent.Id, sapTableControl, guiComponentTable, sapVComponent.Name);
-                _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                return plaableInstruction;
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                playableInstruction.FillTableInformation(sapVComponent.Id, sapTableControl, guiComponentTable, sapVComponent.Name);
+                _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                return playableInstruction;
             }
 
-            var simpleContainerSapTableControl = sapVComponent.Parent as SAPSimpleContainer;
-            if(simpleContainerSapTableControl is not  null && sapVComponent.Id.EndsWith("]") == true)
+            var sapSimpleContainer = sapVComponent.Parent as SAPSimpleContainer;
+            if(sapSimpleContainer is not  null && sapVComponent.Id.EndsWith("]") == true)
             {
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.FillTableInformation(simpleContainerSapTableControl, sapVComponent.Id);
-                if (String.IsNullOrEmpty(plaableInstruction.ControlVisualDesc))
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                playableInstruction.FillTableInformation(sapSimpleContainer, sapVComponent.Id);
+                if (String.IsNullOrEmpty(playableInstruction.ControlVisualDesc))
                 {
                     try
                     {
-                        plaableInstruction.ControlVisualDesc = plaableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
+                        playableInstruction.ControlVisualDesc = playableInstruction.TableRowData.First(x => x.IsSelected == true).Header;
                     }
                     catch (Exception e)
                     {
                         Logger.Error(LogCyvovelContext.SapGui, $"SAPSimpleContainer ControlVisualDesc is null: {e}");
                     }
                 }
-                _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-                return plaableInstruction;
+                _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+                return playableInstruction;
             }
 
             // Table that is not a guiTace - TableInformation is in WindowRoot and not in guiVComponent
             if (mainWindowRoot != null && sapVComponent.Id.EndsWith("]") == true)
             {
-                var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-                plaableInstruction.IsGuiTable = false;
-                if (plaableInstruction.FillMainWindowTableInformation(sapVComponent, mainWindowRoot))
+                var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+                playableInstruction.IsGuiTable = false;
+                if (playableInstruction.FillMainWindowTableInformation(sapVComponent, mainWindowRoot))
                 {
-                    bool IsCheckRowInTable = CheckIfCheckRowInTable(plaableInstruction);
-                    _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction, IsCheckRowInTable); 
-                    return plaableInstruction;
+                    bool IsCheckRowInTable = CheckIfCheckRowInTable(playableInstruction);
+                    _VariablesBuilder.FillEvidenceAndVariables(playableInstruction, IsCheckRowInTable); 
+                    return playableInstruction;
                 }
             }
         }
@@ -863,10 +863,10 @@ public class SapGuiInstructionBuilder
             IsWarning = true
         };
         FillSessionMetadata(solsaZaInstruction);
-        var plaableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
-        plaableInstruction.IsGuiTable = false;
-        plaableInstruction.FillnternalWindowInformation(sapVComponent, internalWindowRoot);
-        _VariablesBuilder.FillEvidenceAndVariables(plaableInstruction);
-        return plaableInstruction;
+        var playableInstruction = new PlayableScriptSapGuiComponentInTableInstruction(solsaZaInstruction, _sapGuiGlobalFunctions);
+        playableInstruction.IsGuiTable = false;
+        playableInstruction.FillInternalWindowInformation(sapVComponent, internalWindowRoot);
+        _VariablesBuilder.FillEvidenceAndVariables(playableInstruction);
+        return playableInstruction;
     }
 }

@@ -18,7 +18,7 @@ namespace Cyvovel.SapGui.RecorderLogic.Builders
 
             // A GuiTab component is the tab itself, so its own name serves as the tab id; other
             // components take it from their id path.
-            var webSelectorType = new WebSelector
+            var byId = new WebSelector
             {
                 Id = Guid.NewGuid(),
                 Type = SelectorType.SapGuiAccess,
@@ -33,7 +33,7 @@ namespace Cyvovel.SapGui.RecorderLogic.Builders
                 ComponentContainerName = sapGuiAction.SapGuiContainerName
             };
 
-            WebSelector name = new WebSelector()
+            WebSelector byName = new WebSelector()
             {
                 Id = Guid.NewGuid(),
                 Type = SelectorType.SapGuiAccess,
@@ -52,7 +52,7 @@ namespace Cyvovel.SapGui.RecorderLogic.Builders
 
             // The id and name selectors are always returned, in this order, ahead of any optional
             // ones. Each selector gets a new Guid.
-            var retWebSelectors = new List<WebSelector>() { webSelectorType, name };
+            var retWebSelectors = new List<WebSelector>() { byId, byName };
 
             // The label selector is added only when requested and a label was recorded.
             if (sapGuiAction.isToAddFindByLabelLocator && !string.IsNullOrEmpty(sapGuiAction.SapGuiLabelText))

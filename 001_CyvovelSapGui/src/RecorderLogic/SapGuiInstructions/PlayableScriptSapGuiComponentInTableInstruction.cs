@@ -23,7 +23,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
         public TableData TableData { get; internal set; }
         public List<CellData> TableRowData { get; internal set; }
         public bool IsGuiTable { get; set; } = true;
-        public const int SpacingRowIndexlnternalWindow = 2;
+        public const int SpacingRowIndexInternalWindow = 2;
 
         private SapGuiGlobalFunctions _sapGuiGlobalFunctions;
 
@@ -113,30 +113,30 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             var cellsData = new List<CellData>();
             // Rows are keyed by absolute row number. This relies on InitCells having used the same
             // scroll offset.
-            var selctedRow = sapTableControl.CellsByRows.FirstOrDefault(x => x.Key == location.RowNumber).Value;
-            var indexAmountOfSelectedColumn = selctedRow.IndexOf(selctedRow.FirstOrDefault(x => _sapGuiGlobalFunctions.GetNameOfColumn(x.properties.Id, x.properties.Name) == columnIDName));
+            var selectedRow = sapTableControl.CellsByRows.FirstOrDefault(x => x.Key == location.RowNumber).Value;
+            var idColumnCellIndex = selectedRow.IndexOf(selectedRow.FirstOrDefault(x => _sapGuiGlobalFunctions.GetNameOfColumn(x.properties.Id, x.properties.Name) == columnIDName));
 
             var columnDuplicateCounter = new Dictionary<string, int>();
 
-            for (int i = 0; i < selctedRow.Count; i++)
+            for (int i = 0; i < selectedRow.Count; i++)
             {
-                Child cell = selctedRow[i];
+                Child cell = selectedRow[i];
                 try
                 {
-                    var celllocation = _sapGuiGlobalFunctions.GetLocationNameInTable(cell.properties.Id, cell.properties.Name);
+                    var cellLocation = _sapGuiGlobalFunctions.GetLocationNameInTable(cell.properties.Id, cell.properties.Name);
                     // Several columns can match when one column name is a substring of another. In
                     // that case the one whose name equals the cell's Name is preferred. If none
                     // matches at all, First throws, and this cell is logged and skipped.
-                    var collIDByName = sapTableControl.Columns.Where(x => _sapGuiGlobalFunctions.GetNameOfColumn(cell.properties.Id, cell.properties.Name).Contains(x.ColumnName)).ToList();
+                    var matchingColumns = sapTableControl.Columns.Where(x => _sapGuiGlobalFunctions.GetNameOfColumn(cell.properties.Id, cell.properties.Name).Contains(x.ColumnName)).ToList();
                     SAPTableColumn tableColumn = null;
-                    if (collIDByName.Count > 1)
+                    if (matchingColumns.Count > 1)
                     {
-                        tableColumn = collIDByName.FirstOrDefault(x => cell.properties.Name == x.ColumnName).SapTableColumn;
+                        tableColumn = matchingColumns.FirstOrDefault(x => cell.properties.Name == x.ColumnName).SapTableColumn;
                     }
 
                     if (tableColumn == null)
                     {
-                        tableColumn = collIDByName.First().SapTableColumn;
+                        tableColumn = matchingColumns.First().SapTableColumn;
                     }
                     var cellValue = cell.properties.Text;
                     // Checkboxes and radio buttons are read live so that the value reflects the
@@ -223,9 +223,9 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         Value = cellValue,
                         Header = headerTitle,
                         DisplayHeader = duplicateNumber == 0 ? headerTitle : $"{headerTitle} [duplicate {duplicateNumber}/{totalDuplicateCount}]",
-                        IsSelected = celllocation.ColumnName == location.ColumnName || celllocation.ColumnName.Contains(location.ColumnName),
+                        IsSelected = cellLocation.ColumnName == location.ColumnName || cellLocation.ColumnName.Contains(location.ColumnName),
                         IsEnabled = !string.IsNullOrEmpty(cellValue) && !currentValueIsDate,
-                        IsIdCell = columnIDName == celllocation.ColumnName ? true : false,
+                        IsIdCell = columnIDName == cellLocation.ColumnName ? true : false,
                         IsConfirmedExpression = false,
                         ElementInsideCellXpath = cell.properties.Name,
                         Id = cell.properties.Id,
@@ -254,8 +254,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
         {
             if (string.IsNullOrWhiteSpace(val)) return false;
 
-            var isValid = DateTime.TryParse(val, out _);
-            return isValid;
+            return DateTime.TryParse(val, out _);
         }
 
         internal TableData GetTableData(SAPTableControl sapTableControl, 
@@ -264,7 +263,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             // The key column's position in the table becomes the default id column order used for
             // playback.
             var columnOrder = sapTableControl.GetColumnIndexByName(columnIDName);
-            var tableData = new TableData
+            return new TableData
             {
                 TableName = sapTableControl.Name,
                 TableXpath = sapTableControl.Id,
@@ -277,7 +276,6 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 KeyColumnMode = KeyColumnMode.Title,
                 SapGuiTableType = SapGuiTableType.SAPTableControl
             };
-            return tableData;
         }
 
 
@@ -336,14 +334,14 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             }
         }
 
-        internal void FillnternalWindowInformation(SAPVComponent sapComponent, Root internalWindowRoot)
+        internal void FillInternalWindowInformation(SAPVComponent sapComponent, Root internalWindowRoot)
         {
             try
             {
                 var location = _sapGuiGlobalFunctions.GetLocationInTable(sapComponent.Id);
                 // Cells are matched by Id substring: ",N]" selects every child in grid row N. The
                 // header is taken from row 1, or from row 2 if row 1 has no children.
-                var tableWindow = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), $",{location.RowNumber}]");
+                var rowCells = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), $",{location.RowNumber}]");
                 var tableHeader = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), ",1]");
 
                 if (tableHeader.Count == 0)
@@ -367,8 +365,8 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         }
                     }
                 }
-                TableRowData = GetTableRowDataForInternalWindow(location, tableHeader, tableWindow);
-                TableData = GetTableDataForInternalWindow(location, sapComponent as SAPComponent);
+                TableRowData = GetTableRowDataForInternalWindow(location, tableHeader, rowCells);
+                TableData = GetTableDataForInternalWindow(location, sapComponent);
             }
             catch (Exception ex)
             {
@@ -380,12 +378,12 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
         /// AI-driven variant of the method above. It takes the location from the AI result's id and
         /// does not fall back to header row 2.
         /// </summary>
-        internal void FillnternalWindowInformation(AiInstructionResult aiResult, Root internalWindowRoot)
+        internal void FillInternalWindowInformation(AiInstructionResult aiResult, Root internalWindowRoot)
         {
             try
             {
                 var location = _sapGuiGlobalFunctions.GetLocationInTable(aiResult.id);
-                var tableWindow = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), $",{location.RowNumber}]");
+                var rowCells = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), $",{location.RowNumber}]");
                 var tableHeader = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(internalWindowRoot.children.FirstOrDefault(), ",1]");
                 var description = tableHeader.Where(x => _sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).ColumnNumber == location.ColumnNumber).FirstOrDefault();
                 if (description != null)
@@ -401,7 +399,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         }
                     }
                 }
-                TableRowData = GetTableRowDataForInternalWindow(location, tableHeader, tableWindow);
+                TableRowData = GetTableRowDataForInternalWindow(location, tableHeader, rowCells);
                 TableData = GetTableDataForInternalWindow(location, aiResult);
             }
             catch (Exception ex)
@@ -412,7 +410,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
 
         internal TableData GetTableDataForInternalWindow((int ColumnNumber, int RowNumber) location, SAPComponent sapComponent)
         {
-            var tableData = new TableData
+            return new TableData
             {
                 TableName = sapComponent.Name,
                 TableXpath = sapComponent.Id,
@@ -421,16 +419,15 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 FindRowStrategy = FindRowStrategy.SelectedCell,
                 SelectedCellXPath = sapComponent.Type,
                 ShouldIncludeEmptyHeaders = false,
-                FindRowNumber = location.RowNumber - SpacingRowIndexlnternalWindow,
+                FindRowNumber = location.RowNumber - SpacingRowIndexInternalWindow,
                 KeyColumnMode = KeyColumnMode.Number,
                 SapGuiTableType = SapGuiTableType.InnerWindow
             };
-            return tableData;
         }
 
         internal TableData GetTableDataForInternalWindow((int ColumnNumber, int RowNumber) location, AiInstructionResult aiResult)
         {
-            var tableData = new TableData
+            return new TableData
             {
                 TableName = aiResult.name,
                 TableXpath = aiResult.id,
@@ -439,24 +436,23 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 FindRowStrategy = FindRowStrategy.SelectedCell,
                 SelectedCellXPath = aiResult.type,
                 ShouldIncludeEmptyHeaders = false,
-                FindRowNumber = location.RowNumber - SpacingRowIndexlnternalWindow,
+                FindRowNumber = location.RowNumber - SpacingRowIndexInternalWindow,
                 KeyColumnMode = KeyColumnMode.Number,
                 SapGuiTableType = SapGuiTableType.InnerWindow
             };
-            return tableData;
         }
 
         /// <summary>
         /// Only cells that have a header in the same grid column are kept. Cells without a header
         /// are skipped.
         /// </summary>
-        internal List<CellData> GetTableRowDataForInternalWindow((int ColumnNumber, int RowNumber) location, List<Child> resultHeaderRow, List<Child> resultSelctedRow)
+        internal List<CellData> GetTableRowDataForInternalWindow((int ColumnNumber, int RowNumber) location, List<Child> resultHeaderRow, List<Child> resultSelectedRow)
         {
-            logger.Info(cyvovelContext, $"GetTableRowDataForInternalWindow: resultSelctedRow count: {resultSelctedRow.Count}");
+            logger.Info(cyvovelContext, $"GetTableRowDataForInternalWindow: resultSelctedRow count: {resultSelectedRow.Count}");
             var cellsData = new List<CellData>();
-            for (int i = 0; i < resultSelctedRow.Count; i++)
+            for (int i = 0; i < resultSelectedRow.Count; i++)
             {
-                var cell = resultSelctedRow[i];
+                var cell = resultSelectedRow[i];
                 var cellLocation = _sapGuiGlobalFunctions.GetLocationInTable(cell.properties.Id);
                 logger.Info(cyvovelContext, $"cellLocation : ({cellLocation.ColumnNumber},{cellLocation.RowNumber})");
                 var header = resultHeaderRow.Where(x => _sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).ColumnNumber == cellLocation.ColumnNumber).FirstOrDefault();
@@ -552,10 +548,10 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     return false;
                 }
 
-                var tableWindow = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(window, $",{location.RowNumber}]");
+                var rowCells = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(window, $",{location.RowNumber}]");
 
                 // Key label: the leftmost text label in the clicked row ...
-                var headerTextChild = tableWindow
+                var headerTextChild = rowCells
                     .Where(x => x.properties.Type == "GuiLabel" && !string.IsNullOrEmpty(x.properties.Text))
                     .OrderBy(x => _sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).ColumnNumber)
                     .FirstOrDefault();
@@ -566,8 +562,8 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 {
                     // ... otherwise the nearest text label above in the same column (label-above
                     // form layout) - its text is the column header.
-                    var columnLabel = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(window, $"[{location.ColumnNumber},");
-                    headerTextChild = columnLabel
+                    var columnChildren = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(window, $"[{location.ColumnNumber},");
+                    headerTextChild = columnChildren
                         .Where(x => x.properties.Type == "GuiLabel" && !string.IsNullOrEmpty(x.properties.Text)
                             && _sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).RowNumber < location.RowNumber)
                         .OrderByDescending(x => _sapGuiGlobalFunctions.GetLocationInTable(x.properties.Id).RowNumber)
@@ -578,7 +574,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 if (isLabelAbove)
                 {
                     ControlVisualDesc = headerTextChild.properties.Text;
-                    TableRowData = GetTableRowDataForLabelAbove(location, tableWindow, headerTextChild.properties.Text);
+                    TableRowData = GetTableRowDataForLabelAbove(location, rowCells, headerTextChild.properties.Text);
                     var labelAboveRow = _sapGuiGlobalFunctions.GetLocationInTable(headerTextChild.properties.Id).RowNumber;
                     // In the label-above layout the data starts after the label's row.
                     var labelAboveFirstDataRow = FindFirstDataRowForMainWindow(window, labelAboveRow, location.ColumnNumber, sapComponent.Type, location.RowNumber);
@@ -614,7 +610,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 var firstDataRow = FindFirstDataRowForMainWindow(window, headerRowNumber, location.ColumnNumber, sapComponent.Type, location.RowNumber);
                 logger.Info(cyvovelContext, $"MainWindowTable recording: isLabelAbove=false labelColumn={labelColumnNumber} headerRowNumber={headerRowNumber} firstDataRow={firstDataRow} FindRowNumber={location.RowNumber - firstDataRow + 1}");
 
-                TableRowData = GetTableRowDataForMainWindow(location, tableWindow, headerRow, labelColumnNumber);
+                TableRowData = GetTableRowDataForMainWindow(location, rowCells, headerRow, labelColumnNumber);
                 TableData = GetTableDataForMainWindow(location, sapComponent, labelColumnNumber, firstDataRow);
                 ApplyByIndexColumnSelection();
                 return true;
@@ -813,7 +809,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             // A non-negative label column keys playback on that column. Otherwise playback falls
             // back to the selected cell.
             bool isKeyedIndex = labelColumn >= 0;
-            var tableData = new TableData
+            return new TableData
             {
                 TableName = sapComponent.Name,
                 TableXpath = sapComponent.Id,
@@ -826,8 +822,6 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 KeyColumnMode = KeyColumnMode.Number,
                 SapGuiTableType = SapGuiTableType.MainWindowDOM
             };
-
-            return tableData;
         }
 
         /// <summary>
@@ -842,18 +836,18 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             return $"Col. {columnNumber}";
         }
 
-        internal void FillTableInformation(GuiGridView guiGridView, SapGridView sapGridView, int coll = -1, List<string> commandList = null, string currentCellColumnName = "")
+        internal void FillTableInformation(GuiGridView guiGridView, SapGridView sapGridView, int rowOverride = -1, List<string> commandList = null, string currentCellColumnName = "")
         {
             try
             {
                 // Row and column come from the grid's current cell. commandList[2] overrides the
                 // row if it is numeric, otherwise the column. commandList[3] overrides the column.
-                // Without a command list, coll becomes the row.
+                // Without a command list, rowOverride becomes the row.
                 var row = (int)sapGridView.CurrentCellRow;
-                var columnCellFocuse = sapGridView.CurrentCellColumn;
+                var focusedCellColumn = sapGridView.CurrentCellColumn;
                 if(currentCellColumnName != "")
                 {
-                    columnCellFocuse = currentCellColumnName;
+                    focusedCellColumn = currentCellColumnName;
                 }
                 if (commandList != null)
                 {
@@ -866,17 +860,17 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         }
                         else
                         {
-                            columnCellFocuse = commandList[2];
+                            focusedCellColumn = commandList[2];
                         }
                     }
                     if (commandList.Count > 3)
                     {
-                        columnCellFocuse = commandList[3];
+                        focusedCellColumn = commandList[3];
                     }
                 }
                 else
                 {
-                    row = coll; //overload for scrolling the data table
+                    row = rowOverride; //overload for scrolling the data table
                 }
 
                 if (commandList != null)
@@ -884,7 +878,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     // For a selectedRows command the focused column is the first visible one.
                     if(commandList[1].ToString() == EnumsAndConst.SapGuiCommands.GridViewShellCommands.selectedRows.ToString())
                     {
-                        columnCellFocuse = sapGridView.FirstVisibleColumn;
+                        focusedCellColumn = sapGridView.FirstVisibleColumn;
                     }
                 }
                 
@@ -896,10 +890,10 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     columnid = sapGridView.FirstVisibleColumn;
                 }
                 var columnIndex = sapGridView.Data.IndexOf(sapGridView.Data.FirstOrDefault(x => x.Header == columnid));
-                ControlVisualDesc = sapGridView.Data.FirstOrDefault(x => x.Header == columnCellFocuse).DisplayName;
+                ControlVisualDesc = sapGridView.Data.FirstOrDefault(x => x.Header == focusedCellColumn).DisplayName;
                 TableData = GetTableData(sapGridView, row, columnIndex);
-                TableRowData = GetTableRowData(sapGridView, guiGridView, columnCellFocuse, row, columnid);
-                HighlightRectangle = sapGridView.GetHighlightRectangle(guiGridView, row, columnCellFocuse);
+                TableRowData = GetTableRowData(sapGridView, guiGridView, focusedCellColumn, row, columnid);
+                HighlightRectangle = sapGridView.GetHighlightRectangle(guiGridView, row, focusedCellColumn);
             }
             catch (Exception ex)
             {
@@ -912,10 +906,10 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             try
             {
                 var row = (int)sapGridView.CurrentCellRow;
-                var columnCellFocuse = sapGridView.CurrentCellColumn;
+                var focusedCellColumn = sapGridView.CurrentCellColumn;
                 if (!string.IsNullOrEmpty(columnId))
                 {
-                    columnCellFocuse = columnId;
+                    focusedCellColumn = columnId;
                 }
                 
                 var columnid = sapGridView.Data.FirstOrDefault(x => x.IsKey).Header;
@@ -924,7 +918,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     columnid = sapGridView.FirstVisibleColumn;
                 }
                 var columnIndex = sapGridView.Data.IndexOf(sapGridView.Data.FirstOrDefault(x => x.Header == columnid));
-                ControlVisualDesc = sapGridView.Data.FirstOrDefault(x => x.Header == columnCellFocuse).DisplayName;
+                ControlVisualDesc = sapGridView.Data.FirstOrDefault(x => x.Header == focusedCellColumn).DisplayName;
                 
                 // The AI can request an explicit row number. If that number is not numeric, the
                 // row is taken from the AI result's location, and 0 if that also fails.
@@ -947,7 +941,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     }
                 }
                 TableData = GetTableData(sapGridView, row, columnIndex);
-                TableRowData = GetTableRowData(sapGridView, guiGridView, columnCellFocuse, row, columnid);
+                TableRowData = GetTableRowData(sapGridView, guiGridView, focusedCellColumn, row, columnid);
 
                 if (GetVariableValue(instruction, "rowSelectionMethod") == "KeyColumnUniqueValue")
                 {
@@ -988,7 +982,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                         // before the row data is rebuilt keyed on it.
                         sapGridView.CurrentCellColumn = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == column.DisplayName.ToUpper()).Header;
                     
-                        TableRowData = GetTableRowData(sapGridView, guiGridView, columnCellFocuse, row, column.Header);
+                        TableRowData = GetTableRowData(sapGridView, guiGridView, focusedCellColumn, row, column.Header);
                         var keyColumnVariable = instruction.Variables?.FirstOrDefault(v => 
                             v.Name.Equals("keyColumn", StringComparison.OrdinalIgnoreCase));
                     
@@ -1017,7 +1011,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             }
         }
 
-        internal List<CellData> GetTableRowData(SapGridView sapGridView, GuiGridView guiGridView, string columnCellFocuse, int row, string columnIDIndex)
+        internal List<CellData> GetTableRowData(SapGridView sapGridView, GuiGridView guiGridView, string focusedCellColumn, int row, string idColumnHeader)
         {
             var cellsData = new List<CellData>();
             var columnDuplicateCounter = new Dictionary<string, int>();
@@ -1060,9 +1054,9 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     Value = cellValue,
                     Header = col.DisplayName,
                     DisplayHeader = duplicateNumber == 0 ? col.DisplayName : $"{col.DisplayName} [duplicate {duplicateNumber}/{totalDuplicateCount}]",
-                    IsSelected = columnCellFocuse == col.Header,
+                    IsSelected = focusedCellColumn == col.Header,
                     IsEnabled = !string.IsNullOrEmpty(cellValue) && !currentValueIsDate,
-                    IsIdCell = columnIDIndex == col.Header ? true: false,
+                    IsIdCell = idColumnHeader == col.Header ? true: false,
                     IsConfirmedExpression = false,
                     Id = col.Header,
                     DuplicateHeaderNumber = duplicateNumber
@@ -1080,7 +1074,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
 
         internal TableData GetTableData(SapGridView sapGridView, int cellRow, int columnIDIndex)
         {
-            var tableData = new TableData
+            return new TableData
             {
                 TableName = sapGridView.Name,
                 TableXpath = sapGridView.Id,
@@ -1093,7 +1087,6 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 KeyColumnMode = KeyColumnMode.Title,
                 SapGuiTableType = SapGuiTableType.GridView
             };
-            return tableData;
         }
 
         public void FillTableInformation(SAPSimpleContainer sapSimpleContainer, string cellId)
@@ -1111,7 +1104,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             }
         }
 
-        public List<CellData> GetTableRowData(SAPSimpleContainer sapSimpleContainer, int row, int coulmn, int idCoulmnIndexByID)
+        public List<CellData> GetTableRowData(SAPSimpleContainer sapSimpleContainer, int row, int column, int idColumnIndexByID)
         {
             var cellsData = new List<CellData>();
             foreach (var col in sapSimpleContainer.Columns)
@@ -1128,9 +1121,9 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                 {
                     Value = cell?.Component?.ComponentValue ?? string.Empty,
                     Header = col.ColumnTitle,
-                    IsSelected = coulmn == col.ColumnIDIndex,
+                    IsSelected = column == col.ColumnIDIndex,
                     IsEnabled = cell?.Component != null && !string.IsNullOrEmpty(cell.Component.ComponentValue) && !currentValueIsDate,
-                    IsIdCell = idCoulmnIndexByID == col.ColumnIDIndex,
+                    IsIdCell = idColumnIndexByID == col.ColumnIDIndex,
                     Id = cell?.Component?.Id ?? string.Empty,
                     ElementInsideCellXpath = cell?.Component?.Name ?? string.Empty
                 };
@@ -1144,7 +1137,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             return cellsData;
         }
 
-        public TableData GetTableData(SAPSimpleContainer sapSimpleContainer, int cellRow, int cellCoulmnIndex, int columnIDIndex)
+        public TableData GetTableData(SAPSimpleContainer sapSimpleContainer, int cellRow, int cellColumnIndex, int columnIDIndex)
         {
             var tableData = new TableData
             {
@@ -1170,7 +1163,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             // defaults to 0 when no column matches.
             if (!sapSimpleContainer.HasMeaningfulColumnHeaders)
             {
-                var colInfo = sapSimpleContainer.Columns.FirstOrDefault(x => x.ColumnIDIndex == cellCoulmnIndex);
+                var colInfo = sapSimpleContainer.Columns.FirstOrDefault(x => x.ColumnIDIndex == cellColumnIndex);
                 tableData.ColumnSelectionMode = ColumnSelectionMode.ByIndex;
                 tableData.SelectedColumnIndex = colInfo?.ColumnIndex ?? 0;            
             }
@@ -1222,7 +1215,7 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
             var rowCount = guiGridView.RowCount;
             var resultRows = new List<Dictionary<string, string>>();
 
-            var displayToId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var usedLabels = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var columnIdsWithLabels = new List<(string columnId, string label)>();
             foreach (var header in sapGridView.Data)
             {
@@ -1235,11 +1228,11 @@ namespace Cyvovel.SapGui.RecorderLogic.SapGuiInstructions
                     ? header.Tooltip
                     : (!string.IsNullOrWhiteSpace(header.DisplayName) && header.DisplayName != "no name" ? header.DisplayName : header.Header);
                 var label = baseLabel;
-                if (displayToId.ContainsKey(label))
+                if (usedLabels.ContainsKey(label))
                 {
                     label = baseLabel + " (" + header.Header + ")";
                 }
-                displayToId[label] = 1;
+                usedLabels[label] = 1;
                 columnIdsWithLabels.Add((header.Header, label));
             }
 
