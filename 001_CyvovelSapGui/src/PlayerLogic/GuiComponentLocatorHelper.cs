@@ -56,7 +56,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 guiComponent = GetGuiComponentBySelector(sapComponent, sapInstruction);
                 if (guiComponent != null)
                 {
-                    return await ProccessComponentForTable(guiComponent, sapInstruction);
+                    return await ProcessComponentForTable(guiComponent, sapInstruction);
                 }
             }
             //if user edited the main locator, we need to find the component by the main locator
@@ -71,7 +71,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             if (guiComponent != null)
             {
-                return await ProccessComponentForTable(guiComponent, sapInstruction);
+                return await ProcessComponentForTable(guiComponent, sapInstruction);
             }
 
             // The AI fallback needs both the run configuration and the instruction to allow it.
@@ -114,7 +114,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                             (SAPFEWSELib.GuiComponent?, InstructionExecutePluginResult?) result;
                             try
                             {
-                                result = await ProccessComponentForTable(guiComponent, sapInstruction);
+                                result = await ProcessComponentForTable(guiComponent, sapInstruction);
                             }
                             finally
                             {
@@ -129,8 +129,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                             guiComponent = result.Item1;
                             if (guiComponent != null)
                             {
-                                InstructionExecutePluginResult instructionExecutePluginResult = new InstructionExecutePluginResult(InstructionRunStatus.Success);
-                                return (guiComponent, instructionExecutePluginResult);
+                                return (guiComponent, new InstructionExecutePluginResult(InstructionRunStatus.Success));
                             }
 
                         }
@@ -174,8 +173,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             string[] attributes = { "Id", "Type", "Name", "IconName", "Text", "Tooltip", "subType" };
             // Without a session the window id is "", and the tree is requested for that id.
             string window = this._sapGuiHandler?.GuiSession?.ActiveWindow.Id ?? "";
-            string systemMessagesStr = _sapGuiGlobalFunctions.GetObjectTreeStringSafely(attributes, window);
-            return systemMessagesStr;
+            return _sapGuiGlobalFunctions.GetObjectTreeStringSafely(attributes, window);
         }
 
         public string GetCurrentSapScreenshot()
@@ -195,7 +193,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             return string.Empty;
         }
 
-        private async Task<(SAPFEWSELib.GuiComponent?, InstructionExecutePluginResult?)> ProccessComponentForTable(SAPFEWSELib.GuiComponent guiComponent, PlayableScriptWebInstruction sapInstruction)
+        private async Task<(SAPFEWSELib.GuiComponent?, InstructionExecutePluginResult?)> ProcessComponentForTable(SAPFEWSELib.GuiComponent guiComponent, PlayableScriptWebInstruction sapInstruction)
         {
             if (sapInstruction.TableData != null)
                 return await GetGuiComponentInTable(guiComponent, sapInstruction);
@@ -1411,11 +1409,11 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var result = _sapGuiGlobalFunctions.GetObjectTreeStandardPropertiesSafely(activeWindow.Id);
 
                     var childrenByRow = _sapGuiGlobalFunctions.GroupChildrenByLineNumber(result.children.FirstOrDefault());
-                    int guiCoulmnIndex = _guiComponentLocatorInTableHelper.GetGuiCoulmnIndexForInternalWindow(tableRowData, tableData, childrenByRow);
+                    int guiColumnIndex = _guiComponentLocatorInTableHelper.GetGuiColumnIndexForInternalWindow(tableRowData, tableData, childrenByRow);
                     int guiRowIndex = _guiComponentLocatorInTableHelper.GetGuiRowIndexForInternalWindow(tableRowData, tableData, childrenByRow);
-                    logger.Info(LogCyvovelContext.SapGui, $"guiCoulmnIndex {guiCoulmnIndex} guiRowIndex {guiRowIndex}");
+                    logger.Info(LogCyvovelContext.SapGui, $"guiCoulmnIndex {guiColumnIndex} guiRowIndex {guiRowIndex}");
 
-                    var child = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(result.children.FirstOrDefault(), $"[{guiCoulmnIndex},{guiRowIndex}]").FirstOrDefault();
+                    var child = _sapGuiGlobalFunctions.GetAllChildrenWithIdContaining(result.children.FirstOrDefault(), $"[{guiColumnIndex},{guiRowIndex}]").FirstOrDefault();
                     // When no cell is found at the computed position, control falls through to the
                     // final not-found result.
                     if (child != null)
@@ -1470,8 +1468,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                     
                     if (singleMismatch != null && singleMismatch.Count > 0)
                     {
-                        string columnValue = singleMismatch.First().Value.ColumnName;
-                        errorMessage = $"Value mismatch detected in the '{columnValue}' column";
+                        string columnName = singleMismatch.First().Value.ColumnName;
+                        errorMessage = $"Value mismatch detected in the '{columnName}' column";
                         errorCode = ErrorCodes.TABLE_CELL_MISMATCH;
                     }
                     else
@@ -1515,7 +1513,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
                     bool firstRow = (CustomVersionComparer.Compare(sapInstruction.scriptBuilderVersion, "26.11.105") != VersionComparisonResult.VersionsAreEqual);
                     var sapSimpleContainer = new SAPSimpleContainer(simpContainer, useLastBracketPair: useLastBracketPair, initHeadersForFictitiousTable: firstRow);
-                    var columnInfo = _guiComponentLocatorInTableHelper.GetGuiCoulmnIndexForSimpleContainer(tableRowData, tableData, sapSimpleContainer);
+                    var columnInfo = _guiComponentLocatorInTableHelper.GetGuiColumnIndexForSimpleContainer(tableRowData, tableData, sapSimpleContainer);
                     var guiRowIndex = _guiComponentLocatorInTableHelper.GetGuiRowIndexForSimpleContainer(tableRowData, tableData, sapSimpleContainer);
                     logger.Info(LogCyvovelContext.SapGui, $"ColumnIDIndex {columnInfo.ColumnIDIndex} ColumnIndex {columnInfo.ColumnIndex} guiRowIndex {guiRowIndex}");
                     
@@ -1575,8 +1573,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                     
                     if (singleMismatch != null && singleMismatch.Count > 0)
                     {
-                        string columnValue = singleMismatch.First().Value.ColumnName;
-                        errorMessage = $"Value mismatch detected in the '{columnValue}' column";
+                        string columnName = singleMismatch.First().Value.ColumnName;
+                        errorMessage = $"Value mismatch detected in the '{columnName}' column";
                         errorCode = ErrorCodes.TABLE_CELL_MISMATCH;
                     }
                     else
@@ -1613,18 +1611,18 @@ namespace Cyvovel.SapGui.PlayerLogic
                 if (!string.IsNullOrEmpty(tabValue))
                 {
                     SAPFEWSELib.GuiComponent comp = _sapGuiHandler.GuiSession.ActiveWindow.FindByName(tabValue, "GuiTab");
-                    var tabb = comp as SAPFEWSELib.GuiTab;
-                    if (tabb != null)
+                    var tab = comp as SAPFEWSELib.GuiTab;
+                    if (tab != null)
                     {
-                        var toolBarResult = _sapGuiGlobalFunctions.GetObjectTreeStringSafely(new[] { "Id", "Type", "Name" }, (string)tabb.Parent.Id);
-                        var parsedToolBarResult = Newtonsoft.Json.Linq.JToken.Parse(toolBarResult);
-                        var currentTabId = _sapGuiGlobalFunctions.FindFirstGuiTabWithChildrenId(parsedToolBarResult);
+                        var tabStripResult = _sapGuiGlobalFunctions.GetObjectTreeStringSafely(new[] { "Id", "Type", "Name" }, (string)tab.Parent.Id);
+                        var parsedTabStripResult = Newtonsoft.Json.Linq.JToken.Parse(tabStripResult);
+                        var currentTabId = _sapGuiGlobalFunctions.FindFirstGuiTabWithChildrenId(parsedTabStripResult);
                         // currentTabId is read before Select(), so it names the tab that was
                         // showing. BackToTab uses it to restore that tab. The tab is selected only
                         // when its trimmed text equals the expected title.
-                        if (tabb.Text.Trim() == sapGuiTabTitleText.Trim())
+                        if (tab.Text.Trim() == sapGuiTabTitleText.Trim())
                         {
-                            tabb.Select();
+                            tab.Select();
                             logger.Info(LogCyvovelContext.SapGui, "Select Tab  " + sapGuiTabTitleText + "  Current tab " + currentTabId);
                             return currentTabId;
                         }

@@ -3,6 +3,7 @@ using NLog;
 using Cyvovel.Infra.Data.Enums;
 using Cyvovel.Infra.Log;
 using Cyvovel.SapGui.DataModels;
+using Cyvovel.SapGui.RecorderLogic.SapGuiInstructions;
 using Cyvovel.SapGui.SapGuiObjects;
 using Cyvovel.SapGui.SapGuiPlayer;
 using CyvovelCommon.Player;
@@ -31,16 +32,16 @@ namespace Cyvovel.SapGui.PlayerLogic
         /// </summary>
         internal async Task<(GuiComponent, InstructionExecutePluginResult)> GetGuiCell(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl, GuiTableControl guiTableControl, string sbVersion, bool isConvertedFromPlayer2 = false)
         {
-            string GuiCoulmnNameForPlaying;
+            string GuiColumnNameForPlaying;
             try
             {
-                var guiColumnIndex = GetGuiCoulmnIndexForGuiTable(tableRowData, tableData, tableControl, isConvertedFromPlayer2);
+                var guiColumnIndex = GetGuiColumnIndexForGuiTable(tableRowData, tableData, tableControl, isConvertedFromPlayer2);
                 if (guiColumnIndex == -1)
                 {
                     return (null, InstructionExecutePluginResult.BuildResult(false, "Selected column not found", ErrorCodes.TargetInstructionObjectElementFindFailed));
                 }
 
-                GuiCoulmnNameForPlaying = GetGuiCoulmnNameForGuiTable(tableRowData, tableData, tableControl);
+                GuiColumnNameForPlaying = GetGuiColumnNameForGuiTable(tableRowData, tableData, tableControl);
                 int guiRowIndex = -1;
                 bool rowFound = false;
                 try
@@ -111,7 +112,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     }
                 }
 
-                logger.Info(LogCyvovelContext.guiExecute, $"guiColumnIndex {guiColumnIndex} guiRowIndex {guiRowIndex} guiColumnNameForPlaying {GuiCoulmnNameForPlaying}");
+                logger.Info(LogCyvovelContext.guiExecute, $"guiColumnIndex {guiColumnIndex} guiRowIndex {guiRowIndex} guiColumnNameForPlaying {GuiColumnNameForPlaying}");
 
                 GuiComponent Cell = null;
                 GuiTableControl currentGuiTableControl = guiTableControl;
@@ -161,9 +162,9 @@ namespace Cyvovel.SapGui.PlayerLogic
                         // The row is read with the same page-relative index as GetCell.
                         Row = currentGuiTableControl.GetAbsoluteRow(guiRowIndex - CurrentPosition);
                     }
-                    catch (Exception index)
+                    catch (Exception rowEx)
                     {
-                        logger.Error(index, LogCyvovelContext.guiExecute, "GetAbsoluteRow:");
+                        logger.Error(rowEx, LogCyvovelContext.guiExecute, "GetAbsoluteRow:");
                         return (null, InstructionExecutePluginResult.BuildResult(false, "No such row number", ErrorCodes.RecordedDataNotFoundInHost));
                     }
 
@@ -208,14 +209,14 @@ namespace Cyvovel.SapGui.PlayerLogic
                 string id = Cell.Id;
                 // If the cell id already holds the target column's technical name, the cell is in
                 // the right column and is returned as is.
-                if (id.Contains(GuiCoulmnNameForPlaying))
+                if (id.Contains(GuiColumnNameForPlaying))
                 {
                     return (Cell, null);
                 }
 
                 string incorrectColumnNameByJSON = sapGuiGlobalFunctions.GetNameOfColumn(id, Cell.Name);
                 logger.Info(LogCyvovelContext.guiExecute, "incorrectColumnNameByJSON " + incorrectColumnNameByJSON + " ");
-                var cellDataFromRecording = tableRowData.Where(x => x.Id.Contains(GuiCoulmnNameForPlaying)).FirstOrDefault();
+                var cellDataFromRecording = tableRowData.Where(x => x.Id.Contains(GuiColumnNameForPlaying)).FirstOrDefault();
 
                 if (cellDataFromRecording == null)
                 {
@@ -232,7 +233,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     var cellsInRow = tableControl.CellsByRows.ContainsKey(guiRowIndex - CurrentPosition) ? tableControl.CellsByRows[guiRowIndex - CurrentPosition] : null;
                     if (cellsInRow != null)
                     {
-                        var cellByName = cellsInRow.FirstOrDefault(c => sapGuiGlobalFunctions.GetNameOfColumn(c.properties.Id, c.properties.Name).Contains(GuiCoulmnNameForPlaying));
+                        var cellByName = cellsInRow.FirstOrDefault(c => sapGuiGlobalFunctions.GetNameOfColumn(c.properties.Id, c.properties.Name).Contains(GuiColumnNameForPlaying));
                         if (cellByName != null)
                         {
                             logger.Info(LogCyvovelContext.guiExecute, $"Found correct cell by name in row: id='{cellByName.properties.Id}'");
@@ -245,7 +246,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     }
                     // If nothing matches by name, the cell from the requested index is returned
                     // unchanged.
-                    logger.Warn(LogCyvovelContext.guiExecute, $"Could not find cell by name '{GuiCoulmnNameForPlaying}' in row {guiRowIndex}; returning cell as-is");
+                    logger.Warn(LogCyvovelContext.guiExecute, $"Could not find cell by name '{GuiColumnNameForPlaying}' in row {guiRowIndex}; returning cell as-is");
                     return (Cell, null);
                 }
 
@@ -283,7 +284,7 @@ namespace Cyvovel.SapGui.PlayerLogic
         private (int position, GuiTableControl guiTableControl) CheckToScrollTableWithRetry(GuiTableControl guiTableControl, int rowToPlay, int maxRetries = 3)
         {
             int position = 0;
-            GuiComponent posbleNewGuiTableControl = null;
+            GuiComponent possibleNewGuiTableControl = null;
 
             for (int retry = 0; retry < maxRetries; retry++)
             {
@@ -299,11 +300,11 @@ namespace Cyvovel.SapGui.PlayerLogic
                         return (position, guiTableControl);
                     }
 
-                    posbleNewGuiTableControl = ChangeScrollPositionWithRetry(guiTableControl, rowToPlay);
+                    possibleNewGuiTableControl = ChangeScrollPositionWithRetry(guiTableControl, rowToPlay);
                     // The re-fetched component replaces the control only when it is a table
                     // control. Otherwise the old reference is kept.
-                    if (posbleNewGuiTableControl?.Type == "GuiTableControl")
-                        guiTableControl = (GuiTableControl)posbleNewGuiTableControl;
+                    if (possibleNewGuiTableControl?.Type == "GuiTableControl")
+                        guiTableControl = (GuiTableControl)possibleNewGuiTableControl;
                     
                     position = guiTableControl.VerticalScrollbar.Position;
                     return (position, guiTableControl);
@@ -357,8 +358,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     // This wait lets the screen redraw before the table is looked up again.
                     System.Threading.Thread.Sleep(300);
                     
-                    GuiComponent newGuiComponent = sapGuiGlobalFunctions.GetGuiComponent(id, name, type);
-                    return newGuiComponent;
+                    return sapGuiGlobalFunctions.GetGuiComponent(id, name, type);
                 }
                 catch (System.Runtime.InteropServices.COMException comEx) when (attempt < maxRetries - 1)
                 {
@@ -386,10 +386,10 @@ namespace Cyvovel.SapGui.PlayerLogic
         /// This is a single-attempt version of CheckToScrollTableWithRetry. It is used by the
         /// full-table search, and on failure it returns the position read so far.
         /// </summary>
-        private (int position, GuiTableControl guiTableControl) CheckToScroolTable(GuiTableControl guiTableControl, int rowToPlay)
+        private (int position, GuiTableControl guiTableControl) CheckToScrollTable(GuiTableControl guiTableControl, int rowToPlay)
         {
             int position = 0;
-            GuiComponent posbleNewGuiTableControl = null;
+            GuiComponent possibleNewGuiTableControl = null;
 
             try
             {
@@ -400,9 +400,9 @@ namespace Cyvovel.SapGui.PlayerLogic
                     return (position, guiTableControl);
                 }
                 
-                posbleNewGuiTableControl = ChangeScrollPosition(guiTableControl, rowToPlay);
-                if (posbleNewGuiTableControl?.Type == "GuiTableControl")
-                    guiTableControl = (GuiTableControl)posbleNewGuiTableControl;
+                possibleNewGuiTableControl = ChangeScrollPosition(guiTableControl, rowToPlay);
+                if (possibleNewGuiTableControl?.Type == "GuiTableControl")
+                    guiTableControl = (GuiTableControl)possibleNewGuiTableControl;
                 
                 position = guiTableControl.VerticalScrollbar.Position;
                 return (position, guiTableControl);
@@ -426,9 +426,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 string type = guiTableControl.Type;
                 guiTableControl.VerticalScrollbar.Position = position;
                 logger.Info(LogCyvovelContext.guiExecute, $"ChangeScrollPosition {position} ");
-                GuiComponent newGuiComponent = sapGuiGlobalFunctions.GetGuiComponent(id, name, type);
-
-                return newGuiComponent;
+                return sapGuiGlobalFunctions.GetGuiComponent(id, name, type);
             }
             catch (Exception e)
             {
@@ -459,31 +457,31 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByKeyColumn)
             {
-                int idCoulmnIndex = 0;
+                int idColumnIndex = 0;
                 if (tableData.KeyColumnMode == KeyColumnMode.FirstColumn)
                 {
                     // DefaultIdColumnOrder is an index into tableRowData, checked against its
                     // bounds below.
-                    idCoulmnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
+                    idColumnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
                 }
 
                 if (tableData.KeyColumnMode == KeyColumnMode.SelectedCellDefaultIDColumn)
                 {
-                    var coulmnTitleOfIdCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell)?.Header ?? string.Empty;
+                    var columnTitleOfIdColumn = tableRowData.FirstOrDefault(x => x.IsIdCell)?.Header ?? string.Empty;
                     // When no column title matches, the default tuple gives a null name to
                     // GetColumnIndexByName. The bounds check below handles a negative result.
-                    var idCell = sapTable.Columns.FirstOrDefault(x => x.Item2?.Title?.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper()).Item1;
-                    idCoulmnIndex = sapTable.GetColumnIndexByName(idCell);
+                    var idColumnName = sapTable.Columns.FirstOrDefault(x => x.Item2?.Title?.ToUpper() == columnTitleOfIdColumn.ToUpper()).Item1;
+                    idColumnIndex = sapTable.GetColumnIndexByName(idColumnName);
                 }
 
                 // An out-of-range key index would break the tableRowData lookup. The search then
                 // falls back to comparing all enabled cells.
-                if (idCoulmnIndex < 0 || idCoulmnIndex >= tableRowData.Count)
+                if (idColumnIndex < 0 || idColumnIndex >= tableRowData.Count)
                 {                   
-                    logger.Warn(LogCyvovelContext.guiExecute, $"IdColumn strategy: idCoulmnIndex={idCoulmnIndex} is invalid (tableRowData.Count={tableRowData.Count}), falling back to RowValues strategy");
+                    logger.Warn(LogCyvovelContext.guiExecute, $"IdColumn strategy: idCoulmnIndex={idColumnIndex} is invalid (tableRowData.Count={tableRowData.Count}), falling back to RowValues strategy");
                     return FindRowByValuesForGuiTable(tableData.ShouldReturnFirstRow, sapTable.CellsByRows, tableRowData.Where(x => x.IsEnabled).ToList(), sapTable);
                 }
-                return FindRowByValuesForGuiTable(tableData.ShouldReturnFirstRow, sapTable.CellsByRows, [tableRowData[idCoulmnIndex]], sapTable);
+                return FindRowByValuesForGuiTable(tableData.ShouldReturnFirstRow, sapTable.CellsByRows, [tableRowData[idColumnIndex]], sapTable);
             }
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByRowValues)
@@ -504,7 +502,7 @@ namespace Cyvovel.SapGui.PlayerLogic
         /// </summary>
         private int FindRowByValuesForGuiTable(bool isStopWhenFound, Dictionary<int, List<Child>> childrenByRow, List<CellData> cellsToCompare, Cyvovel.SapGui.SapGuiObjects.SAPTableControl sapTable)
         {
-            bool isColumnWroteToLog = false;
+            bool isColumnWrittenToLog = false;
             List<int> matchingRowIndex = new();
             
             // Track mismatch information
@@ -526,9 +524,9 @@ namespace Cyvovel.SapGui.PlayerLogic
             // SEARCH CURRENT VIEWPORT ONLY - Don't scroll, just search what's visible
             // The cached keys are page rows, or absolute rows when read at the scroll position, so
             // the offset of the first key to the scroll position gives mismatches absolute rows.
-            var (currentViewportMatch, updatedIsColWroted, currentViewportMismatches) = SearchInCurrentViewport(childrenByRow, cellsToCompare, isColumnWroteToLog, sapTable, isStopWhenFound, matchingRowIndex,
+            var (currentViewportMatch, updatedIsColWritten, currentViewportMismatches) = SearchInCurrentViewport(childrenByRow, cellsToCompare, isColumnWrittenToLog, sapTable, isStopWhenFound, matchingRowIndex,
                 scrollOffset: GetGuiTableControlFromSAPTable(sapTable).VerticalScrollbar.Position - childrenByRow.Keys.FirstOrDefault());
-            isColumnWroteToLog = updatedIsColWroted;
+            isColumnWrittenToLog = updatedIsColWritten;
             foreach (var kvp in currentViewportMismatches)
             {
                 rowMismatchInfo[kvp.Key] = kvp.Value;
@@ -586,7 +584,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 logger.Info(LogCyvovelContext.guiExecute, "Resetting table to beginning (position 0)");
                 // The full search always starts at the top of the table, whatever page was
                 // visible.
-                var (_, resetGuiTableControl) = CheckToScroolTable(guiTableControl, 0);
+                var (_, resetGuiTableControl) = CheckToScrollTable(guiTableControl, 0);
                 guiTableControl = resetGuiTableControl;
                 Thread.Sleep(500);
                 
@@ -603,7 +601,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     if (checkPosition != startScrollPosition)
                     {
                         logger.Info(LogCyvovelContext.guiExecute, $"Scrolling from {checkPosition} to position: {startScrollPosition}");
-                        var (_, scrolledGuiTableControl) = CheckToScroolTable(guiTableControl, startScrollPosition);
+                        var (_, scrolledGuiTableControl) = CheckToScrollTable(guiTableControl, startScrollPosition);
                         guiTableControl = scrolledGuiTableControl;
                         Thread.Sleep(500);
                     }
@@ -616,8 +614,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                     matchingRowIndex.Clear();
                     
                     // Try to find the row in current view
-                    var (rowFound, updatedIsColWrotedInLoop, mismatches) = SearchInCurrentViewport(currentRows, cellsToCompare, isColumnWroteToLog, sapTable, isStopWhenFound, matchingRowIndex, startScrollPosition);
-                    isColumnWroteToLog = updatedIsColWrotedInLoop;
+                    var (rowFound, updatedIsColWrittenInLoop, mismatches) = SearchInCurrentViewport(currentRows, cellsToCompare, isColumnWrittenToLog, sapTable, isStopWhenFound, matchingRowIndex, startScrollPosition);
+                    isColumnWrittenToLog = updatedIsColWrittenInLoop;
                     foreach (var kvp in mismatches)
                     {
                         // For each row key, the first mismatch recorded is kept.
@@ -649,7 +647,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     logger.Info(LogCyvovelContext.guiExecute, $"Restoring original scroll position: {originalScrollPosition}");
                     // The original position is restored so that a failed search leaves the screen
                     // as it was.
-                    CheckToScroolTable(guiTableControl, originalScrollPosition);
+                    CheckToScrollTable(guiTableControl, originalScrollPosition);
                     Thread.Sleep(500);
                     
                     // Re-initialize cells at restored position
@@ -677,7 +675,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 {
                     var guiTableControl = GetGuiTableControlFromSAPTable(sapTable);
                     logger.Info(LogCyvovelContext.guiExecute, $"Restoring original scroll position after error: {originalScrollPosition}");
-                    CheckToScroolTable(guiTableControl, originalScrollPosition);
+                    CheckToScrollTable(guiTableControl, originalScrollPosition);
                     Thread.Sleep(500);
                     sapTable.InitCells(0);
                 }
@@ -693,10 +691,10 @@ namespace Cyvovel.SapGui.PlayerLogic
         /// <summary>
         /// Search for matching row in current viewport
         /// </summary>
-        private (int? matchRow, bool isColumnWroteToLog, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> mismatchInfo) SearchInCurrentViewport(
+        private (int? matchRow, bool isColumnWrittenToLog, Dictionary<string, Dictionary<string, ColumnMismatchInfo>> mismatchInfo) SearchInCurrentViewport(
             Dictionary<int, List<Child>> childrenByRow,
             List<CellData> cellsToCompare,
-            bool isColumnWroteToLog,
+            bool isColumnWrittenToLog,
             SAPTableControl sapTable,
             bool isStopWhenFound,
             List<int> matchingRowIndex,
@@ -715,23 +713,23 @@ namespace Cyvovel.SapGui.PlayerLogic
                 {
                     Child foundCell = row.Value.FirstOrDefault(child =>
                     {
-                        var coulmnName = sapGuiGlobalFunctions.GetNameOfColumn(child.properties.Id, child.properties.Name);
+                        var columnName = sapGuiGlobalFunctions.GetNameOfColumn(child.properties.Id, child.properties.Name);
                         // The longest matching technical name wins, so a column whose name is
                         // contained in another's does not take its cells.
-                        var matchingColumn = sapTable.Columns.Where(x => !string.IsNullOrEmpty(x.ColumnName) && coulmnName.Contains(x.ColumnName)).OrderByDescending(x => x.ColumnName.Length).FirstOrDefault();
+                        var matchingColumn = sapTable.Columns.Where(x => !string.IsNullOrEmpty(x.ColumnName) && columnName.Contains(x.ColumnName)).OrderByDescending(x => x.ColumnName.Length).FirstOrDefault();
                         // A default tuple means no known column matched this child. Its title then
                         // resolves to empty and can only match an empty header.
                         if (matchingColumn.Equals(default))
                         {
-                            if (!isColumnWroteToLog)
+                            if (!isColumnWrittenToLog)
                             {
-                                isColumnWroteToLog = true;
+                                isColumnWrittenToLog = true;
                                 foreach (var column in sapTable.Columns)
                                 {
                                     logger.Info(LogCyvovelContext.guiExecute, column.ColumnName + " " + column.SapTableColumn?.Title);
                                 }
                             }
-                            logger.Error(LogCyvovelContext.guiExecute, "col not contain name: " + coulmnName);
+                            logger.Error(LogCyvovelContext.guiExecute, "col not contain name: " + columnName);
                         }
                         var columnTitle = matchingColumn.SapTableColumn?.Title;
                         if (string.IsNullOrEmpty(columnTitle))
@@ -747,7 +745,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                         // With duplicate headers, the cell's column name must also contain the
                         // recorded element name to tell the columns apart.
                         if (cellData.DuplicateHeaderNumber > 0)
-                            return cellData.Header == columnTitle && coulmnName.Contains(cellData.ElementInsideCellXpath ?? "");
+                            return cellData.Header == columnTitle && columnName.Contains(cellData.ElementInsideCellXpath ?? "");
 
                         return cellData.Header == columnTitle;
                     });
@@ -790,7 +788,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     if (isStopWhenFound)
                     {
                         // Once a match is found, the mismatches collected so far are dropped.
-                        return (row.Key, isColumnWroteToLog, new Dictionary<string, Dictionary<string, ColumnMismatchInfo>>());
+                        return (row.Key, isColumnWrittenToLog, new Dictionary<string, Dictionary<string, ColumnMismatchInfo>>());
                     }
                     else
                     {
@@ -810,32 +808,31 @@ namespace Cyvovel.SapGui.PlayerLogic
             {
                 // With stop-on-first turned off, a single match is returned only after every row
                 // has been checked.
-                return (matchingRowIndex.First(), isColumnWroteToLog, new Dictionary<string, Dictionary<string, ColumnMismatchInfo>>());
+                return (matchingRowIndex.First(), isColumnWrittenToLog, new Dictionary<string, Dictionary<string, ColumnMismatchInfo>>());
             }
             
-            return (null, isColumnWroteToLog, rowMismatchInfo);
+            return (null, isColumnWrittenToLog, rowMismatchInfo);
         }
         
         private SAPFEWSELib.GuiTableControl GetGuiTableControlFromSAPTable(Cyvovel.SapGui.SapGuiObjects.SAPTableControl sapTable)
         {
-            GuiComponent tableComponent = sapGuiGlobalFunctions.GetGuiComponent(sapTable.Id, sapTable.Name, "GuiTableControl");
-            return (SAPFEWSELib.GuiTableControl)tableComponent;
+            return (SAPFEWSELib.GuiTableControl)sapGuiGlobalFunctions.GetGuiComponent(sapTable.Id, sapTable.Name, "GuiTableControl");
         }
-        private int GetGuiCoulmnIndexForGuiTable(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl, bool isConvertedFromPlayer2 = false)
+        private int GetGuiColumnIndexForGuiTable(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl, bool isConvertedFromPlayer2 = false)
         {
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.Index)
             {
                 // A null index selects column 0.
                 return tableData.SelectedColumnIndex ?? 0;
             }
-            var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsSelected);
-            if (selectedCoulmn == null)
+            var selectedColumn = tableRowData.FirstOrDefault(x => x.IsSelected);
+            if (selectedColumn == null)
             {
                 logger.Error(LogCyvovelContext.guiExecute, "Not found selectedColumn");
                 return -1;
             }
 
-            var foundByTitle = tableControl.Columns.Where(x => x.SapTableColumn?.Title != null && x.SapTableColumn.Title.Equals(selectedCoulmn.Header, StringComparison.OrdinalIgnoreCase)).ToList();
+            var foundByTitle = tableControl.Columns.Where(x => x.SapTableColumn?.Title != null && x.SapTableColumn.Title.Equals(selectedColumn.Header, StringComparison.OrdinalIgnoreCase)).ToList();
             // The title is used only when it identifies exactly one column. Otherwise the recorded
             // element name decides.
             if (foundByTitle.Count == 1)
@@ -843,32 +840,32 @@ namespace Cyvovel.SapGui.PlayerLogic
                 return tableControl.GetColumnIndexByName(foundByTitle[0].ColumnName);
             }
 
-            return tableControl.GetColumnIndexByName(selectedCoulmn.ElementInsideCellXpath);
+            return tableControl.GetColumnIndexByName(selectedColumn.ElementInsideCellXpath);
         }
 
-        private string GetGuiCoulmnNameForGuiTable(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl)
+        private string GetGuiColumnNameForGuiTable(List<CellData> tableRowData, TableData tableData, SAPTableControl tableControl)
         {
-            (string columnTechnicalName, SAPTableColumn SAPTableColumn) coulmn;
+            (string columnTechnicalName, SAPTableColumn SAPTableColumn) column;
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.Index)
             {
-                coulmn = tableControl.Columns[tableData.SelectedColumnIndex ?? 0];
-                return coulmn.columnTechnicalName;
+                column = tableControl.Columns[tableData.SelectedColumnIndex ?? 0];
+                return column.columnTechnicalName;
             }
 
-            var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsSelected);
-            if (selectedCoulmn?.DuplicateHeaderNumber > 0)
-                coulmn = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedCoulmn.Header.ToUpper() && x.ColumnName == selectedCoulmn.ElementInsideCellXpath);
+            var selectedColumn = tableRowData.FirstOrDefault(x => x.IsSelected);
+            if (selectedColumn?.DuplicateHeaderNumber > 0)
+                column = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedColumn.Header.ToUpper() && x.ColumnName == selectedColumn.ElementInsideCellXpath);
             else
-                coulmn = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedCoulmn?.Header.ToUpper());
+                column = tableControl.Columns.FirstOrDefault(x => x.SapTableColumn?.Title?.ToUpper() == selectedColumn?.Header.ToUpper());
 
             // A default tuple means no column matched. The recorded element name is then returned
             // as the technical name.
-            if (coulmn.columnTechnicalName == null && coulmn.SAPTableColumn == null)
+            if (column.columnTechnicalName == null && column.SAPTableColumn == null)
             {
-                return selectedCoulmn?.ElementInsideCellXpath ?? string.Empty;
+                return selectedColumn?.ElementInsideCellXpath ?? string.Empty;
             }
 
-            return coulmn.columnTechnicalName;
+            return column.columnTechnicalName;
         }
 
 
@@ -890,31 +887,31 @@ namespace Cyvovel.SapGui.PlayerLogic
             // In an internal window the returned index is the recorded number plus 2. For example,
             // 3 becomes 5.
             if (tableData.FindRowStrategy == FindRowStrategy.FindByNumber)
-                return tableData.FindRowNumber + 2;
+                return tableData.FindRowNumber + PlayableScriptSapGuiComponentInTableInstruction.SpacingRowIndexInternalWindow;
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByKeyColumn)
             {
-                int idCoulmnIndex = 0;
+                int idColumnIndex = 0;
                 if (tableData.KeyColumnMode == KeyColumnMode.FirstColumn)
                 {
-                    idCoulmnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
+                    idColumnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
                 }
 
                 if (tableData.KeyColumnMode == KeyColumnMode.SelectedCellDefaultIDColumn)
                 {
-                    var coulmnOfSelected = tableRowData.FirstOrDefault(x => x.IsIdCell);
-                    if (coulmnOfSelected != null)
+                    var idCell = tableRowData.FirstOrDefault(x => x.IsIdCell);
+                    if (idCell != null)
                     {
                         // Row key 1 serves as the header row, and its cell texts are the column
                         // titles. A dictionary without key 1 throws.
-                        var child = childrenByRow[1].Where(x => x.properties.Text == coulmnOfSelected.Header).FirstOrDefault();
+                        var child = childrenByRow[1].Where(x => x.properties.Text == idCell.Header).FirstOrDefault();
                         if (child != null)
-                            idCoulmnIndex = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).ColumnNumber;
+                            idColumnIndex = sapGuiGlobalFunctions.GetLocationInTable(child.properties.Id).ColumnNumber;
                     }
                 }
 
                 // When no recorded cell lies in the key column, there is no key to find the row by.
-                var keyCell = tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).ColumnNumber == idCoulmnIndex).FirstOrDefault()
+                var keyCell = tableRowData.Where(x => sapGuiGlobalFunctions.GetLocationInTable(x.Id).ColumnNumber == idColumnIndex).FirstOrDefault()
                     ?? throw new TableRowNotFoundException("Table found but cell not found", new());
                 return FindRowByValuesInternalWindow(tableData.ShouldReturnFirstRow, childrenByRow, [keyCell]);
             }
@@ -972,9 +969,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                 
                 if (!rowIsMatch && mismatchInfo.Count > 0)
                 {
-                    var rowKey = row.Key;
                     // Mismatch keys here are the raw row keys, with no offset added.
-                    rowMismatchInfo[$"{rowKey}"] = mismatchInfo;
+                    rowMismatchInfo[$"{row.Key}"] = mismatchInfo;
                 }
                 
                 if (rowIsMatch)
@@ -1012,19 +1008,18 @@ namespace Cyvovel.SapGui.PlayerLogic
         /// <param name="tableRowData">Excel row data</param>
         /// <param name="tableData">Data for the query</param>
         /// <returns></returns>
-        public int GetGuiCoulmnIndexForInternalWindow(List<CellData> tableRowData, TableData tableData, Dictionary<int, List<Child>> childrenByRow)
+        public int GetGuiColumnIndexForInternalWindow(List<CellData> tableRowData, TableData tableData, Dictionary<int, List<Child>> childrenByRow)
         {
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.Index)
             {
                 return tableData.SelectedColumnIndex ?? 0;
             }
-            var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsSelected);
+            var selectedColumn = tableRowData.FirstOrDefault(x => x.IsSelected);
             // Returns column 0 when the selected header is not found in header row 1.
-            var item = childrenByRow[1].Where(x => x.properties.Text == selectedCoulmn?.Header).FirstOrDefault();
+            var item = childrenByRow[1].Where(x => x.properties.Text == selectedColumn?.Header).FirstOrDefault();
             if (item != null)
             {
-                var location = sapGuiGlobalFunctions.GetLocationInTable(item.properties.Id);
-                return location.ColumnNumber;
+                return sapGuiGlobalFunctions.GetLocationInTable(item.properties.Id).ColumnNumber;
             }
             return 0;
 
@@ -1039,22 +1034,22 @@ namespace Cyvovel.SapGui.PlayerLogic
 
             if (tableData.FindRowStrategy == FindRowStrategy.FindByKeyColumn)
             {
-                int idCoulmnIndex = 0;
+                int idColumnIndex = 0;
                 if (tableData.KeyColumnMode == KeyColumnMode.FirstColumn)
                 {
-                    idCoulmnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
+                    idColumnIndex = Convert.ToInt32(tableData.DefaultIdColumnOrder);
                 }
 
                 if (tableData.KeyColumnMode == KeyColumnMode.SelectedCellDefaultIDColumn)
                 {
-                    var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell);
-                    var column = sapSimpleContainer.Columns.Where(x => x.ColumnTitle == selectedCoulmn?.Header).FirstOrDefault();
-                    idCoulmnIndex = column?.ColumnIndex ?? 0;
+                    var idCell = tableRowData.FirstOrDefault(x => x.IsIdCell);
+                    var column = sapSimpleContainer.Columns.Where(x => x.ColumnTitle == idCell?.Header).FirstOrDefault();
+                    idColumnIndex = column?.ColumnIndex ?? 0;
                 }
 
                 // When no recorded cell is in the key column, an empty CellData is searched for
                 // instead.
-                List<CellData> tableRowForFind = new() { tableRowData.Where(x => sapGuiGlobalFunctions.TryGetRowColumnForSimpleContainer(x.Id, out int row, out int col, sapSimpleContainer.UseLastBracketPair) && col == idCoulmnIndex).FirstOrDefault() ?? new() };
+                List<CellData> tableRowForFind = new() { tableRowData.Where(x => sapGuiGlobalFunctions.TryGetRowColumnForSimpleContainer(x.Id, out int row, out int col, sapSimpleContainer.UseLastBracketPair) && col == idColumnIndex).FirstOrDefault() ?? new() };
                 return FindRowByValuesSimpleContainer(tableData.ShouldReturnFirstRow, sapSimpleContainer, tableRowForFind);
             }
 
@@ -1179,14 +1174,14 @@ namespace Cyvovel.SapGui.PlayerLogic
             }
             return matchingRowIndex.FirstOrDefault();
         }
-        public SimpleContainerColumnInfo GetGuiCoulmnIndexForSimpleContainer(List<CellData> tableRowData, TableData tableData, SAPSimpleContainer sapSimpleContainer)
+        public SimpleContainerColumnInfo GetGuiColumnIndexForSimpleContainer(List<CellData> tableRowData, TableData tableData, SAPSimpleContainer sapSimpleContainer)
         {
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.Index)
             {
                 return sapSimpleContainer.Columns[tableData.SelectedColumnIndex ?? 0];
             }
-            var selectedCoulmn = tableRowData.FirstOrDefault(x => x.IsSelected);
-            if (string.IsNullOrEmpty(selectedCoulmn?.Header))
+            var selectedColumn = tableRowData.FirstOrDefault(x => x.IsSelected);
+            if (string.IsNullOrEmpty(selectedColumn?.Header))
             {
                 // Without a selected header, the second column is preferred over the first when
                 // there is one.
@@ -1194,13 +1189,13 @@ namespace Cyvovel.SapGui.PlayerLogic
             }
 
 
-            var possibleColumns = sapSimpleContainer.Columns.Where(x=> x.ColumnTitle == selectedCoulmn?.Header).ToList();
+            var possibleColumns = sapSimpleContainer.Columns.Where(x=> x.ColumnTitle == selectedColumn?.Header).ToList();
             // Duplicate titles are resolved by the column number parsed from the recorded id. If
             // that fails, the first column with the title is used.
             if(possibleColumns.Count > 1)
             {
-                sapGuiGlobalFunctions.TryGetRowColumnForSimpleContainer(selectedCoulmn.Id, out int row, out int col, sapSimpleContainer.UseLastBracketPair);
-                var column = possibleColumns.FirstOrDefault(x => x.ColumnTitle == selectedCoulmn?.Header && x.ColumnIDIndex == col);
+                sapGuiGlobalFunctions.TryGetRowColumnForSimpleContainer(selectedColumn.Id, out int row, out int col, sapSimpleContainer.UseLastBracketPair);
+                var column = possibleColumns.FirstOrDefault(x => x.ColumnTitle == selectedColumn?.Header && x.ColumnIDIndex == col);
                 return column ?? possibleColumns.First();
             }
             // First() throws when no column has the selected title.
