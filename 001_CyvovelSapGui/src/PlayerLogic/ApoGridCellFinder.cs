@@ -315,8 +315,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.ByIndex)
             {
                 // the recorded position is the display column among the recorded row's cells
-                int? selectedIndex = tableData.SelectedColumnIndex;
-                int index = selectedIndex ?? 0;
+                int index = tableData.SelectedColumnIndex ?? 0;
                 List<CellData> cells = instruction.TableRowData;
                 column = index >= 0 && index < cells.Count && int.TryParse(cells[index].Id, out int cellColumn)
                     ? cellColumn

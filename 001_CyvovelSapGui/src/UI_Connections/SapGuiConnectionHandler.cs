@@ -53,7 +53,7 @@ namespace Cyvovel.SapGui.UI_Connections
         private List<SapGuiSessionInfo> currentSession;
 
         // SAP Logon expects field name ids -  RSYST-..  
-        private const string SystemNumberFieldName = "RSYST-MANDT";
+        private const string ClientFieldName = "RSYST-MANDT";
         private const string UserFieldName = "RSYST-BNAME";
         private const string PasswordFieldName = "RSYST-BCODE";
         private const string LanguageFieldName = "RSYST-LANGU";
@@ -266,9 +266,7 @@ namespace Cyvovel.SapGui.UI_Connections
                 logger.Info(LogCyvovelContext.SapGui, "SAP GUI is configured with SNC (SSO)");
             }
 
-            var connectByCommandStatus = await OpenByCommandAndConnect(connectionSettings, token, isFullScreen, instructionTimeoutMs);
-
-            return connectByCommandStatus;
+            return await OpenByCommandAndConnect(connectionSettings, token, isFullScreen, instructionTimeoutMs);
         }
 
         /// <summary>
@@ -572,17 +570,17 @@ namespace Cyvovel.SapGui.UI_Connections
 
                 try
                 {
-                    var sapStatusBar1 = sapGuiGlobalFunctions.GetStatusBar();
-                    var sapStatusbarObj1 = new SAPStatusbar(sapStatusBar1);
-                    if (sapStatusBar1 != null)
+                    var sapStatusBar = sapGuiGlobalFunctions.GetStatusBar();
+                    var sapStatusbarObj = new SAPStatusbar(sapStatusBar);
+                    if (sapStatusBar != null)
                     {
-                        var messageType = sapGuiGlobalFunctions.GetTypeStatus(sapStatusBar1.MessageType);
-                        logger.Error(LogCyvovelContext.SapGui, $"MessageType: {messageType}: {sapStatusbarObj1.ControlVisualDesc}");
+                        var messageType = sapGuiGlobalFunctions.GetTypeStatus(sapStatusBar.MessageType);
+                        logger.Error(LogCyvovelContext.SapGui, $"MessageType: {messageType}: {sapStatusbarObj.ControlVisualDesc}");
                         // An error message on the status bar after logon, such as a rejected
                         // logon, fails the connect and returns the status bar text to the caller.
                         if (messageType == SystemMessageType.ERROR)
                         {
-                            return (SapGuiConnectionStatus.FAILED, sapStatusbarObj1.ControlVisualDesc);
+                            return (SapGuiConnectionStatus.FAILED, sapStatusbarObj.ControlVisualDesc);
                         }
                     }
                 }
@@ -699,11 +697,11 @@ namespace Cyvovel.SapGui.UI_Connections
                     // Example: on a 1920-pixel-wide screen the window is 1920 - 460 = 1460 pixels
                     // wide.
                     const int halfScreenSapGuiWidthPlus10 = 460;
-                    var wndWidthWithFullWight = screenWidth - halfScreenSapGuiWidthPlus10;
+                    var wndWidthWithFullWidth = screenWidth - halfScreenSapGuiWidthPlus10;
 
                     var sapWindow = WindowUtils.GetMainWindow(sapGuiHandler.GuiSession);
-                    IntPtr handler = new IntPtr(sapWindow.Handle);
-                    WindowUtils.MoveWindow(handler, 0, 0, wndWidthWithFullWight, screenHeight);
+                    IntPtr windowHandle = new IntPtr(sapWindow.Handle);
+                    WindowUtils.MoveWindow(windowHandle, 0, 0, wndWidthWithFullWidth, screenHeight);
                 }
             }
             catch (Exception ex)
@@ -754,7 +752,7 @@ namespace Cyvovel.SapGui.UI_Connections
         /// FAILED_MULTI_SESSIONS, none gives FAILED_NO_SESSION, and any error is reported as no
         /// session.
         /// </summary>
-        private async Task<SapGuiConnectionStatus> ConnectExistSessionRandomly()
+        private async Task<SapGuiConnectionStatus> ConnectSingleOpenSession()
         {
             try
             {
@@ -791,8 +789,8 @@ namespace Cyvovel.SapGui.UI_Connections
             {
                 // More than one child window on the session means a modal window is open on top of
                 // the main window.
-                var numberOfSessions = session.Children.Count;
-                if (numberOfSessions > 1)
+                var numberOfWindows = session.Children.Count;
+                if (numberOfWindows > 1)
                 {
                     // This means its not the first session. Check if this is a multi-logon popup screen
                     SAPFEWSELib.GuiModalWindow guiModalWindow = (SAPFEWSELib.GuiModalWindow)session.ActiveWindow;
@@ -984,8 +982,7 @@ namespace Cyvovel.SapGui.UI_Connections
 
                 if (guiConnection != null)
                 {
-                    var sessionsNumberInConnection = guiConnection.Sessions.Count;
-                    count += sessionsNumberInConnection;
+                    count += guiConnection.Sessions.Count;
                 }
             }
             return count;
@@ -1289,8 +1286,8 @@ namespace Cyvovel.SapGui.UI_Connections
                 sapGuiHandler.SapScreenDPI = GetCachedDpi(sapGuiHandler.GuiSession.ActiveWindow.Handle);
 
                 // Play the SAP logon fields from the connection settings.
-                var controlSystemNumber = (GuiTextField)session.ActiveWindow.FindByName(SystemNumberFieldName, "GuiTextField");
-                controlSystemNumber.Text = connectionSettings.Client;
+                var controlClient = (GuiTextField)session.ActiveWindow.FindByName(ClientFieldName, "GuiTextField");
+                controlClient.Text = connectionSettings.Client;
 
                 var controlUser = (GuiTextField)session.ActiveWindow.FindByName(UserFieldName, "GuiTextField");
                 controlUser.Text = connectionSettings.User;
@@ -1322,15 +1319,15 @@ namespace Cyvovel.SapGui.UI_Connections
 
                 try
                 {
-                    var sapStatusBar1 = sapGuiGlobalFunctions.GetStatusBar();
-                    var sapStatusbarObj1 = new SAPStatusbar(sapStatusBar1);
-                    if (sapStatusBar1 != null)
+                    var sapStatusBar = sapGuiGlobalFunctions.GetStatusBar();
+                    var sapStatusbarObj = new SAPStatusbar(sapStatusBar);
+                    if (sapStatusBar != null)
                     {
-                        var messageType = sapGuiGlobalFunctions.GetTypeStatus(sapStatusBar1.MessageType);
+                        var messageType = sapGuiGlobalFunctions.GetTypeStatus(sapStatusBar.MessageType);
                         logger.Info(LogCyvovelContext.SapGui, "messageType " + messageType.ToString());
                         if (messageType == SystemMessageType.ERROR)
                         {
-                            return (false, sapStatusbarObj1.ControlVisualDesc);
+                            return (false, sapStatusbarObj.ControlVisualDesc);
                         }
                     }
                 }

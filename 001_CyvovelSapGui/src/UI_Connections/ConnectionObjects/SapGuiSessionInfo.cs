@@ -15,10 +15,10 @@ namespace Cyvovel.SapGui.UI_Connections.ConnectionObjects
 
         public SapGuiSessionInfo(SAPFEWSELib.GuiConnection connection, SAPFEWSELib.GuiSession session, int index)
         {
-            string windowsText = "";
-            if ((session as SAPFEWSELib.ISapSessionTarget).FindById("wnd[0]") is SAPFEWSELib.GuiMainWindow windows)
+            string windowText = "";
+            if ((session as SAPFEWSELib.ISapSessionTarget).FindById("wnd[0]") is SAPFEWSELib.GuiMainWindow mainWindow)
             {
-                windowsText = windows.Text;
+                windowText = mainWindow.Text;
             }
             this.SystemName = session.Info.SystemName;
             this.Client = session.Info.Client;
@@ -63,8 +63,8 @@ namespace Cyvovel.SapGui.UI_Connections.ConnectionObjects
                         }
                         if (connection != null)
                         {
-                            int count2 = connection.Sessions.Count;
-                            for (int j = 0; j < count2; j++)
+                            int sessionCount = connection.Sessions.Count;
+                            for (int j = 0; j < sessionCount; j++)
                             {
                                 SAPFEWSELib.GuiSession session = null;
                                 if (connection.Sessions != null && connection.Sessions.Item(j) is SAPFEWSELib.GuiSession)
