@@ -428,8 +428,8 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     if (guiShellToMatchCount.Count > 0)
                     {
                         // On equal scores, OrderByDescending is stable and keeps the first found.
-                        KeyValuePair<GuiComponent, int> closestCompoent = guiShellToMatchCount.OrderByDescending(x => x.Value).First();
-                        return closestCompoent.Key;
+                        KeyValuePair<GuiComponent, int> closestComponent = guiShellToMatchCount.OrderByDescending(x => x.Value).First();
+                        return closestComponent.Key;
                     }
                 }
 
@@ -808,8 +808,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             {
                 // A node key is passed only for pressButton, where it sits at index 3.
                 var nodeKey = componentList != null && componentList.Count > 3 && componentList[1] == TreeShellCommands.pressButton.ToString() ? componentList[3] : "";
-                SapTree sapTree = new SapTree(guiShell as GuiTree, action,nodeKey);
-                return sapTree;
+                return new SapTree(guiShell as GuiTree, action,nodeKey);
             }
             else if (guiShell.SubType == "GridView")
             {
@@ -819,8 +818,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 {
                     gridCommand = componentList[1];
                 }
-                SapGridView sapGridView = new SapGridView(guiShell as GuiGridView, action, gridCommand);
-                return sapGridView;
+                return new SapGridView(guiShell as GuiGridView, action, gridCommand);
             }
             else if (guiShell.SubType == "ApoGrid")
             {
@@ -828,13 +826,11 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             }
             else if (guiShell.SubType == "Calendar")
             {
-                SapCalendar sapCalendar = new SapCalendar(guiShell as GuiCalendar);
-                return sapCalendar;
+                return new SapCalendar(guiShell as GuiCalendar);
             }
             else if (guiShell.SubType == "Splitter")
             {
-                SapSplit sapSplit = new SapSplit(guiShell as GuiSplit);
-                return sapSplit;
+                return new SapSplit(guiShell as GuiSplit);
             }
             else if (guiShell.SubType == "Toolbar")
             {
@@ -845,18 +841,15 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 {
                     isFromContextMenu = true;
                 }
-                SapToolbar sapToolbar = new SapToolbar(guiShell as GuiToolbarControl, action, isFromContextMenu);
-                return sapToolbar;
+                return new SapToolbar(guiShell as GuiToolbarControl, action, isFromContextMenu);
             }
             else if (guiShell.SubType == "BarChart")
             {
-                SAPBarChart sapBarChart = new SAPBarChart(guiShell as GuiBarChart);
-                return sapBarChart;
+                return new SAPBarChart(guiShell as GuiBarChart);
             }
             else if (guiShell.SubType == "HTMLViewer")
             {
-                SAP_HTMLViewer sapHTMLViewer = new SAP_HTMLViewer(guiShell as GuiHTMLViewer);
-                return sapHTMLViewer;
+                return new SAP_HTMLViewer(guiShell as GuiHTMLViewer);
             }
             return new SapShell(guiShell);
         }
@@ -1001,30 +994,30 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             }
             else if (tableData.FindRowStrategy == FindRowStrategy.ById)
             {
-                string idCoulmnIndex = "";
+                string idColumnName = "";
                 if (tableData.KeyColumnMode == KeyColumnMode.DefaultColumn)
                 {
                     // DefaultIdColumnOrder is an index into the cached column list and is
                     // converted to int. An out-of-range value throws.
-                    idCoulmnIndex = sapGridView.Data[Convert.ToInt32(tableData.DefaultIdColumnOrder)].Header;
+                    idColumnName = sapGridView.Data[Convert.ToInt32(tableData.DefaultIdColumnOrder)].Header;
                 }
                 else if (tableData.KeyColumnMode == KeyColumnMode.CustomColumn)
                 {
                     // Custom mode requires exactly one recorded cell flagged as the Id cell. Its
                     // header is matched to a grid title ignoring case.
-                    string coulmnTitleOfIdCoulmn = tableRowData.FirstOrDefault(x => x.IsIdCell).Header;
-                    (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == coulmnTitleOfIdCoulmn.ToUpper());
+                    string columnTitleOfIdColumn = tableRowData.FirstOrDefault(x => x.IsIdCell).Header;
+                    (string ColumnName, string DisplayName, bool IsKey, string Tooltip) columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == columnTitleOfIdColumn.ToUpper());
                     // When no grid title matches, the Id cell is compared by its recorded column.
-                    if (coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || coulmnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || coulmnTechAndTitleAndIsKeyAndTooltip.IsKey || coulmnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
+                    if (columnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || columnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || columnTechAndTitleAndIsKeyAndTooltip.IsKey || columnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
                     {
-                        idCoulmnIndex = coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
+                        idColumnName = columnTechAndTitleAndIsKeyAndTooltip.ColumnName;
                     }
                     else
                     {
-                        idCoulmnIndex = tableRowData.First(x => x.IsIdCell).Id;
+                        idColumnName = tableRowData.First(x => x.IsIdCell).Id;
                     }
                 }
-                return FindRowByValuesForGuiGrid(tableData.ShouldReturnFirstRow, tableRowData.Where(x => x.Id == idCoulmnIndex).ToList(), sapGridView, guiGridView);
+                return FindRowByValuesForGuiGrid(tableData.ShouldReturnFirstRow, tableRowData.Where(x => x.Id == idColumnName).ToList(), sapGridView, guiGridView);
             }
             else if (tableData.FindRowStrategy == FindRowStrategy.ByCoulmns)
             {
@@ -1160,11 +1153,11 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 return ColumnName;
             }
 
-            (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(c =>
+            (string ColumnName, string DisplayName, bool IsKey, string Tooltip) columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(c =>
                 string.Equals(c.Header, columnIdOrDisplayName, StringComparison.OrdinalIgnoreCase));
-            if (coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || coulmnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || coulmnTechAndTitleAndIsKeyAndTooltip.IsKey || coulmnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
+            if (columnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || columnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || columnTechAndTitleAndIsKeyAndTooltip.IsKey || columnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
             {
-                return coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
+                return columnTechAndTitleAndIsKeyAndTooltip.ColumnName;
             }
 
             // Throwing here, rather than returning the input, keeps an unknown column from being
@@ -1267,15 +1260,15 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             // Rows are scanned one at a time over the whole grid. The grid only serves cell values
             // for rows near its visible window, so the window is moved whenever the current row
             // falls outside it.
-            for (int rowStart = 0; rowStart < sapGridView.RowCount; rowStart++)
+            for (int row = 0; row < sapGridView.RowCount; row++)
             {
                 // The visible window covers FirstVisibleRow up to FirstVisibleRow +
                 // visibleRowCount - 1. For example, with first row 0 and 20 visible rows, row 20
                 // triggers a scroll so that row 20 becomes the first visible row.
-                if (rowStart < currentFirstVisibleRow || rowStart >= currentFirstVisibleRow + visibleRowCount)
+                if (row < currentFirstVisibleRow || row >= currentFirstVisibleRow + visibleRowCount)
                 {
-                    guiGridView.FirstVisibleRow = rowStart;
-                    currentFirstVisibleRow = rowStart;
+                    guiGridView.FirstVisibleRow = row;
+                    currentFirstVisibleRow = row;
                 }
 
                 bool isMatch = true;
@@ -1289,13 +1282,13 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                         cellToColumnKey[cell] = columnKey;
                     }
 
-                    string guiValue = guiGridView.GetCellValue(rowStart, columnKey);
+                    string guiValue = guiGridView.GetCellValue(row, columnKey);
                     // Checkbox cells report "X" when checked. They are mapped to "true" so they
                     // compare like recorded boolean values. Text cells that merely contain "X"
                     // keep their raw value because GetCellType is checked as well.
                     if (guiValue.ToUpper() == "X")
                     {
-                        string cellType = guiGridView.GetCellType(rowStart, columnKey);
+                        string cellType = guiGridView.GetCellType(row, columnKey);
                         if (cellType == "CheckBox")
                         {
                             // An "x" in lower case on a CheckBox cell becomes "false", because
@@ -1311,22 +1304,22 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     // The tooltip fallback runs only after a direct value mismatch. Icon columns
                     // render a placeholder value, and the recorded meaning sits on the icon
                     // tooltip.
-                    if (!isValueMatch && IsIconCell(guiGridView, rowStart, columnKey, guiValue, iconColumnCache))
+                    if (!isValueMatch && IsIconCell(guiGridView, row, columnKey, guiValue, iconColumnCache))
                     {
-                        matchedValueForMismatch = GetCellTooltipOrNull(guiGridView, rowStart, columnKey);
+                        matchedValueForMismatch = GetCellTooltipOrNull(guiGridView, row, columnKey);
                         // A null tooltip, meaning the read failed, counts as a mismatch instead of
                         // being matched against the recorded value.
                         isValueMatch = matchedValueForMismatch != null && MatchOperatorHelper.MatchValues(cell.Value, matchedValueForMismatch, cell.MatchOperator);
                         if (isValueMatch)
                         {
-                            logger.Info(LogCyvovelContext.CurrentContext, $"Row {rowStart} column '{cell.Header}': matched icon tooltip '{matchedValueForMismatch}' (cell value '{guiValue}')");
+                            logger.Info(LogCyvovelContext.CurrentContext, $"Row {row} column '{cell.Header}': matched icon tooltip '{matchedValueForMismatch}' (cell value '{guiValue}')");
                         }
                     }
 
                     if (!isValueMatch)
                     {
                         isMatch = false;
-                        logger.Debug(LogCyvovelContext.CurrentContext, $"Row {rowStart} mismatch: column={columnKey}, cellValue='{guiValue}', searching='{cell.Value}', op={cell.MatchOperator}");
+                        logger.Debug(LogCyvovelContext.CurrentContext, $"Row {row} mismatch: column={columnKey}, cellValue='{guiValue}', searching='{cell.Value}', op={cell.MatchOperator}");
 
                         // The mismatch report prefers the tooltip text when one was read, so users
                         // see the value they actually recorded rather than the icon placeholder.
@@ -1349,7 +1342,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 {
                     // Row keys in the mismatch report are 1-based for display. Scanned row 0 is
                     // reported as "1".
-                    int rowIndex = rowStart + 1;
+                    int rowIndex = row + 1;
                     string rowKey = rowIndex.ToString();
                     rowsWithMismatches[rowKey] = rowMismatches;
                 }
@@ -1359,9 +1352,9 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     // When stopping at the first match, no uniqueness check is made and the
                     // earliest matching row wins.
                     if (isStopWhenFound)
-                        return rowStart;
+                        return row;
 
-                    foundRows.Add(rowStart);
+                    foundRows.Add(row);
 
                     // Without stop-on-first, a second matching row aborts the scan immediately, so
                     // the remaining rows are never read.
@@ -1401,63 +1394,63 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             // cached columns. Otherwise indexing throws.
             if (tableData.ColumnSelectionMode == ColumnSelectionMode.ByIndex)
             {
-                (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data[tableData.SelectedColumnIndex
+                (string ColumnName, string DisplayName, bool IsKey, string Tooltip) columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data[tableData.SelectedColumnIndex
                 .Value];
-                return coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
+                return columnTechAndTitleAndIsKeyAndTooltip.ColumnName;
             }
             else
             {
                 // An empty string means no column was selected. Callers must treat "" as "no
                 // column".
-                CellData selectedCoulmn = tableRowData?.FirstOrDefault(x => x.IsSelected);
-                if (selectedCoulmn == null)
+                CellData selectedColumn = tableRowData?.FirstOrDefault(x => x.IsSelected);
+                if (selectedColumn == null)
                 {
                     return "";
                 }
                 // Dynamic (expression-based) column: resolve the evaluated title against the grid,
                 // taking the second occurrence into account when duplicates are expected (legacy rule).
                 // Unevaluated expressions (table text without grid context) are skipped silently.
-                if (IsDynamicColumn(selectedCoulmn))
+                if (IsDynamicColumn(selectedColumn))
                 {
                     try
                     {
-                        return ResolveGridColumnKey(sapGridView, selectedCoulmn);
+                        return ResolveGridColumnKey(sapGridView, selectedColumn);
                     }
-                    catch (ArgumentException) when (!string.IsNullOrEmpty(selectedCoulmn.Id) && IsUnevaluatedExpression(selectedCoulmn))
+                    catch (ArgumentException) when (!string.IsNullOrEmpty(selectedColumn.Id) && IsUnevaluatedExpression(selectedColumn))
                     {
                         // keep legacy skip behavior
                     }
                 }
 
-                (string ColumnName, string DisplayName, bool IsKey, string Tooltip) coulmnTechAndTitleAndIsKeyAndTooltip;
+                (string ColumnName, string DisplayName, bool IsKey, string Tooltip) columnTechAndTitleAndIsKeyAndTooltip;
                 // A duplicate header number means several columns share the title, so the recorded
                 // Id is required to pick the right one.
-                if (selectedCoulmn.DuplicateHeaderNumber != null && selectedCoulmn.DuplicateHeaderNumber > 0)
+                if (selectedColumn.DuplicateHeaderNumber != null && selectedColumn.DuplicateHeaderNumber > 0)
                 {
-                    coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedCoulmn.Header.ToUpper() && x.Header == selectedCoulmn.Id);
+                    columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedColumn.Header.ToUpper() && x.Header == selectedColumn.Id);
                 }
                 else
                 {
-                    coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedCoulmn.Header.ToUpper());
+                    columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.DisplayName.ToUpper() == selectedColumn.Header.ToUpper());
                 }
                 // Lookup order is display name, then tooltip, then technical Id. All title
                 // comparisons ignore case by upper-casing both sides.
-                if (string.IsNullOrEmpty(coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName))
+                if (string.IsNullOrEmpty(columnTechAndTitleAndIsKeyAndTooltip.ColumnName))
                 {
-                    coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.Tooltip.ToUpper() == selectedCoulmn.Header.ToUpper());
+                    columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.Tooltip.ToUpper() == selectedColumn.Header.ToUpper());
                 }
-                if (string.IsNullOrEmpty(coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName))
+                if (string.IsNullOrEmpty(columnTechAndTitleAndIsKeyAndTooltip.ColumnName))
                 {
-                    if(!string.IsNullOrEmpty(selectedCoulmn?.Id))
+                    if(!string.IsNullOrEmpty(selectedColumn?.Id))
                     {
-                        coulmnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.Header == selectedCoulmn?.Id);
+                        columnTechAndTitleAndIsKeyAndTooltip = sapGridView.Data.FirstOrDefault(x => x.Header == selectedColumn?.Id);
                     }
                 }
                 // This is the same tuple-default test as above. Only a real match returns a column
                 // name.
-                if (coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || coulmnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || coulmnTechAndTitleAndIsKeyAndTooltip.IsKey || coulmnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
+                if (columnTechAndTitleAndIsKeyAndTooltip.ColumnName != null || columnTechAndTitleAndIsKeyAndTooltip.DisplayName != null || columnTechAndTitleAndIsKeyAndTooltip.IsKey || columnTechAndTitleAndIsKeyAndTooltip.Tooltip != null)
                 {
-                    return coulmnTechAndTitleAndIsKeyAndTooltip.ColumnName;
+                    return columnTechAndTitleAndIsKeyAndTooltip.ColumnName;
                 }
                 return "";
             }
@@ -1582,9 +1575,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         public Root GetObjectTreeSafely(string[] arrayOfProps, string id, string name = "", string type = "")
         {
             string objectTreeStringSafely = GetObjectTreeStringSafely(arrayOfProps, id, name, type);
-            Root objectTree = DeserializeWithLog(objectTreeStringSafely);
-
-            return objectTree;
+            return DeserializeWithLog(objectTreeStringSafely);
         }
         public string GetObjectTreeStringSafely(string[] arrayOfProps, string id, string name = "", string type = "")
         {
@@ -1614,9 +1605,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             // This check only logs invalid JSON. The string is still repaired and returned either
             // way.
             IsJsonValid(objectTreeString);
-            var fixedJson = FixBrokenJson(objectTreeString); //PLAYER-6155
-
-            return fixedJson;
+            return FixBrokenJson(objectTreeString); //PLAYER-6155
         }
 
         /// <summary>
@@ -1707,7 +1696,7 @@ namespace Cyvovel.SapGui.SapGuiPlayer
             // Pattern: "Text":""Controls"" -> "Text":"Controls"
             // This handles cases where the JSON has an extra double-quote at the start, and at the end as well
             Regex regex = new Regex(@"""Text""\s*:\s*""""(?<inner>[^""]+?)""""?(?=,|\})");
-            string fixedJson = regex.Replace(json, match =>
+            return regex.Replace(json, match =>
             {
                 string key = "Text";
                 string innerValue = match.Groups["inner"].Value;
@@ -1716,8 +1705,6 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 logger.Warn(LogCyvovelContext.CurrentContext, $"Fixing invalid JSON field: {match.Value} => {rebuilt}");
                 return rebuilt;
             });
-
-            return fixedJson;
         }
         /// <summary>
         /// Recursively finds all child nodes whose ID contains the specified search string.
@@ -1877,12 +1864,12 @@ namespace Cyvovel.SapGui.SapGuiPlayer
         /// Converts a list of child nodes into a dictionary where each key is the 
         /// direct parent's name and the value is the corresponding child.
         /// </summary>
-        /// <param name="childrens">List of child nodes to convert.</param>
+        /// <param name="children">List of child nodes to convert.</param>
         /// <returns>A dictionary mapping parent names to their child nodes.</returns>
-        public Dictionary<string, Child> GetChildrenWithParentNameDictionary(List<Child> childrens)
+        public Dictionary<string, Child> GetChildrenWithParentNameDictionary(List<Child> children)
         {
-            var childBuilder = new Dictionary<string, Child>();
-            foreach (var child in childrens)
+            var childrenByParentName = new Dictionary<string, Child>();
+            foreach (var child in children)
             {
                 // The key is the name of the node's parent. For example, "wnd[0]/usr/sub1/btnX"
                 // gives "sub1". An Id without a slash throws in Substring. Two buttons under
@@ -1893,9 +1880,9 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                 var parentLastSlash = parentPath.LastIndexOf('/');
                 var parentName = parentPath.Substring(parentLastSlash + 1);
 
-                childBuilder.Add(parentName, child);
+                childrenByParentName.Add(parentName, child);
             }
-            return childBuilder;
+            return childrenByParentName;
         }
         /// <summary>
         /// Iterates through all collapsed expand buttons inside the "usr" container,
@@ -1933,9 +1920,9 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     // The button is looked up again after the callback because pressing it
                     // rebuilds the screen and makes the old reference stale.
                     component = GetGuiComponentByIdOrParentName(pair.Value.properties.Id, pair.Value.properties.Name, pair.Value.properties.Type, pair.Key);
-                    var button1 = component as GuiButton;
-                    button1?.SetFocus();
-                    button1?.Press();
+                    var reloadedButton = component as GuiButton;
+                    reloadedButton?.SetFocus();
+                    reloadedButton?.Press();
                 }
             }
             return false;
@@ -1972,9 +1959,9 @@ namespace Cyvovel.SapGui.SapGuiPlayer
                     }
 
                     component = GetGuiComponentByIdOrParentName(pair.Value.properties.Id, pair.Value.properties.Name, pair.Value.properties.Type, pair.Key);
-                    var button1 = component as GuiButton;
-                    button1?.SetFocus();
-                    button1?.Press();
+                    var reloadedButton = component as GuiButton;
+                    reloadedButton?.SetFocus();
+                    reloadedButton?.Press();
                 }
             }
 
