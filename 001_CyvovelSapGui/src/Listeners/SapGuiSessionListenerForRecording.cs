@@ -199,8 +199,8 @@ namespace Cyvovel.SapGui.Listeners
                     return;
                 }
             }
-            var totalSw = Environment.TickCount64;
-            var stageSw = totalSw;
+            var totalStartMs = Environment.TickCount64;
+            var stageStartMs = totalStartMs;
             long handleChangesMs = 0, dump1Ms = 0, activeWindowMs = 0, statusBarMs = 0, sortSendMs = 0;
             try
             {
@@ -231,7 +231,7 @@ namespace Cyvovel.SapGui.Listeners
                     sapGuiActions.AddRange(x.Value);
                 });
                 BuildInstructionsDictionary.Clear();
-                handleChangesMs = Environment.TickCount64 - stageSw; stageSw = Environment.TickCount64;
+                handleChangesMs = Environment.TickCount64 - stageStartMs; stageStartMs = Environment.TickCount64;
 
                 // While value help is open, the status bar is recorded only when popup recording
                 // is on. Otherwise it is recorded only when the main window is active.
@@ -247,23 +247,23 @@ namespace Cyvovel.SapGui.Listeners
                     else
                     {
                         bool windowZero = _sapGuiHandler.GuiSession != null && _sapGuiHandler.GuiSession.ActiveWindow.Name.Contains("wnd[0]");
-                        activeWindowMs = Environment.TickCount64 - stageSw; stageSw = Environment.TickCount64;
+                        activeWindowMs = Environment.TickCount64 - stageStartMs; stageStartMs = Environment.TickCount64;
                         if (windowZero)
                         {
                             CreateStatusBarInstruction();
                         }
                     }
                 }
-                statusBarMs = Environment.TickCount64 - stageSw; stageSw = Environment.TickCount64;
+                statusBarMs = Environment.TickCount64 - stageStartMs; stageStartMs = Environment.TickCount64;
 
                 SortEventAndSendToQueue(session);
-                sortSendMs = Environment.TickCount64 - stageSw;
+                sortSendMs = Environment.TickCount64 - stageStartMs;
             }
             catch (Exception ex)
             {
                 Logger.Error(LogCyvovelContext.Technology, "Message:" + ex.Message + " ");
             }
-            var totalMs = Environment.TickCount64 - totalSw;
+            var totalMs = Environment.TickCount64 - totalStartMs;
             // Any request taking 1500 ms or more logs each stage time, to show which stage was
             // slow.
             if (totalMs >= SlowEndRequestMs)
@@ -281,17 +281,17 @@ namespace Cyvovel.SapGui.Listeners
             try
             {
                 // Gui session status bar
-                GuiStatusbar steatusBar = _sapGuiGlobalFunctions.GetStatusBar(Session);
-                if (steatusBar != null)
+                GuiStatusbar guiStatusBar = _sapGuiGlobalFunctions.GetStatusBar(Session);
+                if (guiStatusBar != null)
                 {
-                    SystemMessageType guiStatusBarType = _sapGuiGlobalFunctions.GetTypeStatus(steatusBar.MessageType);
-                    string steatusBarText = steatusBar.Text;
-                    Logger.Info(LogCyvovelContext.Technology, $"Status Bar:    Type: {guiStatusBarType}  Text : {steatusBarText}");
+                    SystemMessageType guiStatusBarType = _sapGuiGlobalFunctions.GetTypeStatus(guiStatusBar.MessageType);
+                    string statusBarText = guiStatusBar.Text;
+                    Logger.Info(LogCyvovelContext.Technology, $"Status Bar:    Type: {guiStatusBarType}  Text : {statusBarText}");
                     // Only information messages with text are recorded as a validation.
-                    if (guiStatusBarType == SystemMessageType.Information && !string.IsNullOrEmpty(steatusBarText))
+                    if (guiStatusBarType == SystemMessageType.Information && !string.IsNullOrEmpty(statusBarText))
                     {
-                        SAPStatusbar statusbar = new SAPStatusbar(steatusBar);
-                        var statusBarInstruction = _instructionBuilder.CreateInstructionForValidateMessage(steatusBar,
+                        SAPStatusbar statusbar = new SAPStatusbar(guiStatusBar);
+                        var statusBarInstruction = _instructionBuilder.CreateInstructionForValidateMessage(guiStatusBar,
                             statusbar, "");
                         // A validation without a component id is dropped together with its
                         // parameter captures.
@@ -300,7 +300,7 @@ namespace Cyvovel.SapGui.Listeners
                             return;
                         }
                         var actions = new List<SAPGuiAction>();
-                        var component = Session.FindById(steatusBar.Id) as GuiVComponent;
+                        var component = Session.FindById(guiStatusBar.Id) as GuiVComponent;
                         var instruction = _instructionBuilder.CreateInstructionForCaptureElement(component, "", "");
                         if (instruction.Screenshot != null)
                         {
@@ -317,10 +317,10 @@ namespace Cyvovel.SapGui.Listeners
                         {
                             try
                             {
-                                var message = steatusBar[i];
+                                var message = guiStatusBar[i];
                                 if (!string.IsNullOrEmpty(message))
                                 {
-                                    component = Session.FindById(steatusBar.Id) as GuiVComponent;
+                                    component = Session.FindById(guiStatusBar.Id) as GuiVComponent;
                                     instruction = _instructionBuilder.CreateInstructionForCaptureElement(component, message, "");
                                     instruction.StatusBarMessageParameterIndex = i;
                                     instruction.AddedByCyvovel = true;
@@ -352,9 +352,9 @@ namespace Cyvovel.SapGui.Listeners
                         var sapGuiAction = statusBarInstruction.ConvertToSapGuiAction();
                         sapGuiAction.IsSystemMessageAction = true;
                         sapGuiAction.ApplicationName = "SAPGUI";
-                        sapGuiAction.SapGuiMessageNumber = steatusBar.MessageNumber.Trim();
+                        sapGuiAction.SapGuiMessageNumber = guiStatusBar.MessageNumber.Trim();
                         sapGuiAction.SystemMessageType = guiStatusBarType;
-                        sapGuiAction.SapGuiMessageId = steatusBar.MessageId.Trim();
+                        sapGuiAction.SapGuiMessageId = guiStatusBar.MessageId.Trim();
                         // The validation goes ahead of its parameter captures in the action list.
                         sapGuiActions.Add(sapGuiAction);
                         if (actions != null)
@@ -1018,9 +1018,9 @@ namespace Cyvovel.SapGui.Listeners
         /// <summary>
         /// Fires when the input history of a field is opened.
         /// </summary>
-        private void GuiSession_HistoryOpened(GuiSession Session, GuiVComponent NewFocusedControl)
+        private void GuiSession_HistoryOpened(GuiSession Session, GuiVComponent Component)
         {
-            Logger.Debug(LogCyvovelContext.Technology, "Gui Session History Opened  id:" + Session.Id + " Component "+NewFocusedControl.Name);
+            Logger.Debug(LogCyvovelContext.Technology, "Gui Session History Opened  id:" + Session.Id + " Component "+Component.Name);
         }
         /// <summary>
         /// Fires when the condext menu is requested and allows to disable it's display.
@@ -1153,16 +1153,16 @@ namespace Cyvovel.SapGui.Listeners
                                     }
                                     // Previous focus is updated whether or not the old field was
                                     // queued.
-                                    FillPreviosFocus(NewFocusedControl, LastChangeBeforeStartReq);
+                                    FillPreviousFocus(NewFocusedControl, LastChangeBeforeStartReq);
                                 }
                                 else
                                 {
-                                    FillPreviosFocus(NewFocusedControl, LastChangeBeforeStartReq);
+                                    FillPreviousFocus(NewFocusedControl, LastChangeBeforeStartReq);
                                 }
                             }
                             else
                             {
-                                FillPreviosFocus(NewFocusedControl, LastChangeBeforeStartReq);
+                                FillPreviousFocus(NewFocusedControl, LastChangeBeforeStartReq);
                             }
                         }
                         else if (NewFocusedControl != null && NewFocusedControl.Type != "GuiOkCodeField")
@@ -1175,12 +1175,12 @@ namespace Cyvovel.SapGui.Listeners
                         // On any failure the previous-focus state is cleared, so the next focus
                         // event is not compared against a component that may no longer exist. The
                         // type is kept.
-                        ResetPreviosFocus();
+                        ResetPreviousFocus();
                         Logger.Error(LogCyvovelContext.Technology, $"XXXXXXXXXXXXXXXXXXXX: {ex}");
                     }
                     catch (Exception ex)
                     {
-                        ResetPreviosFocus();
+                        ResetPreviousFocus();
                         Logger.Error(LogCyvovelContext.Technology, $"YYYYYYYYYYY: {ex}");
                     }
                 }
@@ -1192,7 +1192,7 @@ namespace Cyvovel.SapGui.Listeners
 
         }
 
-        private void ResetPreviosFocus()
+        private void ResetPreviousFocus()
         {
             previousFocusId = null;
             previousFocusText = null;
@@ -1200,7 +1200,7 @@ namespace Cyvovel.SapGui.Listeners
             previousFocusComponent = null;
         }
 
-        private void FillPreviosFocus(GuiVComponent newFocus, SAPVComponent sapComponent)
+        private void FillPreviousFocus(GuiVComponent newFocus, SAPVComponent sapComponent)
         {
             previousFocusId = newFocus.Id;
             previousFocusText = newFocus.Text;
@@ -1209,7 +1209,7 @@ namespace Cyvovel.SapGui.Listeners
             previousFocusComponent = sapComponent;
         }
 
-        private void CaptureScreenshot(GuiSession session , GuiVComponent newFocusedControl, string previosFocusId)
+        private void CaptureScreenshot(GuiSession session , GuiVComponent newFocusedControl, string leftFocusId)
         {
             try
             {
@@ -1219,12 +1219,12 @@ namespace Cyvovel.SapGui.Listeners
                 // HandleSessionChange, which takes the screenshots out on the event thread.
                 lock (focusScreenshot)
                 {
-                    if (focusScreenshot.ContainsKey(previosFocusId))
+                    if (focusScreenshot.ContainsKey(leftFocusId))
                     {
-                        focusScreenshot.Remove(previosFocusId);
+                        focusScreenshot.Remove(leftFocusId);
                     }
 
-                    focusScreenshot.Add(previosFocusId, sapScreenshot);
+                    focusScreenshot.Add(leftFocusId, sapScreenshot);
                 }
             }
             catch (System.Runtime.InteropServices.COMException ex)
@@ -1528,11 +1528,11 @@ namespace Cyvovel.SapGui.Listeners
                     var command = x.CommandList[1];
                     if (command == SapGuiCommands.WindowCommands.sendVKey.ToString())
                     {
-                        // Key presses whose code is not a number, and codes 0 and 4, do not count
+                        // Key presses whose code is not a number, and Enter and F4, do not count
                         // as navigation.
                         return x.CommandList.Count > 2
                             && int.TryParse(x.CommandList[2], out var key)
-                            && key != 0 && key != 4;
+                            && key != (int)F_Key.Enter && key != (int)F_Key.F4;
                     }
                     return command == SapGuiCommands.GuiButtonCommands.press.ToString()
                         || command == SapGuiCommands.GuiMenuCommands.select.ToString();

@@ -28,31 +28,31 @@ namespace Cyvovel.SapGui.Screenshot
         /// A single window's bitmap is returned as captured; several are composited by screen
         /// position. An empty array reaches CombineBitmaps, which throws ArgumentException.
         /// </summary>
-        public static Bitmap CaptureBitmap(ScreenshotWindowDataModel[] hWnd1)
+        public static Bitmap CaptureBitmap(ScreenshotWindowDataModel[] windows)
         {
-            var bitMaps = new Bitmap[hWnd1.Length];
-            for (int i = 0; i < hWnd1.Length; i++)
+            var bitMaps = new Bitmap[windows.Length];
+            for (int i = 0; i < windows.Length; i++)
             {
-                bitMaps[i] = CaptureWindow(hWnd1[i]);
+                bitMaps[i] = CaptureWindow(windows[i]);
             }
-            if (hWnd1.Length == 1)
+            if (windows.Length == 1)
             {
                 return bitMaps[0];
             }
-            var combinedBitmap = CombineBitmaps(bitMaps, hWnd1);
+            var combinedBitmap = CombineBitmaps(bitMaps, windows);
             Array.ForEach(bitMaps, bitmap => bitmap.Dispose());
             return combinedBitmap;
         }
 
-        private static Bitmap CaptureWindow(ScreenshotWindowDataModel hwnd)
+        private static Bitmap CaptureWindow(ScreenshotWindowDataModel windowData)
         {
             // The size comes from the model, not from the window. If the model is stale, the
             // capture is cropped or padded.
-            Bitmap bitmap = new Bitmap(hwnd.Width, hwnd.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            Bitmap bitmap = new Bitmap(windowData.Width, windowData.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(bitmap))
             {
                 IntPtr hDC = g.GetHdc();
-                PrintWindow(hwnd.Hwnd, hDC, PW_RENDERFULLCONTENT);
+                PrintWindow(windowData.Hwnd, hDC, PW_RENDERFULLCONTENT);
                 // The device context must be released before the Graphics is disposed.
                 g.ReleaseHdc(hDC);
             }
