@@ -415,16 +415,16 @@ namespace Cyvovel.SapGui.PlayerLogic
             // For a table cell id such as ".../tblX/txtF[1,3]", the path is cut at the last '/' to
             // get the table container. A GuiTableControl id is already the control itself. An id
             // with no '/' gives an empty path, so no table control is found.
-            var lastDash = aiResult.id.LastIndexOf('/');
-            var fullPath = aiResult.type == "GuiTableControl" ? aiResult.id : (lastDash > 0 ? aiResult.id.Substring(0, lastDash) : string.Empty);
+            var lastSlash = aiResult.id.LastIndexOf('/');
+            var fullPath = aiResult.type == "GuiTableControl" ? aiResult.id : (lastSlash > 0 ? aiResult.id.Substring(0, lastSlash) : string.Empty);
 
-            if (_sapGuiGlobalFunctions.GetGuiComponent(fullPath, "GuiTableControl", "") is not GuiTableControl controlId)
+            if (_sapGuiGlobalFunctions.GetGuiComponent(fullPath, "GuiTableControl", "") is not GuiTableControl tableControl)
             {
                 // If the path is not a GuiTableControl, a GuiSimpleContainer is tried next. If it
                 // is neither, the step falls back to a standard instruction.
-                if (_sapGuiGlobalFunctions.GetGuiComponent(fullPath, "GuiSimpleContainer", "") is GuiSimpleContainer gui)
+                if (_sapGuiGlobalFunctions.GetGuiComponent(fullPath, "GuiSimpleContainer", "") is GuiSimpleContainer simpleContainer)
                 {
-                    var sapSimp = new SAPSimpleContainer(gui, true, null, false, true);
+                    var sapSimp = new SAPSimpleContainer(simpleContainer, true, null, false, true);
                     sapScriptInstruction.FillTableInformation(sapSimp, aiResult.id);
                     if (string.IsNullOrEmpty(sapScriptInstruction.ControlVisualDesc))
                     {
@@ -439,8 +439,8 @@ namespace Cyvovel.SapGui.PlayerLogic
                         {
                         }
                     }
-                    var scriptInstruction = ConvertToWebInstruction((PlayableScriptSapGuiInstruction)sapScriptInstruction);
-                    _VariablesBuilder.FillEvidenceAndVariables((PlayableScriptSapGuiInstruction)sapScriptInstruction, false);
+                    var scriptInstruction = ConvertToWebInstruction(sapScriptInstruction);
+                    _VariablesBuilder.FillEvidenceAndVariables(sapScriptInstruction, false);
                     scriptInstruction.Variables = instruction.Variables;
                     scriptInstruction.DisplayText = instruction.DisplayText;
                     FillSapInstructionFields(scriptInstruction, aiResult, false);
@@ -455,7 +455,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 return CreateStandardSapInstruction(instruction, aiResult);
             }
 
-            var sapControl = new SAPTableControl(controlId, null);
+            var sapControl = new SAPTableControl(tableControl, null);
 
             // Fill row/column metadata
             int row = 0;
@@ -488,7 +488,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                 }
             }
 
-            sapScriptInstruction.FillTableInformation(instruction.Uid, sapControl, controlId, row, aiResult.name);
+            sapScriptInstruction.FillTableInformation(instruction.Uid, sapControl, tableControl, row, aiResult.name);
 
             // Convert to script instruction
             var scriptInstructionTable = ConvertToWebInstruction(sapScriptInstruction);
@@ -537,13 +537,13 @@ namespace Cyvovel.SapGui.PlayerLogic
         {
             var sapScriptInstruction = new PlayableScriptSapGuiComponentInTableInstruction(ConvertToSapGuiInstruction(instruction, null), _sapGuiGlobalFunctions);
 
-            if (_sapGuiGlobalFunctions.GetGuiComponent(aiResult.id, "GuiShell", "") is not GuiGridView controlId)
+            if (_sapGuiGlobalFunctions.GetGuiComponent(aiResult.id, "GuiShell", "") is not GuiGridView gridView)
             {
                 logger.Warn(LogCyvovelContext.PlaybackAi, $"Component {aiResult.id} is not a GridView (subType '{aiResult.subType}'), falling back to a standard SAP instruction");
                 return CreateStandardSapInstruction(instruction, aiResult);
             }
 
-            var sapControl = new SapGridView(controlId, null, "", true);
+            var sapControl = new SapGridView(gridView, null, "", true);
             // Matches a column title against the AI field exactly or by substring, without regard
             // to case. A result without a field (a toolbar or selection action) matches no column.
             var matchedEntry = sapControl.Data
@@ -559,7 +559,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                                              d.Item2.ToUpper().Contains(aiResult.field.ToUpper()));
             }
 
-            sapScriptInstruction.FillTableInformationForAI(sapControl, controlId, aiResult, instruction, matchedEntry.Item1);
+            sapScriptInstruction.FillTableInformationForAI(sapControl, gridView, aiResult, instruction, matchedEntry.Item1);
 
             var scriptInstruction = ConvertToWebInstruction(sapScriptInstruction);
             scriptInstruction.Variables = instruction.Variables;
@@ -911,8 +911,7 @@ namespace Cyvovel.SapGui.PlayerLogic
                     FeatureName = featureName
                 };
 
-                var response = await _aiService.AnalyzeFileAsync(aiFileRequest, token);
-                return response;
+                return await _aiService.AnalyzeFileAsync(aiFileRequest, token);
             }
             catch (Exception ex)
             {
@@ -1016,12 +1015,11 @@ namespace Cyvovel.SapGui.PlayerLogic
                 SapTabId = aiSelectorResponse.type == "GuiTab" ? aiSelectorResponse.name : _sapGuiSelectorBuilder.GetTabIdByComponentId(aiSelectorResponse.id)
             };
 
-            List<WebSelector> sels = new()
+            return new List<WebSelector>
             {
                 idSelector,
                 compSelector
             };
-            return sels;
         }
 
         private PlayableScriptWebInstruction? ConvertToWebInstruction(PlayableScriptSapGuiInstruction sapInstruction)
@@ -1255,13 +1253,13 @@ namespace Cyvovel.SapGui.PlayerLogic
         {
             try
             {
-                if (_sapGuiGlobalFunctions.GetGuiComponent(aiResult.id, "GuiShell", "") is not GuiGridView controlId)
+                if (_sapGuiGlobalFunctions.GetGuiComponent(aiResult.id, "GuiShell", "") is not GuiGridView gridView)
                 {
                     return true; // Cannot resolve row — proceed with executor defaults
                 }
 
-                var sapControl = new SapGridView(controlId, null, "", true);
-                var fullJson = PlayableScriptSapGuiComponentInTableInstruction.BuildGuiShellFullJson(controlId, sapControl);
+                var sapControl = new SapGridView(gridView, null, "", true);
+                var fullJson = PlayableScriptSapGuiComponentInTableInstruction.BuildGuiShellFullJson(gridView, sapControl);
                 var instructionText = GetInstructionText(instruction);
 
                 logger.Info(LogCyvovelContext.PlaybackAi, $"GuiShell full table JSON: {fullJson}");
@@ -1354,8 +1352,7 @@ namespace Cyvovel.SapGui.PlayerLogic
             if (string.IsNullOrEmpty(response))
                 return false;
 
-            var trimmed = response.Trim();
-            return trimmed.StartsWith("```");
+            return response.Trim().StartsWith("```");
         }
 
         /// <summary>
@@ -1387,8 +1384,7 @@ namespace Cyvovel.SapGui.PlayerLogic
 
         private string? GetVariableValue(PlayableScriptWebInstruction instruction, string name)
         {
-            var vars = instruction.Variables;
-            return vars?.FirstOrDefault(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
+            return instruction.Variables?.FirstOrDefault(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value;
         }
 
         /// <summary>

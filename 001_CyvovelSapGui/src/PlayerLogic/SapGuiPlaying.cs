@@ -321,8 +321,8 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                 else
                 {
                     var activeWindow = this.guiHandler.GuiSession.ActiveWindow;
-                    var (isSucsses, msg) = await WindowsKeyboardUtils.SendKeyShortcutToWindow(activeWindow.Handle, instructionVariableKeys, token);
-                    if (!isSucsses)
+                    var (isSuccess, msg) = await WindowsKeyboardUtils.SendKeyShortcutToWindow(activeWindow.Handle, instructionVariableKeys, token);
+                    if (!isSuccess)
                     {
                         playResult.Status = InstructionRunStatus.Failed;
                         playResult.ErrorMessage = msg;
@@ -557,8 +557,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
 
     public bool IsConnectedToSap()
     {
-        bool isConnected = guiConnectionHandler.CheckAlreadyConnected().isSessionAlreadyConnected;
-        return isConnected;
+        return guiConnectionHandler.CheckAlreadyConnected().isSessionAlreadyConnected;
     }
 
     public async Task<bool> Connect(bool isRunFromAgent, CancellationToken? token)
@@ -574,8 +573,8 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
     {
         // Capture needs a live connection. The callback and the listener start only after it
         // succeeds.
-        SapGuiConnectionStatus isConnection = guiConnectionHandler.Connect(false);
-        if (isConnection == SapGuiConnectionStatus.OK)
+        SapGuiConnectionStatus connectionStatus = guiConnectionHandler.Connect(false);
+        if (connectionStatus == SapGuiConnectionStatus.OK)
         {
             beforeStartCaptureAction();
             this.guiHandler.SessionListener.StartCaptureElement();
@@ -685,10 +684,10 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                 return (false, null);
         }
 
-        HighlightElementByLocatorRunResult? playResult = highlightLocators.HighlightElementsByLocator(webInstruction, webSelector, token);
+        HighlightElementByLocatorRunResult? highlightResult = highlightLocators.HighlightElementsByLocator(webInstruction, webSelector, token);
         TokenUtils.ThrowIfCancellationRequested(token);
 
-        return (true, playResult);
+        return (true, highlightResult);
     }
 
     public async Task<InstructionExecutePluginResult> ExecuteSapGuiConnection(ConnectionSettings connectionSettings, string exePath, bool isDevMode, CancellationToken token, bool isConnectionVisual, string exePathSapVisually, bool isFullScreen, int instructionTimeoutMs)
@@ -712,15 +711,15 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
             return InstructionExecutePluginResult.BuildResult(false, userMessage, ErrorCodes.SapGuiNotExistAtPath);
         }
 
-        (string version, int mayorVersion, int buildVersion, bool isSucess) = GetSapGuiVersion(exePathForValidation);
+        (string version, int majorVersion, int buildVersion, bool isSuccess) = GetSapGuiVersion(exePathForValidation);
 
-        if (!isSucess)
+        if (!isSuccess)
         {
             return InstructionExecutePluginResult.BuildResult(false, "Connection failed. the file invalid. " + version, ErrorCodes.InvalidSapguiVersion);
         }
         // This compares the file's product major and build parts. Major 7700 with build 2 is
         // rejected, 7700 with build 3 passes, and any major above 7700 passes.
-        if (mayorVersion < 7700 || (mayorVersion == 7700 && buildVersion < 3))
+        if (majorVersion < 7700 || (majorVersion == 7700 && buildVersion < 3))
         {
             return InstructionExecutePluginResult.BuildResult(false, "Connection failed. SAPGUI version 770 patch 3 or higher is required", ErrorCodes.SapGuiPatchVersion);
         }
@@ -984,7 +983,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
 
         GuiVComponent guiVComponent = (GuiVComponent)guiComponent;
 
-        Enum.TryParse<GlobalSapGuiCommands>(sapInstruction.SapGuiCommandType, out var comTyp);
+        Enum.TryParse<GlobalSapGuiCommands>(sapInstruction.SapGuiCommandType, out var commandType);
 
         // The component is scrolled into view before any capture, so the highlight rectangle
         // covers where it is on screen.
@@ -999,7 +998,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
         PlayableScriptVariable? selectedValueVariable = sapInstruction.Variables?.FirstOrDefault(x => x.Name == "selectedValue");
         // A read-only input field passes only when it already shows the expected value. Anything
         // else fails as not enabled, without calling the handler. systemFocus is exempt.
-        if (comTyp != GlobalSapGuiCommands.systemFocus && !guiVComponent.Changeable && guiGlobalFunctions.IsGuiComponentInputField(guiVComponent.Type))
+        if (commandType != GlobalSapGuiCommands.systemFocus && !guiVComponent.Changeable && guiGlobalFunctions.IsGuiComponentInputField(guiVComponent.Type))
         {
             logger.Debug(LogCyvovelContext.SapGui, $"Changeable {guiVComponent.Changeable} Type:{guiVComponent.Type} Id:{guiVComponent.Id}");
             Rectangle rectangle = screenshotManager.GetHighlightRectangle(guiComponent as GuiVComponent, sapInstruction);
@@ -1123,12 +1122,12 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                 var screenShot = screenshotManager.Capture(guiHandler.GuiSession, rectangle);
                 result.ScreenshotId = Guid.NewGuid();
                 result.Screenshot = screenShot?.Bitmap;
-                var guiComponentHandel = handlerFactory.GetHandlerForCapture(guiComponent);
-                if (guiComponentHandel != null)
+                var guiComponentHandler = handlerFactory.GetHandlerForCapture(guiComponent);
+                if (guiComponentHandler != null)
                 {
                     // A specialised handler's result replaces the generic one. The screenshot and
                     // id are set on it again, since they would otherwise be lost.
-                    var guiResult = guiComponentHandel.Capture(guiComponent, sapInstruction);
+                    var guiResult = guiComponentHandler.Capture(guiComponent, sapInstruction);
                     if (guiResult != null)
                     {
                         result = guiResult;
@@ -1301,7 +1300,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
             LoggerExtensions.Error(logger, LogCyvovelContext.SapGui, $"Error in play item. id {guiComponent.Id} SapGuiCommandType {sapInstruction.SapGuiCommandType} guiComponent.Type {guiComponent.Type}  error code: {ex.ErrorCode} error desc: {ex.Message}");
 
             //613 Invalid argument for command
-            if (ex.ErrorCode == 613)
+            if (ex.ErrorCode == (int)SapGuiErrorCodes.InvalidArgument)
             {
                 return InstructionExecutePluginResult.BuildResult(false, "Invalid argument for command", ErrorCodes.InvalidArgument);
             }
@@ -1365,7 +1364,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
         // A timeout is not a cancellation, so the message says how far the handler got: before the
         // SAP call started, or after it while waiting for SAP to answer. The stage is read after
         // the timeout has fired, so it reflects the last point the handler reached.
-        var failStage = ExecutionStageTracker.CurrentStage switch
+        var timeoutMessage = ExecutionStageTracker.CurrentStage switch
         {
             ExecutionStage.BeforeAction =>
                 "Timeout occurred before SAP action could start",
@@ -1377,7 +1376,7 @@ public class SapGuiPlaying : Interfaces.ISapGuiPlayer, ISapGuiApplication
                 "Timeout when trying to execute action"
         };
 
-        return InstructionExecutePluginResult.BuildResult(false, failStage, ErrorCodes.TimeoutExpired);
+        return InstructionExecutePluginResult.BuildResult(false, timeoutMessage, ErrorCodes.TimeoutExpired);
     }
 
     private static string FormatVariables(PlayableScriptWebInstruction sapInstruction)
