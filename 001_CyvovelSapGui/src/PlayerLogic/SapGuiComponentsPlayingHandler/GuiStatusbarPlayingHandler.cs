@@ -39,8 +39,8 @@ public class GuiStatusbarPlayingHandler : BaseGuiComponentPlayingHandler
     {
         if (component is not GuiStatusbar guiStatusBar)
             throw new InvalidCastException("Component is not a GuiStatusbar");
-        string objectTreeStringStandartPropertiesLocal;
-        string objectTreeStringStandartPropertiesFinal;
+        string objectTreeStringStandardPropertiesInitial;
+        string objectTreeStringStandardPropertiesFinal;
         if (Enum.Parse(typeof(GuiStatusbarCommands), instruction.SapGuiCommandType) is
             GuiStatusbarCommands commandType)
             switch (commandType)
@@ -48,23 +48,23 @@ public class GuiStatusbarPlayingHandler : BaseGuiComponentPlayingHandler
                 case GuiStatusbarCommands.doubleClick:
                     // The session's object tree is captured before and after the double-click;
                     // equal snapshots mean the click changed nothing on screen.
-                    objectTreeStringStandartPropertiesLocal =
+                    objectTreeStringStandardPropertiesInitial =
                         _sapGuiGlobalFunctions.GetObjectTreeStringStandardPropertiesSafely(
                                 _sapGuiHandler.GuiSession.Id, "", "");
                     // Marked after the first snapshot, so only the click and the second snapshot
                     // happen in the executing stage.
                     SetStageExecutingHandler();
                     guiStatusBar.DoubleClick();
-                    objectTreeStringStandartPropertiesFinal =
+                    objectTreeStringStandardPropertiesFinal =
                         _sapGuiGlobalFunctions.GetObjectTreeStringStandardPropertiesSafely(
                                 _sapGuiHandler.GuiSession.Id, "", "");
                     // Plain string equality of the two snapshots; with no change the bar is
                     // focused and virtual key 2 (F2, the double-click key) is sent to the active
                     // window in place of the double-click. The step passes in both branches.
-                    if (objectTreeStringStandartPropertiesLocal == objectTreeStringStandartPropertiesFinal)
+                    if (objectTreeStringStandardPropertiesInitial == objectTreeStringStandardPropertiesFinal)
                     {
                         guiStatusBar.SetFocus();
-                        _sapGuiHandler.GuiSession.ActiveWindow.SendVKey(2);
+                        _sapGuiHandler.GuiSession.ActiveWindow.SendVKey((int)F_Key.F2);
                     }
 
                     return new InstructionExecutePluginResult(InstructionRunStatus.Passed);

@@ -83,11 +83,11 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                             await _guiComponentLocatorHelper.GetComponentForInstruction(instruction, token);
                         if (foundComponent is not null)
                         {
-                            GuiTableControl guiTableControl1 = foundComponent as GuiTableControl;
+                            GuiTableControl foundTableControl = foundComponent as GuiTableControl;
                             try
                             {
                                 SetStageExecutingHandler();
-                                GuiTableRow guiTableRow = guiTableControl1.GetAbsoluteRow(gui_rowIndex);
+                                GuiTableRow guiTableRow = foundTableControl.GetAbsoluteRow(gui_rowIndex);
                                 // A null row means the index does not exist in the table.
                                 if (guiTableRow is not null)
                                 {
@@ -110,9 +110,9 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                                 try
                                 {
                                     SetStageExecutingHandler();
-                                    GuiTableRow guiTableRow1 = guiTableControl1.GetAbsoluteRow(gui_rowIndex);
+                                    GuiTableRow retriedRow = foundTableControl.GetAbsoluteRow(gui_rowIndex);
 
-                                    guiTableRow1.Selected = true;
+                                    retriedRow.Selected = true;
                                     return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                                 }
                                 catch
@@ -129,7 +129,7 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                         // Only COM error code 613 gets the "No such row number" message; other COM
                         // errors fall through to a plain Failed result. Non-COM exceptions
                         // propagate.
-                        if (e.ErrorCode == 613)
+                        if (e.ErrorCode == (int)SapGuiErrorCodes.InvalidArgument)
                         {
                             return InstructionExecutePluginResult.BuildResult(false, "No such row number",
                                 ErrorCodes.PlatformActionFailed);
@@ -170,9 +170,9 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                             await _guiComponentLocatorHelper.GetComponentForInstruction(instruction, token);
                         if (foundComponent is not null)
                         {
-                            GuiTableControl guiTableControl1 = foundComponent as GuiTableControl;
+                            GuiTableControl foundTableControl = foundComponent as GuiTableControl;
                             SetStageExecutingHandler();
-                            guiTableControl1.GetAbsoluteRow(gui_rowIndex).Selected = false;
+                            foundTableControl.GetAbsoluteRow(gui_rowIndex).Selected = false;
                             return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                         }
                     }
@@ -180,7 +180,7 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                     {
                         // Same error mapping as the select path: code 613 gives "No such row
                         // number", any other COM error a plain Failed.
-                        if (e.ErrorCode == 613)
+                        if (e.ErrorCode == (int)SapGuiErrorCodes.InvalidArgument)
                         {
                             return InstructionExecutePluginResult.BuildResult(false, "No such row number",
                                 ErrorCodes.PlatformActionFailed);
@@ -223,12 +223,12 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                             await _guiComponentLocatorHelper.GetComponentForInstruction(instruction, token);
                         if (foundComponent is not null)
                         {
-                            GuiTableControl guiTableControl1 = foundComponent as GuiTableControl;
+                            GuiTableControl foundTableControl = foundComponent as GuiTableControl;
                             SetStageExecutingHandler();
                             // ElementAt walks the Columns of the freshly located table; an index
                             // past its end throws ArgumentOutOfRangeException, which this catch
                             // does not handle.
-                            guiTableControl1.Columns.ElementAt(columnIndex).Selected = true;
+                            foundTableControl.Columns.ElementAt(columnIndex).Selected = true;
                             return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                         }
                     }
@@ -236,7 +236,7 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                     {
                         // Column errors reuse the row message: code 613 reports "No such row
                         // number".
-                        if (e.ErrorCode == 613)
+                        if (e.ErrorCode == (int)SapGuiErrorCodes.InvalidArgument)
                         {
                             return InstructionExecutePluginResult.BuildResult(false, "No such row number",
                                 ErrorCodes.PlatformActionFailed);
@@ -264,9 +264,9 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                             await _guiComponentLocatorHelper.GetComponentForInstruction(instruction, token);
                         if (foundComponent is not null)
                         {
-                            GuiTableControl guiTableControl1 = foundComponent as GuiTableControl;
+                            GuiTableControl foundTableControl = foundComponent as GuiTableControl;
                             SetStageExecutingHandler();
-                            guiTableControl1.Columns.ElementAt(columnIndex).Selected = false;
+                            foundTableControl.Columns.ElementAt(columnIndex).Selected = false;
                             return new InstructionExecutePluginResult(InstructionRunStatus.Passed);
                         }
                     }
@@ -274,7 +274,7 @@ public class GuiTableControlPlayingHandler : BaseGuiComponentPlayingHandler
                     {
                         // Same mapping as above; other COM errors fall through to a plain Failed
                         // result.
-                        if (e.ErrorCode == 613)
+                        if (e.ErrorCode == (int)SapGuiErrorCodes.InvalidArgument)
                         {
                             return InstructionExecutePluginResult.BuildResult(false, "No such row number",
                                 ErrorCodes.PlatformActionFailed);

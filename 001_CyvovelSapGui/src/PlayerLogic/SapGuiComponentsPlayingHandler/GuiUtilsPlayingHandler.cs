@@ -41,7 +41,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 return false;
             }
 
-            bool success = Enum.TryParse(instruction.SapGuiCommandType, out GuiUtilsCommands globalGuiCommand);
+            bool success = Enum.TryParse(instruction.SapGuiCommandType, out GuiUtilsCommands guiUtilCommand);
             return success ? true : false;
         }
 

@@ -7,6 +7,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
     using System;
     using System.Threading;
     using Cyvovel.SapGui.SapGuiPlayer;
+    using Cyvovel.SapGui.EnumsAndConst;
     using static Cyvovel.SapGui.EnumsAndConst.SapGuiCommands;
     using Cyvovel.Infra.Data.Enums;
     using System.Threading.Tasks;
@@ -71,7 +72,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         // focus after SetFocus.
                         if (instruction.ActionType == PlayableScriptWebActionType.Enter)
                         {
-                            _sapGuiHandler.GuiSession.ActiveWindow.SendVKey(0);
+                            _sapGuiHandler.GuiSession.ActiveWindow.SendVKey((int)F_Key.Enter);
                         }
                         return new InstructionExecutePluginResult(InstructionRunStatus.Pass);
                     case GlobalSapGuiCommands.text:

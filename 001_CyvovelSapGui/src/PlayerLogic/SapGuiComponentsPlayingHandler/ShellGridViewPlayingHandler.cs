@@ -425,20 +425,20 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         return InstructionExecutePluginResult.BuildResult(false, $"Action {instruction.SapGuiCommandType} is not supported for GridView.", ErrorCodes.RunTimeError);
                 }
             }
-            catch (TableRowNotFoundException trnfEx)
+            catch (TableRowNotFoundException rowEx)
             {
                 // The row could not be matched; the exception may carry per-row column mismatches
                 // that decide the error code reported.
-                logger.Error(trnfEx, LogCyvovelContext.SapGui, "Table row not found with mismatch information");
+                logger.Error(rowEx, LogCyvovelContext.SapGui, "Table row not found with mismatch information");
 
                 // Check if there's only one row with mismatch columns
                 Dictionary<string, ColumnMismatchInfo> singleRowMismatchDetails = null;
-                if (trnfEx.MismatchColumnsByRow != null)
+                if (rowEx.MismatchColumnsByRow != null)
                 {
                     // The first row with exactly one mismatching column wins, so one clear
                     // mismatch is named; several rows with one mismatch each report only the
                     // first.
-                    foreach (var rowKeyValuePair in trnfEx.MismatchColumnsByRow)
+                    foreach (var rowKeyValuePair in rowEx.MismatchColumnsByRow)
                     {
                         if (rowKeyValuePair.Value.Count == 1)
                         {
@@ -463,11 +463,11 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     errorCode);
 
                 // Always add all MismatchColumnsByRow (whether single or multiple)
-                if (trnfEx.MismatchColumnsByRow != null && trnfEx.MismatchColumnsByRow.Count > 0)
+                if (rowEx.MismatchColumnsByRow != null && rowEx.MismatchColumnsByRow.Count > 0)
                 {
                     // All mismatch rows are attached even when the text names only one column, so
                     // every difference stays available to the report.
-                    result.MismatchColumns = trnfEx.MismatchColumnsByRow;
+                    result.MismatchColumns = rowEx.MismatchColumnsByRow;
                 }
 
                 return result;
@@ -536,16 +536,16 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 SapGridView sapGridView = new SapGridView(guiGridView, null);
                 // The row and column are resolved the same way as during playback, so capture
                 // reads the cell a playback step would act on.
-                string columnIndex = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
+                string columnName = _sapGuiGlobalFunctions.GetGuiColumnIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
                 int guiRowIndex = _sapGuiGlobalFunctions.GetGuiRowIndexForGuiGrid(instruction.TableRowData, instruction.TableData, guiGridView, sapGridView);
-                result.CaptureValue = guiGridView.GetCellValue(guiRowIndex, columnIndex);
+                result.CaptureValue = guiGridView.GetCellValue(guiRowIndex, columnName);
                 
                 // Failing to read the cell type only loses the checkbox conversion; the raw value
                 // is still returned.
                 try
                 {
                     // Check if it's checkbox cell type
-                    string cellType = guiGridView.GetCellType(guiRowIndex, columnIndex);
+                    string cellType = guiGridView.GetCellType(guiRowIndex, columnName);
                     if (cellType == "CheckBox") 
                     {
                         // Convert X/blank back to checked/unchecked
@@ -572,7 +572,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 // reset the visualization first
                 guiGridView.Visualize(false, Type.Missing);
                 // highlight the captured cell
-                guiGridView.Visualize(true, "Cell(" + guiRowIndex.ToString() + "," + columnIndex + ")");
+                guiGridView.Visualize(true, "Cell(" + guiRowIndex.ToString() + "," + columnName + ")");
        
 
                 return result;

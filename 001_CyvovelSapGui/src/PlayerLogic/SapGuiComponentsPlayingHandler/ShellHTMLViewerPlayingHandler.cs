@@ -118,8 +118,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 return false;
             }
 
-            var result = Enum.TryParse<SapGuiCommands.HTMLViewerShellCommands>(instruction.SapGuiCommandType, out _);
-            return result;
+            return Enum.TryParse<SapGuiCommands.HTMLViewerShellCommands>(instruction.SapGuiCommandType, out _);
 
         }
 

@@ -40,10 +40,9 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 return false;
             }
 
-            var result =
+            return
                 Enum.TryParse<SapGuiCommands.PictureShellCommands>(instruction.SapGuiCommandType,
                     out var sapGuiCommandEnum);
-            return result;
         }
 
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();

@@ -39,8 +39,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 return false;
             }
 
-            var result = Enum.TryParse<SapGuiCommands.TextEditShellCommands>(instruction.SapGuiCommandType, out var sapGuiCommandEnum);
-            return result;
+            return Enum.TryParse<SapGuiCommands.TextEditShellCommands>(instruction.SapGuiCommandType, out var sapGuiCommandEnum);
         }
         
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();

@@ -42,8 +42,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                 return false;
             }
 
-            var result = Enum.TryParse<SapGuiCommands.ToolbarShellCommands>(instruction.SapGuiCommandType, out _);
-            return result;
+            return Enum.TryParse<SapGuiCommands.ToolbarShellCommands>(instruction.SapGuiCommandType, out _);
         }
 
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
@@ -87,8 +86,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                     case SapGuiCommands.ToolbarShellCommands.selectContextMenuItem:
                         // The menu item is selected by node key, looked up from its display name.
                         // A name with no key fails before the toolbar is touched.
-                        string sapMenuName = sapToolbarComponent.GetNodeKeyByName(selectedValue);
-                        if (string.IsNullOrEmpty(sapMenuName))
+                        string menuItemKey = sapToolbarComponent.GetNodeKeyByName(selectedValue);
+                        if (string.IsNullOrEmpty(menuItemKey))
                         {
                             return InstructionExecutePluginResult.BuildResult(false, "Menu name does not exist", ErrorCodes.NoItemWithGivenIndex);
                         }
@@ -97,7 +96,7 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         try
                         {
                             SetStageExecutingHandler();
-                            guiToolbarControl.SelectMenuItem(sapMenuName);
+                            guiToolbarControl.SelectMenuItem(menuItemKey);
                         }
                         catch
                         {
@@ -118,8 +117,8 @@ namespace Cyvovel.SapGui.PlayerLogic.SapGuiComponentsPlayingHandler
                         {
                             // When selectedValue equals the recorded ID in entry 2, that ID is
                             // pressed as it is.
-                            bool resFlag = !selectedValue.Equals(instruction.SapGuiCommandValue[2].ToString());
-                            if (!resFlag)
+                            bool differsFromRecordedId = !selectedValue.Equals(instruction.SapGuiCommandValue[2].ToString());
+                            if (!differsFromRecordedId)
                             {
                                 SetStageExecutingHandler();
                                 guiToolbarControl.PressButton(instruction.SapGuiCommandValue[2].ToString());
